@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using Agent.Core.Data;
+
+namespace Agent.Core {
+    /// <summary>
+    /// Определяет менеджер агента, являющийся посредником между агентом и фреймворком.
+    /// </summary>
+    public interface IAgentManager {
+
+        /// <summary>
+        /// Отправляет команды в фреймворк.
+        /// </summary>
+        /// <param name="сommandRequest">Запрос на выполнение команд на устройстве.</param>
+        void SendCommandRequest(CommandRequest сommandRequest);
+        /// <summary>
+        /// Отправляет ответы на команды в фреймворк.
+        /// </summary>
+        /// <param name="commandReplies">Ответы на команды.</param>
+        void SendCommandReply(IEnumerable<CommandReply> commandReplies);
+    }
+}

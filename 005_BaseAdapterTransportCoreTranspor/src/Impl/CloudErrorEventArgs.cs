@@ -1,0 +1,10 @@
+using System;
+
+namespace BaseAdapterTransport.Core.Transport.Impl
+{
+	public class CloudErrorEventArgs : EventArgs
+	{
+		public string IdSn { get; internal set; }
+		public CloudClientErrors ClientError { get; internal set; }
+	}
+}
