@@ -97,10 +97,17 @@ namespace UdpUtils
             try
             {
                 udpPacketTemp = new UdpPacket(receiver.EndReceive(result, ref e));
+                endPoint = e;
             }
             catch (ArgumentException ex)
             {
                 log.Error("Получен некорректный UDP-пакет", ex);
+                receiver.BeginReceive(ReceiveCallback, result.AsyncState);
+                return;
+            }
+            catch (ObjectDisposedException)
+            {
+                // Stop закрыл клиента
                 return;
             }
 
@@ -108,6 +115,7 @@ namespace UdpUtils
             if (lastPacket == udpPacketTemp.PacketNumber && lastPartNumber == udpPacketTemp.PartNumber)
             {
                 // Вообще игнорируем пакет
+                receiver.BeginReceive(ReceiveCallback, result.AsyncState);
                 return;
             }
 
@@ -166,6 +174,9 @@ namespace UdpUtils
                 // Отправляем пакет на обработку
                 ProcessPacket(udpPacketTemp.PacketNumber);
             }
+
+            // Ждем следующий UDP-пакет
+            receiver.BeginReceive(ReceiveCallback, result.AsyncState);
         }
 
         /// <summary>

@@ -1,0 +1,25 @@
+using System;
+using System.Linq;
+
+namespace Examples
+{
+    /// <summary>
+    /// One short example per part; the first argument picks the part.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var part = args.Length > 0 ? args[0] : "";
+            var rest = args.Skip(1).ToArray();
+            switch (part)
+            {
+                case "udp": return UdpExample.Run(rest);
+                case "hid": return HidExample.Run(rest);
+                default:
+                    Console.WriteLine("usage: Examples.exe <udp|hid> [arguments]");
+                    return 1;
+            }
+        }
+    }
+}
