@@ -172,14 +172,14 @@ namespace BaseLonPackets
 	        // disabled mode.
 	        initialized = true;
 			// Panel2Pro and RRI-family controllers keep 8-byte records, Rropi keeps 5-byte
-			// records; any other type turns the check off.
-			if (desc.IsPanel2Pro() || desc.IsRRI() || desc.IsRRI2())
+			// records; any other type, or no answer, turns the check off.
+			if (desc != null && (desc.IsPanel2Pro() || desc.IsRRI() || desc.IsRRI2()))
 			{
 				recordSize = 8;
 				disabled = false;
 				return;
 			}
-			if (desc.IsRropi())
+			if (desc != null && desc.IsRropi())
 			{
 				recordSize = 5;
 				disabled = false;

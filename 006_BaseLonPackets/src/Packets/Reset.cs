@@ -26,7 +26,7 @@ namespace BaseLonPackets.Packets
             {
                 typeAddres = AddresType.NeuronID;
                 // The reset packet carries no data, so the buffer holds only the header.
-                command = new byte[10];
+                command = new byte[9];
             }
             else
             {

@@ -1,0 +1,10 @@
+namespace Core.Adapters
+{
+    /// <summary>
+    /// The kind of an adapter.
+    /// </summary>
+    public enum AdapterTypesEnum
+    {
+        Lon
+    }
+}

@@ -1,0 +1,10 @@
+namespace Core.Commands.Adapters
+{
+    /// <summary>
+    /// A request that recognises its own reply.
+    /// </summary>
+    public interface IRequest
+    {
+        bool IsReply(byte[] reply);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Core.Programmers
+{
+    /// <summary>
+    /// The kind of a bit-field map.
+    /// </summary>
+    public enum DataMapType
+    {
+        _12 = 12
+    }
+}
