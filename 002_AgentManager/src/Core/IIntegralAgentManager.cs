@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace Core
+{
+    /// <summary>
+    /// What an agent manager offers the program: loading agents from their infos and reaching them.
+    /// </summary>
+    public interface IIntegralAgentManager
+    {
+        ICollection<Agent.Core.IAgent> GetAllAgents();
+
+        /// <summary>
+        /// Creates and initializes one agent for each info whose plug-in is loaded.
+        /// </summary>
+        void InitializeAgentsByInfo(IEnumerable<BaseExternalAgentInfo> select);
+
+        /// <summary>
+        /// Passes new settings to the agent of an info's plug-in.
+        /// </summary>
+        void ReinitializeAgentByInfo(BaseExternalAgentInfo agentInfo);
+    }
+}

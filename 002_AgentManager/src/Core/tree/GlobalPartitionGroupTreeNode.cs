@@ -1,0 +1,9 @@
+namespace Core.tree
+{
+    /// <summary>
+    /// A partition group across the system.
+    /// </summary>
+    public class GlobalPartitionGroupTreeNode : BaseTreeNode
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.tree
+{
+    /// <summary>
+    /// A partition group kept by a LON segment itself.
+    /// </summary>
+    public class LonPartitionGroupTreeNode : BaseTreeNode
+    {
+    }
+}

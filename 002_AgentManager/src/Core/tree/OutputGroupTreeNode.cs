@@ -1,0 +1,9 @@
+namespace Core.tree
+{
+    /// <summary>
+    /// An output (relay) group across the system.
+    /// </summary>
+    public class OutputGroupTreeNode : BaseTreeNode
+    {
+    }
+}
