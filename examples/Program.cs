@@ -16,8 +16,9 @@ namespace Examples
             {
                 case "udp": return UdpExample.Run(rest);
                 case "hid": return HidExample.Run(rest);
+                case "firmware": return FirmwareExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|firmware> [arguments]");
                     return 1;
             }
         }

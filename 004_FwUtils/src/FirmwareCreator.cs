@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Core;
-using Core.Controls;
 using Core.DeviceTypes;
 using Core.SApi.Extensions;
 using FwUtils.Compression;
@@ -766,12 +765,12 @@ namespace FwUtils
                 var fwInfo = new FwDeviceInfoExt(
                         type: type,
                         subType: subType,
-                        nameLocKey: LocString.KeyToString(locKey),
-                        customDescription: customDescription,
-                        hexFiles: hexFiles,
+                        devName: LocString.KeyToString(locKey),
+                        desc: customDescription,
+                        files: hexFiles,
                         nxeFile: string.Empty,
                         ripeFiles: new List<RipeFileInfo>(),
-                        customFreqFiles: new List<CustomFreqFragmentFileInfo>()
+                        customFileInfos: new List<CustomFreqFragmentFileInfo>()
                     );
 
                 result.Add(fwInfo);
@@ -838,8 +837,8 @@ namespace FwUtils
 
                     var firmwareDate = DateTime.Parse(firmwareNode.Attributes?["Date"].InnerText);
                     // Products are read from the first child of Firmware, which is the SubProducts
-                    // element. The attribute names "SubType" and "Order" are looked up as written
-                    // here, and a missing value converts to 0.
+                    // element. The attributes "Subtype" and "Order" are read under the names the
+                    // package writes them, and a missing value converts to 0.
                     var childNodes = firmwareNode.ChildNodes[0].ChildNodes;
                     for (int i = 0; i < childNodes.Count; i++)
                     {
@@ -850,7 +849,7 @@ namespace FwUtils
                             if (name != "Неизвестное устройство")
                             {
                                 var type = Convert.ToInt32(productNode.Attributes?["Type"]?.InnerText);
-                                var subType = Convert.ToInt32(productNode.Attributes?["SubType"]?.InnerText);
+                                var subType = Convert.ToInt32(productNode.Attributes?["Subtype"]?.InnerText);
                                 string localizationKey = productNode.Attributes?["LocKey"]?.InnerText;
                                 string customDesc = productNode.Attributes?["Desc"]?.InnerText;
                                 DateTime hexPackDate = DateTime.TryParse(productNode.Attributes?["Date"]?.InnerText, out var tempDate) ? tempDate : DateTime.Now;
