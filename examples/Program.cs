@@ -18,8 +18,9 @@ namespace Examples
                 case "hid": return HidExample.Run(rest);
                 case "report": return ReportExample.Run(rest);
                 case "agents": return AgentsExample.Run(rest);
+                case "firmware": return FirmwareExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware> [arguments]");
                     return 1;
             }
         }
