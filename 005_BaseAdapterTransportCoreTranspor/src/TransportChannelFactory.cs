@@ -10,7 +10,7 @@ using log4net;
 using BaseAdapter.Transports;
 using BaseAdapterTransport.Core.Transport.Impl;
 using HidSharp;
-using IHidInformation = HidUtils.IHidInformation;
+using IHidInformation = BaseAdapterTransport.Core.Transport.IHidInformation;
 
 namespace BaseAdapterTransport.Core.Transport
 {
