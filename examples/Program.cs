@@ -16,8 +16,9 @@ namespace Examples
             {
                 case "udp": return UdpExample.Run(rest);
                 case "hid": return HidExample.Run(rest);
+                case "transport": return TransportExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|transport> [arguments]");
                     return 1;
             }
         }
