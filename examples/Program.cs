@@ -19,8 +19,9 @@ namespace Examples
                 case "report": return ReportExample.Run(rest);
                 case "agents": return AgentsExample.Run(rest);
                 case "firmware": return FirmwareExample.Run(rest);
+                case "transport": return TransportExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport> [arguments]");
                     return 1;
             }
         }
