@@ -17,8 +17,9 @@ namespace Examples
                 case "udp": return UdpExample.Run(rest);
                 case "hid": return HidExample.Run(rest);
                 case "report": return ReportExample.Run(rest);
+                case "lon": return LonExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|lon> [arguments]");
                     return 1;
             }
         }

@@ -6,6 +6,31 @@ namespace Telvanor.WraperOpenLDV
     public class LDVMessage : BaseMessage
 	{
 		/// <summary>
+		/// A message of size bytes of data for the given offset; Data() is a native copy of them.
+		/// </summary>
+		public unsafe LDVMessage(byte[] data, int size, int offset)
+		{
+			this.data = data;
+			this.length = size;
+			this.offset = offset;
+			this.buff = (sbyte*)Module1.lp((uint)Math.Max(size, 1));
+			for (int i = 0; i < size; i++)
+			{
+				this.buff[i] = (sbyte)data[i];
+			}
+		}
+
+		public LDVMessage(byte[] data, int size)
+			: this(data, size, 0)
+		{
+		}
+
+		unsafe ~LDVMessage()
+		{
+			Module1.free(this.buff);
+		}
+
+		/// <summary>
 		/// Raw pointer next to the managed Array(); the two are separate fields and are not kept in
 		/// step here.
 		/// </summary>

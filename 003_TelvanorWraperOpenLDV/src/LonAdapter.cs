@@ -15,7 +15,7 @@ namespace Telvanor.WraperOpenLDV
     using BaseAdapter.Crypto;
     using BaseAdapter.Exceptions;
 
-    public class LonAdapter : OpenLDVni, IAdapter
+    public partial class LonAdapter : OpenLDVni, IAdapter
     {
         #region Поля
 

@@ -1,10 +1,7 @@
 using System;
-using Neuron.Network.Adapter.Domain;
 using ldv;
 using Telvanor.WraperOpenLDV;
 using Core;
-using SQLAccessLayer;
-using BaseAdapter.Neuron.Network.Transport;
 
 namespace Telvanor.WraperOpenLDV
 {

@@ -59,6 +59,9 @@ namespace Telvanor.Libs
             if (State == 0)
             {
                 State = 2;
+                // A thread runs once, so a start after a stop needs a new one.
+                if (myThread.ThreadState != ThreadState.Unstarted)
+                    myThread = new Thread(ThreadProc);
                 myThread.Start(this);
             }
         }

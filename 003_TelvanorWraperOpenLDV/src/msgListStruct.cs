@@ -1,0 +1,16 @@
+namespace Telvanor.WraperOpenLDV
+{
+    /// <summary>
+    /// A node of the lists of messages kept for waiting callers (responses and completion
+    /// events). Allocated with <see cref="Module1.lp"/> and released with <see cref="Module1.free"/>.
+    /// </summary>
+    public unsafe struct msgListStruct
+    {
+        /// <summary>
+        /// The next node or null; must stay the first field.
+        /// </summary>
+        public msgListStruct* next;
+
+        public ldv.ExpAppBuffer msg;
+    }
+}
