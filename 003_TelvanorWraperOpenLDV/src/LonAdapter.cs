@@ -938,9 +938,7 @@ namespace Telvanor.WraperOpenLDV
         {
             try
             {
-                // The check here uses the adapter's own stored address rather than
-                // destinationAddres.
-                CheckDomain(addres);
+                CheckDomain(destinationAddres);
                 return oTool.LeaveDomain(destinationAddres);
             }
             catch (UpdateDomainException)

@@ -242,6 +242,14 @@ static int application(node_t *n, const uint8_t *d, int length, uint8_t *r)
             memcpy(n->area[kind] + offset, d + 4, (size_t)size);
         return 5;
     }
+    case 0x2E: /* fill: address, size (low byte first), value */
+    {
+        int size = length < 7 ? 0 : d[4] | (d[5] << 8);
+        if (length < 7 || offset + size > AREA_SIZE)
+            return 0;
+        memset(n->area[kind] + offset, d[6], (size_t)size);
+        return 1;
+    }
     default: /* other commands are taken as they come and echoed */
         memcpy(r, d, (size_t)length);
         return length;
@@ -265,6 +273,65 @@ static int handle(node_t *n, const uint8_t *d, int length, uint8_t *r)
     r[0] = (uint8_t)((code & ~0x40) | 0x20);
     switch (code)
     {
+    case 0x51: /* query status: five counters, reset cause, state, version, error log, model */
+        for (int i = 0; i < 5; i++)
+        {
+            r[1 + 2 * i] = (uint8_t)(n->stats[i] >> 8);
+            r[2 + 2 * i] = (uint8_t)n->stats[i];
+        }
+        r[11] = n->reset_cause;
+        r[12] = n->state;
+        r[13] = 16;
+        r[14] = n->error_log;
+        r[15] = n->ro[6];
+        return 16;
+    case 0x53: /* clear status */
+        memset(n->stats, 0, sizeof(n->stats));
+        n->reset_cause = 0;
+        n->error_log = 0;
+        return 1;
+    case 0x61: /* query ID: 0 unconfigured, 1 selected, 2 selected and unconfigured; others keep silent */
+        if (length < 2 || (d[1] == 0 && n->state == CONFIGURED) || (d[1] == 1 && !n->selected)
+            || (d[1] == 2 && (!n->selected || n->state == CONFIGURED)) || d[1] > 2)
+            return 0;
+        memcpy(r + 1, n->ro, 6);
+        memcpy(r + 7, n->ro + 13, 8);
+        return 15;
+    case 0x62: /* respond to query: on or off */
+        if (length < 2)
+            break;
+        n->selected = d[1] != 0;
+        return 1;
+    case 0x64: /* leave domain: index; a node in no domain is unconfigured */
+        if (length < 2 || d[1] > 1)
+            break;
+        memset(n->domain[d[1]], 0, 15);
+        memset(n->domain[d[1]] + 9, 0xFF, 6);
+        n->domain[d[1]][8] = NO_DOMAIN;
+        if (n->domain[0][8] == NO_DOMAIN && n->domain[1][8] == NO_DOMAIN)
+            n->state = UNCONFIGURED;
+        return 1;
+    case 0x66: /* update address: index, entry */
+        if (length < 7 || d[1] > 14)
+            break;
+        memcpy(n->address[d[1]], d + 2, 5);
+        return 1;
+    case 0x6C: /* set node mode: 0 offline, 1 online, 2 reset, 3 state */
+        if (length < 2 || d[1] > 3 || (d[1] == 3 && length < 3))
+            break;
+        if (d[1] == 2)
+            reset(n, RESET_SOFTWARE);
+        else if (d[1] == 3)
+            n->state = d[2];
+        else
+            n->online = d[1];
+        return 1;
+    case 0x6F: /* checksum recalculate */
+        n->checksum = config_checksum(n);
+        return 1;
+    case 0x70: /* wink */
+        n->winks++;
+        return 1;
     case 0x63: /* update domain: index, entry */
         if (length < 17 || d[1] > 1)
             break;
@@ -296,18 +363,50 @@ static int handle(node_t *n, const uint8_t *d, int length, uint8_t *r)
     return 1;
 }
 
+/* Whether a node's domain-table entry is the domain of the interface's entry. */
+static int same_domain(const uint8_t *entry, const uint8_t *ni)
+{
+    return entry[8] != NO_DOMAIN && entry[8] == ni[8] && memcmp(entry, ni, entry[8] > 6 ? 6 : entry[8]) == 0;
+}
+
 /* Whether node n takes a message sent in the interface's domain entry (domain index dom). */
 static int in_domain(const node_t *n, int dom, int subnet, int node)
 {
-    const uint8_t *ni = nodes[0].domain[dom];
     for (int i = 0; i < 2; i++)
     {
         const uint8_t *entry = n->domain[i];
-        if (entry[8] != NO_DOMAIN && entry[8] == ni[8] && memcmp(entry, ni, entry[8] > 6 ? 6 : entry[8]) == 0
-            && entry[6] == subnet && (node < 0 || (entry[7] & 0x7F) == node))
+        if (same_domain(entry, nodes[0].domain[dom]) && (subnet < 0 || entry[6] == subnet)
+            && (node < 0 || (entry[7] & 0x7F) == node))
             return 1;
     }
     return 0;
+}
+
+/* Whether node n is a member of the group (a group entry of its address table) in the domain. */
+static int in_group(const node_t *n, int dom, int group)
+{
+    for (int i = 0; i < 15; i++)
+        if ((n->address[i][0] & 0x80) && n->address[i][4] == group)
+            return in_domain(n, dom, -1, -1);
+    return 0;
+}
+
+/*
+ * Authentication: an authenticated message passes only when the node's key for the domain (its
+ * first entry when it is not in the domain, reached by its Neuron ID) is the interface's; a node
+ * with authentication enabled takes network-management messages that change it only when they
+ * are authenticated.
+ */
+static int admitted(const node_t *n, int dom, int authenticated, uint8_t code)
+{
+    const uint8_t *ni = nodes[0].domain[dom];
+    if (authenticated)
+    {
+        const uint8_t *entry = same_domain(n->domain[1], ni) ? n->domain[1] : n->domain[0];
+        return entry[8] != NO_DOMAIN && memcmp(entry + 9, ni + 9, 6) == 0;
+    }
+    return !(n->config[CONFIG_SIZE - 1] & 0x08)
+           || !(code == 0x63 || code == 0x64 || code == 0x66 || code == 0x6C || code == 0x6E || code == 0x6F);
 }
 
 /* The nodes an outgoing message reaches, by its address; returns how many. */
@@ -322,6 +421,8 @@ static int targets(const uint8_t *address, node_t **found)
             hit = in_domain(n, address[1] >> 7, address[4], address[1] & 0x7F);
         else if (address[0] == 2)
             hit = memcmp(n->ro, address + 5, 6) == 0;
+        else if (address[0] & 0x80)
+            hit = in_group(n, address[1] >> 7, address[4]);
         if (hit)
             found[reached++] = n;
     }
@@ -380,6 +481,8 @@ static void transmit(const uint8_t *msg)
         {
             node_t *n = found[i];
             count(n, L2_RX, 1);
+            if (!admitted(n, address[1] >> 7, hdr0 & 0x10, data[0]))
+                continue;
             count(n, L3_RX, 1);
             int r = handle(n, data, length, response);
             acknowledged = 1;
@@ -594,4 +697,29 @@ EXPORT int sim_node_reply(int n, uint8_t *reply, int size)
     }
     pthread_mutex_unlock(&lock);
     return result;
+}
+
+/* What node n shows: 0 winks, 1 resets, 2 application online, 3 state. */
+EXPORT int sim_node_info(int n, int what)
+{
+    int result = -1;
+    pthread_mutex_lock(&lock);
+    start();
+    if (n >= 0 && n < NODES)
+    {
+        const node_t *node = &nodes[n];
+        int values[4] = {node->winks, node->resets, node->online, node->state};
+        result = what >= 0 && what < 4 ? values[what] : -1;
+    }
+    pthread_mutex_unlock(&lock);
+    return result;
+}
+
+/* Other nodes' traffic on the channel: the interface hears this many packets. */
+EXPORT void sim_channel_traffic(int packets)
+{
+    pthread_mutex_lock(&lock);
+    start();
+    count(&nodes[0], L2_RX, packets);
+    pthread_mutex_unlock(&lock);
 }
