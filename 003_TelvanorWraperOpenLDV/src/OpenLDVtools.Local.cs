@@ -25,6 +25,12 @@ namespace Telvanor.WraperOpenLDV
         /// </summary>
         private byte[] Transact(SendAddrDtl* addr, ServiceType service, int code, byte[] data, bool authMode, RespAddrDtl* source = null)
         {
+            // The message length (code and data) goes in as a signed byte.
+            if (data.Length >= sbyte.MaxValue)
+            {
+                return null;
+            }
+
             MsgData outData = default(MsgData);
             outData.code = (byte)code;
             for (int i = 0; i < data.Length; i++)
