@@ -20,8 +20,9 @@ namespace Examples
                 case "agents": return AgentsExample.Run(rest);
                 case "firmware": return FirmwareExample.Run(rest);
                 case "transport": return TransportExample.Run(rest);
+                case "lon": return LonExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport|lon> [arguments]");
                     return 1;
             }
         }
