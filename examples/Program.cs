@@ -20,8 +20,9 @@ namespace Examples
                 case "agents": return AgentsExample.Run(rest);
                 case "firmware": return FirmwareExample.Run(rest);
                 case "transport": return TransportExample.Run(rest);
+                case "panel": return PanelExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport|panel> [arguments]");
                     return 1;
             }
         }

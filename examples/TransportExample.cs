@@ -2,13 +2,17 @@ using System;
 using System.Text;
 using BaseAdapter.Exceptions;
 using BaseAdapterTransport.Core.Transport;
+using BaseLonPackets.Packets;
+using BaseLonPackets.Transport;
 using Core.Adapters;
+using Core.Utils;
 
 namespace Examples
 {
     /// <summary>
     /// transport CONNECTION-STRING [message]: opens the channel that the connection string asks for
-    /// (e.g. against stubs/PanelStandIn), sends one message and prints the answer.
+    /// (e.g. against stubs/PanelStandIn), sends one message (by default the adapter frame that reads
+    /// the adapter's Neuron ID) and prints the answer's bytes.
     /// </summary>
     public static class TransportExample
     {
@@ -35,7 +39,7 @@ namespace Examples
                 }
                 Console.WriteLine($"opened: {channel.ChannelIdent}");
 
-                var message = Encoding.UTF8.GetBytes(args.Length > 1 ? args[1] : "hello panel");
+                var message = args.Length > 1 ? Encoding.UTF8.GetBytes(args[1]) : LonTransport.ToLonData(new ReadNid().GetData());
                 if (!channel.Write(message))
                 {
                     Console.WriteLine("write failed");
@@ -47,7 +51,7 @@ namespace Examples
                     Console.WriteLine("no answer");
                     return 1;
                 }
-                Console.WriteLine($"sent {message.Length} bytes, received {answer.Length}: {Encoding.UTF8.GetString(answer).TrimEnd('\0')}");
+                Console.WriteLine($"sent {message.Length} bytes, received {answer.Length}: {Arrays.ArrayToString(answer)}");
                 channel.Close();
             }
             return 0;

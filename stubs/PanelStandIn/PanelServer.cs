@@ -3,7 +3,8 @@
 // - the Ethernet port: each TCP connection is one panel session;
 // - the cloud relay port: the relay's side of the DevCloudClient stand-in (CloudRelay.cs); a proxy
 //   opened to this panel's serial number is one panel session.
-// A session starts with the password handshake (PanelHandshake.cs) and goes on in PanelSession.cs.
+// A session starts with the password handshake (PanelHandshake.cs) and goes on in PanelSession.cs,
+// which answers through the panel's LON interface and the network behind it (LonInterface.cs).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -46,6 +47,11 @@ namespace PanelStandIn
         public int EthernetPort => ((IPEndPoint)ethernet.LocalEndpoint).Port;
 
         public int CloudPort => ((IPEndPoint)cloud.LocalEndpoint).Port;
+
+        /// <summary>
+        /// The panel's LON interface and the simulated nodes behind it, shared by all sessions.
+        /// </summary>
+        public LonInterface Lon { get; } = new LonInterface();
 
         /// <summary>
         /// Values kept by the relay for this panel (DevCloudClient.Set / TryGet).
@@ -98,7 +104,7 @@ namespace PanelStandIn
             {
                 if (PanelHandshake.Accept(stream, passwordMd5, out var usbFrames))
                 {
-                    new PanelSession(stream, usbFrames).Run();
+                    new PanelSession(stream, usbFrames, Lon).Run();
                 }
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException)

@@ -1,6 +1,7 @@
 // Stand-in for a panel reached over Ethernet or through the maker's cloud relay (the device and
 // the relay server can't be had here): the console program. See PanelServer.cs.
 using System;
+using System.Linq;
 using System.Threading;
 
 namespace PanelStandIn
@@ -34,6 +35,8 @@ namespace PanelStandIn
             var server = new PanelServer(ethernetPort.Value, cloudPort.Value, password, serial);
             server.Start();
             Console.WriteLine($"PanelStandIn {serial}: Ethernet 127.0.0.1:{server.EthernetPort}, cloud relay 127.0.0.1:{server.CloudPort}");
+            Console.WriteLine($"LON domain {LonInterface.Domain:X2}, subnet {LonInterface.Subnet}: interface node {LonInterface.InterfaceNode}, nodes " +
+                string.Join(", ", server.Lon.Nodes.Select(n => n.Domains[0].Node)) + $" (segment controller {LonInterface.ControllerNode})");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
