@@ -8,6 +8,8 @@ using BaseAdapter.Exceptions;
 using BaseAdapter.Transports;
 using BaseAdapterTransport.Core.Transport;
 using BaseAdapterTransport.Core.Transport.Impl;
+using BaseLonPackets.Packets;
+using BaseLonPackets.Transport;
 using Core.Adapters;
 using PanelStandIn;
 using Xunit;
@@ -104,16 +106,25 @@ namespace EmbeddedHardwareRobotics.Tests
             Assert.Throws<ArgumentException>(() => new AdapterUrlConverter(new Uri("http://127.0.0.1:80/")));
         }
 
+        /// <summary>
+        /// The adapter's answer to an adapter frame: the frame that reads its Neuron ID.
+        /// </summary>
+        private static void AssertAnswersAFrame(ITransportChannel channel)
+        {
+            Assert.True(channel.Write(LonTransport.ToLonData(new ReadNid().GetData())));
+            var answer = channel.Read();
+            Assert.True(LonTransport.CheckReply(answer, answer[1] + 4, false, out _, out _));
+            Assert.Equal(21, LonTransport.GetDataFromLonReply(answer).Length);
+        }
+
         [Fact]
-        public void EthernetChannelOpensWithThePasswordAndEchoes()
+        public void EthernetChannelOpensWithThePasswordAndAnswers()
         {
             using (var channel = Create($"webi://secret@127.0.0.1:{panel.EthernetPort}", out _, out _))
             {
                 Assert.True(channel.Open());
                 Assert.Equal($"IP: 127.0.0.1:{panel.EthernetPort}", channel.ChannelIdent);
-                var message = Encoding.ASCII.GetBytes("hello panel");
-                Assert.True(channel.Write(message));
-                Assert.Equal(message, channel.Read());
+                AssertAnswersAFrame(channel);
 
                 channel.Close();
                 Assert.False(channel.IsOpen);
@@ -144,13 +155,18 @@ namespace EmbeddedHardwareRobotics.Tests
             using (var channel = Create($"ethernet+usb://secret@127.0.0.1:{panel.EthernetPort}", out _, out _))
             {
                 Assert.True(channel.Open());
-                var message = Enumerable.Range(1, 70).Select(i => (byte)i).ToArray();
-                Assert.True(channel.Write(message));
+                // Written in two packets, read back in two.
+                var data = Enumerable.Range(1, 70).Select(i => (byte)i).ToArray();
+                Assert.True(channel.Write(LonTransport.ToLonData(new Write(data, 70, 0x100, MemType.AdapterRAM).GetData())));
+                Assert.Equal(new byte[] { 0x9D, 0, 0x80, 0x1D }.Concat(new byte[60]), channel.Read());
+                Assert.True(channel.Write(LonTransport.ToLonData(new Read(70, 0x100, MemType.AdapterRAM).GetData())));
 
                 var first = channel.Read();
                 var second = channel.Read();
-                Assert.Equal(message.Take(64), first);
-                Assert.Equal(message.Skip(64).Concat(new byte[58]), second);
+                var frame = first.Concat(second.Take(10)).ToArray();
+                Assert.True(LonTransport.CheckReply(frame, frame.Length, false, out _, out _));
+                Assert.Equal(data, LonTransport.GetDataFromLonReply(frame));
+                Assert.Equal(new byte[54], second.Skip(10));
             }
         }
 
@@ -165,8 +181,7 @@ namespace EmbeddedHardwareRobotics.Tests
                 Assert.Null(channel.Read());
                 Assert.False(channel.IsOpen);
 
-                Assert.True(channel.Write(new byte[] { 7, 8 }));
-                Assert.Equal(new byte[] { 7, 8 }, channel.Read());
+                AssertAnswersAFrame(channel);
             }
         }
 
@@ -177,9 +192,7 @@ namespace EmbeddedHardwareRobotics.Tests
             {
                 Assert.True(channel.Open());
                 Assert.Equal("TelvanorDevCloud: SN00017", channel.ChannelIdent);
-                var message = Encoding.ASCII.GetBytes("via cloud");
-                Assert.True(channel.Write(message));
-                Assert.Equal(message.Concat(new byte[64 - message.Length]), channel.Read());
+                AssertAnswersAFrame(channel);
             }
         }
 

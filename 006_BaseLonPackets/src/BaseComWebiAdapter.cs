@@ -51,8 +51,8 @@ namespace BaseLonPackets
         /// </summary>
         public override void Dispose()
         {
-            // This assumes a port was set; Dispose throws on a null port, unlike Close and IsOpen.
-            port.Close();
+            // Like Close and IsOpen, a null port (the adapter was never opened) is allowed.
+            port?.Close();
         }
 
         /// <summary>

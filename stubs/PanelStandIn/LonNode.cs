@@ -33,7 +33,7 @@ namespace PanelStandIn
         /// <summary>
         /// The area that network management mode 0 reads and writes.
         /// </summary>
-        private const int Absolute = 0x100;
+        public const int Absolute = 0x100;
 
         private readonly Dictionary<int, byte[]> areas = new Dictionary<int, byte[]>();
         private bool online = true;
