@@ -79,6 +79,10 @@ namespace EmbeddedHardwareRobotics.Tests
                 Assert.Equal(3, adapter.GetVersion());
                 Assert.Equal(rig.Lon.Memory.Skip(LonInterface.ReadOnlyAddress).Take(6), adapter.GetAdapterNid().GetNID());
 
+                // A dropped connection is made again on the next request.
+                rig.Panel.DropSessions();
+                Assert.NotNull(adapter.GetAdapterNid());
+
                 adapter.Close();
                 Assert.False(adapter.IsOpen());
                 Assert.Null(adapter.GetAdapterNid());
