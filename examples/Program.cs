@@ -21,8 +21,9 @@ namespace Examples
                 case "firmware": return FirmwareExample.Run(rest);
                 case "transport": return TransportExample.Run(rest);
                 case "lon": return LonExample.Run(rest);
+                case "panel": return PanelExample.Run(rest);
                 default:
-                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport|lon> [arguments]");
+                    Console.WriteLine("usage: Examples.exe <udp|hid|report|agents|firmware|transport|lon|panel> [arguments]");
                     return 1;
             }
         }
