@@ -200,11 +200,14 @@ namespace EmbeddedHardwareRobotics.Tests
             // No command for output groups: 252.
             fixture.Manager.SendCommandRequest(new CommandRequest { RequestId = 52, Command = 0, ObjType = 2, Numbers = new[] { 1 }, ControllerUid = AgentManagerFixture.Uid });
             Assert.Equal(252, ErrorCode(52));
-            // A macro ID that the segment does not hold, and a controller that no segment has: 251.
+            // A macro ID that the segment does not hold, a controller that no segment has, and a partition
+            // number that the segment does not hold: 251.
             fixture.Manager.SendCommandRequest(new CommandRequest { RequestId = 51, Command = 100, ObjType = 4, Numbers = new[] { 99 }, ControllerUid = AgentManagerFixture.Uid });
             Assert.Equal(251, ErrorCode(51));
             fixture.Manager.SendCommandRequest(new CommandRequest { RequestId = 50, Command = 0, ObjType = 0, Numbers = new[] { 1 }, ControllerUid = "KSG-NONE" });
             Assert.Equal(251, ErrorCode(50));
+            fixture.Manager.SendCommandRequest(new CommandRequest { RequestId = 54, Command = 0, ObjType = 0, Numbers = new[] { 99 }, ControllerUid = AgentManagerFixture.Uid });
+            Assert.Equal(251, ErrorCode(54));
 
             MacrosRunner.Instance.TerminateThread();
             try

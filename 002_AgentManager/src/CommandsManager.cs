@@ -152,33 +152,33 @@ namespace AgentManager
             {
                 //ContentDeviceType - трективожные извещатели
                 case 0:
-                    // Types 0 to 3 keep the first guid per number even when it is Guid.Empty. An
-                    // unknown number therefore still yields a pair and passes the ObjectsFor.Any
-                    // check in ExecuteCommand.
+                    // Types 0 to 3 keep the first guid per number; numbers that resolve to
+                    // Guid.Empty are dropped, so an unknown number leaves an empty list for the
+                    // caller to reject with 251.
                     result = requestNumbers.Select(number => dcSegment.GetGuidFromNumber<LonPartitionTreeNode, BaseCustomInfo>(number).FirstOrDefault())
-                                           .Select(guid => new PairGuids(guid)).ToList();
+                                           .Where(guid => !guid.Equals(Guid.Empty)).Select(guid => new PairGuids(guid)).ToList();
                     break;
                 //PartitionGroup - группы разделов
                 case 1:
                     // Groups, output groups and access areas are looked up system-wide, while
                     // types 0 and 4 are looked up within the segment.
                     result = requestNumbers.Select(number => dcSegment.System.GetGuidFromNumber<GlobalPartitionGroupTreeNode, BaseCustomInfo>(number).FirstOrDefault())
-                                           .Select(guid => new PairGuids(guid)).ToList();
+                                           .Where(guid => !guid.Equals(Guid.Empty)).Select(guid => new PairGuids(guid)).ToList();
                     break;
                 //OutputGroups - группы выходов
                 case 2:
                     result = requestNumbers.Select(number => dcSegment.System.GetGuidFromNumber<OutputGroupTreeNode, BaseCustomInfo>(number).FirstOrDefault())
-                                           .Select(guid => new PairGuids(guid)).ToList();
+                                           .Where(guid => !guid.Equals(Guid.Empty)).Select(guid => new PairGuids(guid)).ToList();
                     break;
                 //ACSection - ОДЗ
                 case 3:
                     result = requestNumbers.Select(number => dcSegment.System.GetGuidFromNumber<AccessAreaTreeNode, BaseCustomInfo>(number).FirstOrDefault())
-                                           .Select(guid => new PairGuids(guid)).ToList();
+                                           .Where(guid => !guid.Equals(Guid.Empty)).Select(guid => new PairGuids(guid)).ToList();
                     break;
                 //Section - разделы
                 case 4:
-                    // Only this branch drops numbers that resolve to Guid.Empty, so it can return
-                    // an empty list for the caller to reject with 251.
+                    // Numbers that resolve to Guid.Empty are dropped here too, so an unknown ID
+                    // leaves an empty list for the caller to reject with 251.
                     result = requestNumbers.Select(number => dcSegment.GetGuidFromID(number))
                                            .Select(guid => guid.Equals(Guid.Empty) ? null : new PairGuids(guid)).Where(pair => pair != null).ToList();
                     break;
