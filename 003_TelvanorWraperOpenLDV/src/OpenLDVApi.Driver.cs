@@ -113,22 +113,8 @@ namespace Telvanor.WraperOpenLDV
         public override unsafe void Run()
         {
             byte* buffer = stackalloc byte[(int)uBuffersize];
-            while (true)
+            while (KeepRunning())
             {
-                if (State == 3)
-                {
-                    State = 4;
-#pragma warning disable 618
-                    Thread.CurrentThread.Suspend();
-#pragma warning restore 618
-                    continue;
-                }
-                if (State == 5)
-                {
-                    State = 0;
-                    return;
-                }
-
                 if (ldv_read(OpenLdvHandle, buffer, (short)uBuffersize) != LdvRetVal.LDV_OK)
                 {
                     m_hEvent.WaitOne(10);

@@ -47,22 +47,8 @@ namespace Telvanor.WraperOpenLDV
         /// </summary>
         public override void Run()
         {
-            while (true)
+            while (KeepRunning())
             {
-                if (State == 3)
-                {
-                    State = 4;
-#pragma warning disable 618
-                    Thread.CurrentThread.Suspend();
-#pragma warning restore 618
-                    continue;
-                }
-                if (State == 5)
-                {
-                    State = 0;
-                    return;
-                }
-
                 getMsg(true, true);
             }
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using log4net;
+using BaseLonPackets.Transport;
 
 namespace BaseAdapterTransport.Core.Transport.Impl
 {
@@ -167,12 +168,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		/// </summary>
 		protected static byte GetXOR(byte[] buffer, int count)
 		{
-			byte xor = 0;
-			for (var i = 0; i < count; i++)
-			{
-				xor ^= buffer[i];
-			}
-			return xor;
+			return LonTransport.GetXOR(buffer, count);
 		}
 
 		private byte[] HashPassword(byte[] serverRnd)

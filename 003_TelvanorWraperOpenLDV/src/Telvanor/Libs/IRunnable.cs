@@ -188,6 +188,27 @@ namespace Telvanor.Libs
         [return: MarshalAs(UnmanagedType.U1)]
         public bool IsPaused() => State == 4;
 
+        /// <summary>
+        /// Honours the requests for Run's loop: state 3 suspends the thread until Pause(false),
+        /// state 5 ends it; false when Run should return.
+        /// </summary>
+        protected bool KeepRunning()
+        {
+            if (State == 3)
+            {
+                State = 4;
+#pragma warning disable 618
+                Thread.CurrentThread.Suspend();
+#pragma warning restore 618
+            }
+            if (State == 5)
+            {
+                State = 0;
+                return false;
+            }
+            return true;
+        }
+
         private static void ThreadProc(object data)
         {
             ((IRunnable)data).Run();
