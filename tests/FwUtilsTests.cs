@@ -75,7 +75,8 @@ namespace EmbeddedHardwareRobotics.Tests
 
         /// <summary>
         /// Панель-2-ПРО with two HEX files (the second declares a frequency fragment) and РР-И ПРО
-        /// with one, plus an NXE, a ripe file per chip, a frequency fragment and a util file.
+        /// with one and a data HEX without an identity record, plus an NXE, a ripe file per chip, a
+        /// frequency fragment and a util file.
         /// </summary>
         private string CreateV2(string name = "fw", int revision = 3)
         {
@@ -87,6 +88,7 @@ namespace EmbeddedHardwareRobotics.Tests
             var rri = new FwDeviceInfo(22, 5, "A", new Dictionary<int, HexFileInfo>
             {
                 { 1, new HexFileInfo { path = IdHex("rri.hex", 22, 5, revision), chip = "STM32" } },
+                { 2, new HexFileInfo { path = Hex("rri_data.hex"), chip = "STM32" } },
             });
             var mlp = Path.Combine(dir, name + ".mlp");
             FirmwareCreator.CreateV2(new[] { panel, rri },
@@ -150,7 +152,7 @@ namespace EmbeddedHardwareRobotics.Tests
         {
             var mlp = CreateV2();
 
-            Assert.Equal(new[] { "p2_main.hex", "p2_radio.hex", "rri.hex", "RROP.NXE", "ripe_stm.hex", "ripe_other.hex", "freq_0001.bin", "util.hex", "fw_info.xml", "fw_info_v3.xml" }, Entries(mlp));
+            Assert.Equal(new[] { "p2_main.hex", "p2_radio.hex", "rri.hex", "rri_data.hex", "RROP.NXE", "ripe_stm.hex", "ripe_other.hex", "freq_0001.bin", "util.hex", "fw_info.xml", "fw_info_v3.xml" }, Entries(mlp));
             var v3 = Xml(Path.Combine(dir, "fw_info_v3.xml"));
             Assert.Equal(new[] { "Панель-2-ПРО/28/2/", "РР-И ПРО/22/5/A" }, v3.SelectNodes("//Product").Cast<XmlNode>()
                 .Select(p => $"{p.Attributes["Name"].Value}/{p.Attributes["Type"].Value}/{p.Attributes["Subtype"].Value}/{p.Attributes["Desc"]?.Value}"));

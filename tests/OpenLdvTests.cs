@@ -252,12 +252,14 @@ namespace EmbeddedHardwareRobotics.Tests
                 var writes = new Func<byte[], bool>[]
                 {
                     d => adapter.WriteROM(node, d, 2, 8), d => adapter.WriteExtROM(node, d, 2, 8), d => adapter.WriteRfROM(node, d, 2, 8),
-                    d => adapter.WriteRfRAM(node, d, 2, 8), d => adapter.WriteRfExtROM(node, d, 2, 8), d => adapter.WriteRfExtRAM(node, d, 2, 8)
+                    d => adapter.WriteRfRAM(node, d, 2, 8), d => adapter.WriteRfExtROM(node, d, 2, 8), d => adapter.WriteRfExtRAM(node, d, 2, 8),
+                    d => adapter.WriteRAM(node, d, 2, 8), d => adapter.WriteExtRAM(node, d, 2, 8)
                 };
                 var reads = new Func<BaseMessage>[]
                 {
                     () => adapter.ReadROM(node, 2, 8), () => adapter.ReadExtROM(node, 2, 8), () => adapter.ReadRfROM(node, 2, 8),
-                    () => adapter.ReadRfRAM(node, 2, 8), () => adapter.ReadRfExtROM(node, 2, 8), () => adapter.ReadRfExtRAM(node, 2, 8)
+                    () => adapter.ReadRfRAM(node, 2, 8), () => adapter.ReadRfExtROM(node, 2, 8), () => adapter.ReadRfExtRAM(node, 2, 8),
+                    () => adapter.ReadRAM(node, 2, 8), () => adapter.ReadExtRAM(node, 2, 8)
                 };
                 for (var i = 0; i < writes.Length; i++)
                 {

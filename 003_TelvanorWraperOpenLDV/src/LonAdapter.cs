@@ -1202,9 +1202,8 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                // This only checks the domain and reports success; data, size and offset are not
-                // used.
-                return true;
+                LDVMessage response = new LDVMessage(data, size, offset);
+                return oTool.WriteRAM(addres, response, isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1218,9 +1217,8 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                // This only checks the domain and reports success; data, size and offset are not
-                // used.
-                return true;
+                LDVMessage response = new LDVMessage(data, size, offset);
+                return oTool.WriteExtRAM(addres, response, isCryptoEnable);
             }
             catch (UpdateDomainException)
             {

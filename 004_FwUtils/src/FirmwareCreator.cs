@@ -320,10 +320,7 @@ namespace FwUtils
                     {
                         (var order, var fileNo) = fi;
                         var fileInfo = new FileInfo(fileNo.path);
-                        // The type and subtype are overwritten with the values detected from the
-                        // HEX, so the v2 Product attributes come from the last detectable HEX, not
-                        // from the FwDeviceInfo.
-                        if (GetTypeAndRevision(fileNo.path, out type, out subType, out var revision))
+                        if (GetTypeAndRevision(fileNo.path, out _, out _, out var revision))
                         {
                             var dt = LoadDateSvn(fileNo.path);
                             var strDate = dt.HasValue ? dt.Value.ToShortDateString() : string.IsNullOrEmpty(fileNo.date) ? fileInfo.LastWriteTime.ToShortDateString() : fileNo.date;
