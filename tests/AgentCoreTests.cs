@@ -17,6 +17,8 @@ namespace EmbeddedHardwareRobotics.Tests
 
             entityEvent.User = 7;
             Assert.EndsWith(",\"user\":7}", JsonConverter.EntityEventConvert(entityEvent));
+            // An event with no user assigned has none in its JSON either.
+            Assert.Equal("{\"etype\":5,\"eflag\":0,\"tm\":0,\"dtype\":0,\"dsubtype\":0}", JsonConverter.EntityEventConvert(new EntityEvent { EventType = 5 }));
         }
 
         [Fact]

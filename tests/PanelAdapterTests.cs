@@ -335,6 +335,28 @@ namespace EmbeddedHardwareRobotics.Tests
 
     public class PanelAdapterEncryptionTests
     {
+        /// <summary>
+        /// An adapter that does not take a write to its key (WriteMem at 4FE0).
+        /// </summary>
+        private sealed class KeyRefusingAdapter : PanelAdapter
+        {
+            protected override bool WriteToPort(byte[] array, int timeOut)
+            {
+                return !(array[0] == 0x02 && array[1] == 0x4F && array[2] == 0xE0) && base.WriteToPort(array, timeOut);
+            }
+        }
+
+        [Fact]
+        public void AKeyTheAdapterDoesNotTakeLeavesItsEncryptionOff()
+        {
+            using (var rig = new PanelRig(open: false))
+            using (var adapter = new KeyRefusingAdapter())
+            {
+                Assert.Throws<ChangeEncryptionException>(() => adapter.OpenWithAddress(rig.Url, PanelRig.Address(125), PanelRig.Key));
+                Assert.False(rig.Lon.Encrypting);
+            }
+        }
+
         [Fact]
         public void SwitchEncriptOnAndOff()
         {

@@ -53,6 +53,12 @@ namespace BaseLonPackets
         {
             // Like Close and IsOpen, a null port (the adapter was never opened) is allowed.
             port?.Close();
+            // As in DeleteDelegate, a poll in progress ends first and a queued one stops at the flag.
+            lock (lockObj)
+            {
+                stop = true;
+                timer.Dispose();
+            }
         }
 
         /// <summary>
@@ -108,7 +114,7 @@ namespace BaseLonPackets
             var data = port.ReadRAM(0, 2, 0);
             if (!CheckAdapterType(data))
             {
-                // Unlike the QueryDomain failure path, the port is left open when this throws.
+                port.Close();
                 throw new OpenAdapterException(PortName);
             }
 
@@ -128,6 +134,7 @@ namespace BaseLonPackets
             byte[] an = GetAdapterNid().Return(n => n.GetNID(), null);
             if (an == null)
             {
+                port.Close();
                 throw new OpenAdapterException(PortName);
             }
 
@@ -168,6 +175,7 @@ namespace BaseLonPackets
             var data = port.ReadRAM(0, 2, 0);
             if (!CheckAdapterType(data))
             {
+                port.Close();
                 throw new OpenAdapterException(PortName);
             }
 

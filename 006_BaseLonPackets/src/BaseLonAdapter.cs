@@ -179,12 +179,10 @@ namespace BaseLonPackets
             {
                 var queryPacket = new QueryToSelected(addres, IsCryptoEnable);
                 byte[] reply;
-                if (!SendQueryAndGetReply(queryPacket, out reply))
+                if (SendQueryAndGetReply(queryPacket, out reply))
                 {
-                    return null;
+                    result = queryPacket.GetReplyAddres(reply);
                 }
-
-                result = queryPacket.GetReplyAddres(reply);
 
                 packet = new RespondToQueryOnOff(addres, false, IsCryptoEnable);
                 packetData = packet.GetData();
@@ -1066,8 +1064,9 @@ namespace BaseLonPackets
             if (!IsEqualKey(newKey))
             {
                 // The key is written before the mode is switched, so when encryption starts the
-                // adapter already holds the new key.
-                SetKey(newKey);
+                // adapter already holds the new key; a key it does not take stops the switch.
+                if (!SetKey(newKey))
+                    throw new ChangeEncryptionException();
             }
 
             // проверки и смены крипто-режима

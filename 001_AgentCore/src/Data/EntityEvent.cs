@@ -39,7 +39,7 @@ namespace Agent.Core.Data {
         /// </summary>
         [JsonProperty("user", DefaultValueHandling = DefaultValueHandling.Ignore)]
         [DefaultValue(-1)]
-        public int User { get; set; }
+        public int User { get; set; } = -1;
 
         /// <summary>
         /// UID контроллера - источника события

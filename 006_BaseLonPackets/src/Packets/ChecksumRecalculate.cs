@@ -32,7 +32,7 @@ namespace BaseLonPackets.Packets
       if ((reply == null) || (reply.Length == 0)) return false;
       // A single 0x10 byte counts as a negative reply.
       if ((reply.Length == 1) && (reply[0] == 0x10)) return false;
-      if (reply[1] == 0x0F) return false;
+      if ((reply.Length < 2) || (reply[1] == 0x0F)) return false;
       return true;
     }
   }

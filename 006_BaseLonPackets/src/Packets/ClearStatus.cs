@@ -32,7 +32,9 @@ namespace BaseLonPackets.Packets
 
     public bool IsReply(byte[] arr)
     {
-			return true;
+			if (Addres == null) return true;
+			// Проверить код ответной команды
+			return (arr != null) && (arr.Length > 1) && ((arr[0] & 0x80) != 0) && (arr[1] == 0x33);
 		}
   }
 }

@@ -58,7 +58,7 @@ namespace BaseLonPackets.Packets
 			if ((reply.Length == 1) && (reply[0] == 0x10)) return false;
 			if ((reply[0] & 0x80) == 0) return false;
 			// A second byte other than 0x24 means the reply is not for this request.
-			if (reply[1] != 0x24) return false;
+			if ((reply.Length < 2) || (reply[1] != 0x24)) return false;
 		    return true;
 		}
 	}

@@ -65,7 +65,7 @@ namespace BaseLonPackets.Packets
             if (reply.Length == 1 && reply[0] == 0x10)
                 return false;
             // Проверить код ответной команды
-            if ((reply[0] & 0x80) == 0 || reply[1] != 0x2A)
+            if ((reply[0] & 0x80) == 0 || reply.Length < 2 || reply[1] != 0x2A)
                 return false;
 
             return true;
@@ -73,7 +73,7 @@ namespace BaseLonPackets.Packets
 
         public Core.IAddres GetOutParam(byte[] reply)
         {
-            if (reply == null)
+            if (reply == null || reply.Length < 15)
                 return null;
 
             int offset = 0;
@@ -84,7 +84,7 @@ namespace BaseLonPackets.Packets
                     return null;
 
                 // Проверить код ответной команды
-                if ((reply[0] & 0x80) == 0 || reply[1] != 0x2A)
+                if ((reply[0] & 0x80) == 0 || reply[1] != 0x2A || reply.Length < 20)
                     return null;
                 // A network reply carries 5 header bytes before the domain record; the local reply
                 // starts at 0.

@@ -55,7 +55,7 @@ namespace BaseLonPackets.Packets
             if (reply.Length == 1 && reply[0] == 0x10)
                 return false;
             // Проверить код ответной команды
-            if ((reply[0] & 0x80)== 0 || reply[1] != 0x21)
+            if ((reply[0] & 0x80)== 0 || reply.Length < 2 || reply[1] != 0x21)
                 return false;
 
             // Проверим адресную часть, чтоб не ответил тот, кто не выбран
@@ -64,7 +64,7 @@ namespace BaseLonPackets.Packets
 
         public Core.IAddres GetReplyAddres(byte[] reply)
         {
-            if (reply == null || reply.Length == 1 && reply[0] == 0x10)
+            if (reply == null || reply.Length < 19)
                 return null;
             // Проверить код ответной команды
             if ((reply[0] & 0x80) == 0 || reply[1] != 0x21)
@@ -73,8 +73,7 @@ namespace BaseLonPackets.Packets
             if (!CheckAddres(reply))
                 return null;
 
-            // Reply layout: segment at 3, node at 4, 6 ID bytes from 5, then 8 more bytes from 11;
-            // a reply shorter than 19 bytes throws here.
+            // Reply layout: segment at 3, node at 4, 6 ID bytes from 5, then 8 more bytes from 11.
             Core.IAddres addres = new BaseAdapter.Address.ComAddress();
             byte[] niddata = new byte[6];
             byte[] piddata = new byte[8];

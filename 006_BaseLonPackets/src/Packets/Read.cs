@@ -18,6 +18,7 @@ namespace BaseLonPackets.Packets
             command[1] = (byte)((offset) & 0xff);
             command[0] = (byte)((offset >> 8) & 0xff);
             command[2] = (byte)(size & 0x7f);
+            this.size = size;
         }
         public Read(Core.IAddres addres, int size, int offset, MemType type, bool authMode)
             : base(addres, authMode)
@@ -87,10 +88,14 @@ namespace BaseLonPackets.Packets
             if (reply == null || reply.Length == 0)
                 return false;
 
+            // A local read answers with the memory itself, size bytes.
+            if (Addres == null)
+                return reply.Length == size;
+
             if (reply.Length == 1 && reply[0] == 0x10)
                 return false;
             // Проверить код ответной команды
-            if ((reply[0] & 0x80) == 0 || reply[1] != 0x09)
+            if ((reply[0] & 0x80) == 0 || reply.Length < 9 || reply[1] != 0x09)
                 return false;
             // Проверить адрес (контрольная информация)
             int j;

@@ -72,7 +72,7 @@ namespace BaseLonPackets.Packets
             if (reply.Length == 1 && reply[0] == 0x10)
                 return false;
             // Проверить код ответной команды
-            if ((reply[0] & 0x80) == 0 || reply[1] != 0x23)
+            if ((reply[0] & 0x80) == 0 || reply.Length < 2 || reply[1] != 0x23)
                 return false;
 
             return true;

@@ -49,7 +49,7 @@ namespace BaseLonPackets.Packets
                 if (reply.Length == 1 && reply[0] == 0x10)
                     return false;
                 // Проверить код ответной команды
-                if (reply[1] == 0x0E)
+                if (reply.Length < 2 || reply[1] == 0x0E)
                     return false;
             }
             return true;

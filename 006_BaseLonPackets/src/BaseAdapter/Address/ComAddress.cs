@@ -12,7 +12,7 @@ namespace BaseAdapter.Address
             // A null domain throws here; a domain longer than six bytes is not copied, but its
             // length is still stored.
             var len = domain.Length;
-            bool defdom = true;
+            bool defdom = len <= 6;
             if (len <= 6)
             {
                 for (int i = 0; i < domain.Length; i++)
