@@ -172,13 +172,15 @@ namespace EmbeddedHardwareRobotics.Tests
             // The folder also holds broken.dll, which is skipped.
             var manager = new AgentManager.AgentManager(fixture.PluginFolder);
 
-            manager.InitializeAgentsByInfo(new[] { AgentManagerFixture.Info(AgentManagerFixture.FirstPlugin, "one", record), AgentManagerFixture.Info(Guid.NewGuid(), "unknown", record) });
-            Assert.Single(manager.GetAllAgents());
+            // A second info for the same plug-in is skipped, and the infos after it are still loaded.
+            manager.InitializeAgentsByInfo(new[] { AgentManagerFixture.Info(AgentManagerFixture.FirstPlugin, "one", record), AgentManagerFixture.Info(Guid.NewGuid(), "unknown", record),
+                AgentManagerFixture.Info(AgentManagerFixture.FirstPlugin, "again", record), AgentManagerFixture.Info(AgentManagerFixture.SecondPlugin, "three", record) });
+            Assert.Equal(2, manager.GetAllAgents().Count);
             manager.ReinitializeAgentByInfo(AgentManagerFixture.Info(AgentManagerFixture.FirstPlugin, "two", record));
             manager.ReinitializeAgentByInfo(AgentManagerFixture.Info(Guid.NewGuid(), "unknown", record));
             manager.Dispose();
 
-            Assert.Equal(new[] { Tuple.Create("one", "Initialize"), Tuple.Create("two", "Reinitialize"), Tuple.Create("one", "Dispose") }, seen);
+            Assert.Equal(new[] { Tuple.Create("one", "Initialize"), Tuple.Create("three", "Initialize"), Tuple.Create("two", "Reinitialize"), Tuple.Create("one", "Dispose"), Tuple.Create("three", "Dispose") }, seen);
         }
 
         [Fact]

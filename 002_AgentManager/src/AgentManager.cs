@@ -101,11 +101,12 @@ namespace AgentManager
 
                 foreach (var info in group)
                 {
+                    // Agents are keyed by plugin guid, so a second info with the same guid is
+                    // skipped before an agent is created for it.
+                    if (LoadedAgents.ContainsKey(info.PluginGuid)) continue;
                     var agent = factory.CreateAgent(this);
 
                     ((IOutputAgent)agent).Initialize(info.GetProperties());
-                    // Agents are keyed by plugin guid. A second info with the same guid makes Add
-                    // throw, after its agent has already been created and initialized.
                     LoadedAgents.Add(info.PluginGuid, agent);
                 }
             }
@@ -124,6 +125,7 @@ namespace AgentManager
             // in the loop below.
             container?.Dispose();
 
+            Exception failure = null;
             foreach (var agent in LoadedAgents.Values)
             {
                 try
@@ -133,10 +135,11 @@ namespace AgentManager
                 catch (Exception e)
                 {
                     Console.WriteLine(e);
-                    // The rethrow ends the loop, so agents after a failing one are not disposed.
-                    throw;
+                    // The first failure is rethrown once every agent has been disposed.
+                    failure = failure ?? e;
                 }
             }
+            if (failure != null) throw failure;
         }
 
         /// <summary>

@@ -171,9 +171,8 @@ namespace AgentManager
 
             if (outputAgents != null)
             {
-                // The node lookup runs only when debug logging is on. The node must exist, and
-                // either CustomKey or Info.Key must be non-empty. Otherwise First throws before
-                // any agent is notified.
+                // The node lookup runs only when debug logging is on. A missing node or empty keys
+                // are logged as empty.
                 if (Log.IsDebugEnabled)
                 {
                     var node = ApplicationManager.Instance.GetDataController().GetNode(this, e.Guid);
@@ -181,8 +180,8 @@ namespace AgentManager
                     Log.DebugFormat(
                         "Changed state from '{0}', Object: '{1} {2}': {3} => {4}, Evt: {5}",
                         sweeper.GetType().Name, 
-                        new[] { node.CustomKey, node.Info.Key }.First(s => !string.IsNullOrEmpty(s)), 
-                        node.Info.Number,
+                        new[] { node?.CustomKey, node?.Info.Key }.FirstOrDefault(s => !string.IsNullOrEmpty(s)), 
+                        node?.Info.Number,
                         e.PreviousCondition, e.NewCondition, e.NewManagmentItemEvent);
                 }
 

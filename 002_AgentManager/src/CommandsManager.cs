@@ -94,6 +94,7 @@ namespace AgentManager
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing) MacrosRunner.Instance.AfterFinnishStep -= SendCommandResultCallback;
             base.Dispose(disposing);
         }
 

@@ -10,7 +10,7 @@ namespace Core
         ICollection<Agent.Core.IAgent> GetAllAgents();
 
         /// <summary>
-        /// Creates and initializes one agent for each info whose plug-in is loaded.
+        /// Creates and initializes one agent for each loaded plug-in that an info names, from its first info.
         /// </summary>
         void InitializeAgentsByInfo(IEnumerable<BaseExternalAgentInfo> select);
 
