@@ -120,6 +120,10 @@ namespace BaseAdapterTransport.Core.Transport
 					}
 					if (!String.IsNullOrEmpty(connectionDto.UsbDevice))
 					{
+						if (ibDefinedConnection)
+						{
+							descr.Append("/");
+						}
 						descr.AppendFormat("{0}", connectionDto.UsbDevice);
 						ibDefinedConnection = true;
 					}

@@ -85,12 +85,13 @@ namespace BaseAdapterTransport.Core.Transport.Impl
                 log.Debug(ChannelIdent + ": Подключение…");
                 client = new TcpClient();
                 var ar = client.BeginConnect(uri.Host, uri.Port, null, null);
-                // Waits at most 30 s for the connect. On timeout the method returns false with
-                // OpenError set.
+                // Waits at most 30 s for the connect. On timeout the client is closed and the
+                // method returns false with OpenError set.
                 if (!ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30d)))
                 {
                     var message = ChannelIdent + ": Ошибка подключения.";
 
+                    Close();
                     OpenError = message;
                     log.Debug(message);
                     return false;
@@ -114,6 +115,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
             }
             catch (SocketException e)
             {
+                Close();
                 OpenError = e.Message;
                 log.Debug(ChannelIdent + ": Исключение при подключении.", e);
                 return false;
