@@ -428,7 +428,7 @@ namespace BaseLonPackets
         {
             if (!Addres.IsEqual(address))
             {
-                UpdateDomain(0, address);
+                if (!UpdateDomain(0, address)) throw new UpdateDomainException();
             }
         }
 

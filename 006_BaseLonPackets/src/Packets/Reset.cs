@@ -44,7 +44,7 @@ namespace BaseLonPackets.Packets
             if (reply.Length == 1 && reply[0] == 0x10)
                 return false;
             // Проверить код ответной команды
-            if ((reply[0] & 0x80) == 0 || reply[1] != (byte)messageCode)
+            if ((reply[0] & 0x80) == 0 || reply.Length < 2 || reply[1] != (byte)messageCode)
                 return false;
 
             return true;

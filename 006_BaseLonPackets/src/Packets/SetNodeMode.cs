@@ -108,7 +108,7 @@ namespace BaseLonPackets.Packets
                 return false;
             
             // A reply with code 0x0C is rejected.
-            if (reply[1] == 0x0C)
+            if (reply.Length < 2 || reply[1] == 0x0C)
                 return false;
 
             return true;
