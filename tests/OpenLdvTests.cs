@@ -152,6 +152,9 @@ namespace EmbeddedHardwareRobotics.Tests
                 var found = new BlockingCollection<string>();
                 FindDeviceDelegate handler = (nid, id, program) => found.Add(nid + " " + BitConverter.ToString(program));
                 adapter.SetDelegate(handler);
+                // Opened again while its pump is paused, the adapter pumps again.
+                adapter.NiPauseMessagePump();
+                adapter.Open("LON1");
 
                 Assert.Equal(0, Ldv32.ServicePin(1));
                 Assert.True(found.TryTake(out var device, 2000));
@@ -278,6 +281,7 @@ namespace EmbeddedHardwareRobotics.Tests
                 Assert.Equal(new byte[] { 0, 0x5A, 0x5A, 0x5A, 0 }, adapter.ReadExtROM(node, 5, 0x1F).Data);
 
                 Assert.Equal(25, adapter.QueryConfigData(node).Data.Length);
+                Assert.Null(adapter.QueryConfigData(Ldv32.Node(9)));
                 adapter.Close();
             }
         }

@@ -644,7 +644,10 @@ namespace Telvanor.WraperOpenLDV
 
             // NID не совпали
             if (addres.GetNID() != null && !LonAdapter.ArraysEqual(GetAdapterNid().GetNID(), addres.GetNID()))
+            {
+                Close();
                 throw new ReplaceAdapterException(name);
+            }
 
             // Узнаем адрес для корела
             OutParam WIA_resp = QueryDomain(0);
@@ -995,10 +998,9 @@ namespace Telvanor.WraperOpenLDV
 
         public virtual void SetAddress(IAddres newAddres)
         {
-            // The domain is rewritten only when the address really differs, and the result of that
-            // write is not checked.
-            if (!GetAddress().IsEqual(newAddres))
-                UpdateDomain(0, newAddres);
+            // The domain is rewritten only when the address really differs; a failed write throws.
+            if (!GetAddress().IsEqual(newAddres) && !UpdateDomain(0, newAddres))
+                throw new UpdateDomainException();
         }
 
         public virtual string GetInterfaceName()
@@ -1428,9 +1430,7 @@ namespace Telvanor.WraperOpenLDV
             {
                 CheckDomain(addres);
                 byte[] retresult = oTool.QueryConfigData(addres, isCryptoEnable);
-                // A null result from QueryConfigData would throw here, because Length is read
-                // without a check.
-                return new LDVMessage(retresult, retresult.Length);
+                return retresult == null ? null : new LDVMessage(retresult, retresult.Length);
             }
             catch (UpdateDomainException)
             {

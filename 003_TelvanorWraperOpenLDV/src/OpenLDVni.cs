@@ -245,6 +245,8 @@ namespace Telvanor.WraperOpenLDV
             // Последовательный порт уже открыт.
             if (this.m_oLdv.IsOpen() == true)
             {
+                // The pump is stopped first, so it never reads from the closed session.
+                base.Stop();
                 this.m_oLdv.Close();
                 this.m_MessagePumpPause = 0;
             }
