@@ -318,6 +318,7 @@ namespace EmbeddedHardwareRobotics.Tests
         [InlineData("0x81 VBD", "x.hex", 22, 4, 300)]
         [InlineData("window", "x.hex", 28, 2, 9)]
         [InlineData("window low", "br_lon.hex", 1, 0, 9)]
+        [InlineData("window short", "x.hex", 255, 255, -1)]
         [InlineData("none", "x.hex", 255, 255, -1)]
         [InlineData("0x80", "RROP.NXE", -1, -1, -1)]
         [InlineData("0x80", "ripe_10a_000040.hex", -1, -1, -1)]
@@ -333,6 +334,8 @@ namespace EmbeddedHardwareRobotics.Tests
                 // The old layout: a data record covering 0x804..0x806 (0x404..0x406 for BR).
                 case "window": record = Record(0, 0x800, 0, 0, 0, 0, 0x5C, 0, 9, 0); break;
                 case "window low": record = Record(0, 0x400, 0, 0, 0, 0, 0x01, 0, 9, 0); break;
+                // Ends just before the revision byte at 0x806.
+                case "window short": record = Record(0, 0x800, 0, 0, 0, 0, 0x5C, 0); break;
                 default: record = Record(0, 0x900, 1); break;
             }
             var path = Hex(name, record);
@@ -365,8 +368,11 @@ namespace EmbeddedHardwareRobotics.Tests
             FirmwareCreator.CheckAndAddFile("e", Image(2, 0), new DeviceDescription(1, 2, "KSH", ""), ref list);
             FirmwareCreator.CheckAndAddFile("f", Image(2, 0), null, ref list);
             FirmwareCreator.CheckAndAddFile("g", new MemoryStream(Encoding.ASCII.GetBytes("text\n")), null, ref list);
+            // A data record ending just before the revision byte at 0x806 is no identity.
+            var shortWindow = Record(0, 0x800, 0, 0, 0, 0, 0x5C, 0) + "\n";
+            FirmwareCreator.CheckAndAddFile("h", new MemoryStream(Encoding.ASCII.GetBytes(shortWindow + Record(0x80, 0, 28 | 2 << 5, 6) + "\n")), new DeviceDescription(28, 2, "P2", ""), ref list);
 
-            Assert.Equal(new[] { "a 6 P2", "c 6 РР-И ПРО", "d 6 KSH", "f 0" }, list.Select(row => string.Join(" ", row)));
+            Assert.Equal(new[] { "a 6 P2", "c 6 РР-И ПРО", "d 6 KSH", "f 0", "h 6 P2" }, list.Select(row => string.Join(" ", row)));
         }
 
         [Fact]
@@ -375,6 +381,14 @@ namespace EmbeddedHardwareRobotics.Tests
             Assert.Equal(new[] { "RROP.NXE", "RROP_SE.NXE", "RROP5000.NXE", "" }, new byte[] { 5, 1, 10, 2 }.Select(FirmwareCreator.GetNxePath));
             Assert.Equal("Name", FirmwareCreator.GetKeyFor("Name", " "));
             Assert.Equal("Name(d)", FirmwareCreator.GetKeyFor("Name", "d"));
+        }
+
+        [Fact]
+        public void AProgramStillRunningAfterTheWaitGivesNull()
+        {
+            var watch = Stopwatch.StartNew();
+            Assert.Null(ExternalProgramStart.StartOneString("sleep", "35"));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 29, 34);
         }
 
         [Fact]

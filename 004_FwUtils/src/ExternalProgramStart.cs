@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Threading.Tasks;
 using Core.Common;
 using log4net;
 
@@ -28,12 +29,14 @@ namespace FwUtils {
    log.Debug($"Start process \"{info.FileName} {info.Arguments}\" in WorkingDirectory {info.WorkingDirectory}");
    log.Debug($"Start process PATH: {info.EnvironmentVariables["PATH"]}");
    Process p = Process.Start(info);
-   // Output is read to the end before waiting, so the child cannot stall on a full pipe.
+   // Output is read while waiting, so the child cannot stall on a full pipe.
    // Process.Start may return null, in which case null is returned.
-   string output = p?.StandardOutput.ReadToEnd();
-   // If the child is still running after 30 s the method returns anyway and leaves it running.
-   p?.WaitForExit(waitExitMilliseconds);
-   return output;
+   Task<string> output = p?.StandardOutput.ReadToEndAsync();
+   // If the child is still running, or its output still open, after 30 s the method returns null
+   // and leaves it running.
+   bool done = p != null && p.WaitForExit(waitExitMilliseconds) && output.Wait(waitExitMilliseconds);
+   p?.Dispose();
+   return done ? output.Result : null;
   }
  }
 }

@@ -1119,7 +1119,7 @@ namespace FwUtils
                         // record that covers the whole window from addrHigh to addrLow. For
                         // example, address 0x800 with 16 bytes covers 0x804..0x806, which puts the
                         // type byte at data[4] and the revision at data[6].
-                        if (address <= addrHigh && addrLow <= address + size)
+                        if (address <= addrHigh && addrLow < address + size)
                         {
                             var data = new byte[size];
                             for (var i = 0; i < size; i++)
@@ -1241,7 +1241,7 @@ namespace FwUtils
                                 return;
                             }
 
-                            if (address <= addrHigh && addrLow <= address + size)
+                            if (address <= addrHigh && addrLow < address + size)
                             {
                                 var data = new byte[size];
                                 for (int i = 0; i < size; i++)
