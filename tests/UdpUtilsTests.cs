@@ -79,5 +79,16 @@ namespace EmbeddedHardwareRobotics.Tests
             Assert.Equal(sent, receiver.GetQueueItem());
             Assert.Equal(0, queued.CurrentCount);
         }
+
+        [Fact]
+        public void SenderReportsASendErrorOnce()
+        {
+            PutHexFile();
+            var events = 0;
+            var sender = new Sender("::1", 19064, (time, text, main, index) => Interlocked.Increment(ref events));
+            Thread.Sleep(500);
+            sender.Stop();
+            Assert.Equal(2, events);
+        }
     }
 }

@@ -149,9 +149,10 @@ namespace UdpUtils
         /// <param name="sendIdx"></param>
         private void RaiseOnSend(string text1, string text2, int mainIdx, int sendIdx)
         {
-            if (OnReceiveEvent != null)
+            var onReceiveEvent = OnReceiveEvent;
+            if (onReceiveEvent != null)
             {
-                OnReceiveEvent(
+                onReceiveEvent(
                     text1: text1,
                     text2: text2,
                     mainIndex: mainIdx,

@@ -102,7 +102,7 @@ namespace UdpUtils
             catch (ArgumentException ex)
             {
                 log.Error("Получен некорректный UDP-пакет", ex);
-                receiver.BeginReceive(ReceiveCallback, result.AsyncState);
+                ReceiveNext(result);
                 return;
             }
             catch (ObjectDisposedException)
@@ -110,12 +110,17 @@ namespace UdpUtils
                 // Stop закрыл клиента
                 return;
             }
+            catch (SocketException ex)
+            {
+                log.Error("Ошибка приема UDP-пакета", ex);
+                return;
+            }
 
             // Если пакет не первый и уже пришел хоть 1 раз
             if (lastPacket == udpPacketTemp.PacketNumber && lastPartNumber == udpPacketTemp.PartNumber)
             {
                 // Вообще игнорируем пакет
-                receiver.BeginReceive(ReceiveCallback, result.AsyncState);
+                ReceiveNext(result);
                 return;
             }
 
@@ -176,7 +181,23 @@ namespace UdpUtils
             }
 
             // Ждем следующий UDP-пакет
-            receiver.BeginReceive(ReceiveCallback, result.AsyncState);
+            ReceiveNext(result);
+        }
+
+        /// <summary>
+        ///     Ожидание следующего UDP-пакета, если Stop еще не закрыл клиента
+        /// </summary>
+        /// <param name="result"></param>
+        private void ReceiveNext(IAsyncResult result)
+        {
+            try
+            {
+                ((UdpState)(result.AsyncState)).UdpClient.BeginReceive(ReceiveCallback, result.AsyncState);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Stop закрыл клиента
+            }
         }
 
         /// <summary>
@@ -224,9 +245,10 @@ namespace UdpUtils
             // Дропаем пакет           
             DropPacket(packetNumber);
             
-            if (OnReceiveEvent != null)
+            var onReceiveEvent = OnReceiveEvent;
+            if (onReceiveEvent != null)
             {
-                OnReceiveEvent.Invoke();
+                onReceiveEvent.Invoke();
             }
         }
 
@@ -255,7 +277,7 @@ namespace UdpUtils
             byte[] result;
             lock (receivedQueue)
             {
-                result = receivedQueue.Dequeue();
+                result = receivedQueue.Count > 0 ? receivedQueue.Dequeue() : null;
             }
             return result ?? new byte[0];
         }

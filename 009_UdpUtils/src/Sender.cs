@@ -131,6 +131,7 @@ namespace UdpUtils
                 catch (Exception e)
                 {
                     RaiseOnSend(DateTime.Now.ToShortTimeString(), e.ToString(), mainEventCounter, 0);
+                    break;
                 }
             }
         }
@@ -144,9 +145,10 @@ namespace UdpUtils
         /// <param name="sendIdx"></param>
         private void RaiseOnSend(string text1, string text2, int mainIdx, int sendIdx)
         {
-            if (SendEvent != null)
+            var sendEvent = SendEvent;
+            if (sendEvent != null)
             {
-                SendEvent(
+                sendEvent(
                     text1: text1,
                     text2: text2,
                     mainIndex: mainIdx,
