@@ -113,6 +113,7 @@ namespace UdpUtils
             catch (SocketException ex)
             {
                 log.Error("Ошибка приема UDP-пакета", ex);
+                ReceiveNext(result);
                 return;
             }
 
