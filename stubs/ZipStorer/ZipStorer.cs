@@ -1,5 +1,5 @@
 // Stand-in for FwUtils.Compression.ZipStorer, the in-house zip writer and reader that
-// 004_FwUtils' FirmwareCreator packs and unpacks firmware packages with. Only the members
+// FwUtils' FirmwareCreator packs and unpacks firmware packages with. Only the members
 // FirmwareCreator calls; the zip work is done by System.IO.Compression.ZipArchive.
 using System;
 using System.Collections.Generic;
