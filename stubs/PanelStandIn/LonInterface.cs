@@ -1,5 +1,5 @@
 // Stand-in for a panel (see PanelServer.cs): the panel's LON network interface (the adapter that the
-// frames of 006_BaseLonPackets/src/Transport/LonTransport.cs talk to) and the simulated LON network
+// frames of src/BaseLonPackets/Transport/LonTransport.cs talk to) and the simulated LON network
 // behind it (LonNode.cs). One interface per panel: its state outlives the sessions.
 //
 // A request frame (type 04) carries a command, its first byte the CommandType:

@@ -1,7 +1,7 @@
 // Stand-in for a panel (see PanelServer.cs): one simulated LON node behind the panel's LON
 // interface. It keeps a domain table (2 entries), an address table (15 entries of 5 bytes), a
 // 25-byte configuration block (byte 24 bit 0x08: authentication), its memory, status counters,
-// Neuron ID and program ID, and answers the messages of 006_BaseLonPackets/src/Packets.
+// Neuron ID and program ID, and answers the messages of src/BaseLonPackets/Packets.
 //
 // Memory: the application messages Read (09), Write (0A) and MemSet (2E) name an area in bits 5-7
 // of their first address byte (00 RAM, 80 ROM, 20 external RAM, A0 external ROM, 40/C0/60/E0 the

@@ -1,5 +1,5 @@
 // Stand-in for a panel (see PanelServer.cs): the panel's side of a session after the handshake. It
-// answers the frames of LonTransport (006_BaseLonPackets/src/Transport/LonTransport.cs) through the
+// answers the frames of LonTransport (src/BaseLonPackets/Transport/LonTransport.cs) through the
 // panel's LON interface (LonInterface.cs), one answer a frame:
 //   in:  D9 len type payload xor    type 04 a command, 05 a poll for a received packet
 //   out: 9D len status data xor     status bit 7 set on success, bit 0 while encrypting; else an
