@@ -71,9 +71,9 @@ namespace AgentManager
         }
 
         /// <inheritdoc />
-        public void SendCommandRequest(CommandRequest сommandRequest)
+        public void SendCommandRequest(CommandRequest commandRequest)
         {
-            AgentsSweeperManager.Instance.ExecuteCommand(сommandRequest, this);
+            AgentsSweeperManager.Instance.ExecuteCommand(commandRequest, this);
         }
 
         /// <inheritdoc />

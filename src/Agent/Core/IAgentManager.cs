@@ -10,8 +10,8 @@ namespace Agent.Core {
         /// <summary>
         /// Отправляет команды в фреймворк.
         /// </summary>
-        /// <param name="сommandRequest">Запрос на выполнение команд на устройстве.</param>
-        void SendCommandRequest(CommandRequest сommandRequest);
+        /// <param name="commandRequest">Запрос на выполнение команд на устройстве.</param>
+        void SendCommandRequest(CommandRequest commandRequest);
         /// <summary>
         /// Отправляет ответы на команды в фреймворк.
         /// </summary>
