@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using Agent.Core.Constants;
 
 namespace Agent.Core.Data {
 
@@ -116,10 +117,9 @@ namespace Agent.Core.Data {
             /// <returns>Возвращает сущность (<see cref="Entity"/>) со всеми выставленными полями для передачи по цепочке операции.</returns>
             public Entity PhysicalParent(Guid physicalParentGuid) {
                 // Any existing Physical parents are replaced by a single-entry list, never
-                // appended to, so an entity keeps at most one physical parent. The literal must
-                // match HierarchyID.Physical.
-                if (owner.ParentId.ContainsKey("Physical")) owner.ParentId["Physical"] = new List<Guid> { physicalParentGuid };
-                else owner.parentId.Add("Physical", new List<Guid> { physicalParentGuid });
+                // appended to, so an entity keeps at most one physical parent.
+                if (owner.ParentId.ContainsKey(HierarchyID.Physical)) owner.ParentId[HierarchyID.Physical] = new List<Guid> { physicalParentGuid };
+                else owner.parentId.Add(HierarchyID.Physical, new List<Guid> { physicalParentGuid });
                 // Returning the owner allows chains such as new Entity().With.PhysicalParent(id).
                 return owner;
             }
