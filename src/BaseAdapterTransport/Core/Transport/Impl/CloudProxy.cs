@@ -46,7 +46,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 		private volatile bool disposed;
 
-		private readonly Stopwatch writeReadDelta0 = new Stopwatch();
+		private readonly Stopwatch proxyLifetime = new Stopwatch();
 		private readonly Stopwatch writeReadDelta1 = new Stopwatch();
 		private readonly Stopwatch writeReadDelta2 = new Stopwatch();
 
@@ -302,7 +302,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				if (debugEnabled)
 				{
-					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {writeReadDelta0.Elapsed:hh\\:mm\\:ss}, {error}");
+					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {proxyLifetime.Elapsed:hh\\:mm\\:ss}, {error}");
 				}
 				OpenCaused = false;
 			}
@@ -442,7 +442,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			}
 			else if (debugEnabled)
 			{
-				writeReadDelta0.Restart();
+				proxyLifetime.Restart();
 			}
 			return true;
 		}
@@ -458,7 +458,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			var debugEnabled = log.IsDebugEnabled;
 			if (debugEnabled)
 			{
-				writeReadDelta0.Stop();
+				proxyLifetime.Stop();
 			}
 
 			var openCaused = OpenCaused;
@@ -466,7 +466,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				log.Debug($"{ChannelIdent}: Закрытие proxy-соединение. " +
 					$"Время жизни соединения: " +
-					$"{writeReadDelta0.Elapsed:hh\\:mm\\:ss}");
+					$"{proxyLifetime.Elapsed:hh\\:mm\\:ss}");
 			}
 
 			OpenCaused = false;
