@@ -47,8 +47,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 		private volatile bool disposed;
 
 		private readonly Stopwatch proxyLifetime = new Stopwatch();
-		private readonly Stopwatch writeReadDelta1 = new Stopwatch();
-		private readonly Stopwatch writeReadDelta2 = new Stopwatch();
+		private readonly Stopwatch writeReadDelta = new Stopwatch();
+		private readonly Stopwatch sentReadDelta = new Stopwatch();
 
 		/// <param name="idSn">
 		/// Идентификатор устройства в облаке. Например: "0123-4567 8900 abcd".
@@ -255,8 +255,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				TryDequeue(out data, timeout);
 			if (debugEnabled)
 			{
-				writeReadDelta1.Stop();
-				writeReadDelta2.Stop();
+				writeReadDelta.Stop();
+				sentReadDelta.Stop();
 			}
 
 			if (dequeued)
@@ -268,7 +268,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			if (debugEnabled)
 			{
-				log.Debug($"{ChannelIdent}: Не получен ответ от устройства за {writeReadDelta1.ElapsedMilliseconds}/{writeReadDelta2.ElapsedMilliseconds}мс.");
+				log.Debug($"{ChannelIdent}: Не получен ответ от устройства за {writeReadDelta.ElapsedMilliseconds}/{sentReadDelta.ElapsedMilliseconds}мс.");
 			}
 
 			return null;
@@ -289,13 +289,13 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			if (debugEnabled)
 			{
-				writeReadDelta1.Restart();
+				writeReadDelta.Restart();
 			}
 
 			var error = SendData(buffer);
 			if (debugEnabled)
 			{
-				writeReadDelta2.Restart();
+				sentReadDelta.Restart();
 			}
 
 			if (error != DevCloudClientErrors.Ok)
