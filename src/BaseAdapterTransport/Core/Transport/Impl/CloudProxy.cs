@@ -350,10 +350,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 					$"TelvanorDevCloud: {e.IdSn}: {e.ClientError}.");
 			}
 
-			var clientError = e.ClientError.ToCloudClientError();
-			var eIdSn = e.IdSn;
-
-			DoError(eIdSn, clientError);
+			DoError(e.IdSn, e.ClientError.ToCloudClientError());
 		}
 
 		private void DoError(string eIdSn, CloudClientErrors clientError)
