@@ -172,20 +172,20 @@ namespace BaseAdapterTransport.Core.Transport
 						String.Format("@{0}:{1}/",
 							urlConverter.ConnectionParams.ConnectionIpAddr,
 							urlConverter.ConnectionParams.ConnectionIpPort));
-					var port = new Uri(sConcreteUrl);
-					var webPort = new WebPort(port);
+					var uri = new Uri(sConcreteUrl);
+					var webPort = new WebPort(uri);
 					if (urlConverter.ConnectionParams.ForceUsbScheme)
 					{
 						transportCollaborator.AddTransport(new UsbWrapper(
 							new CryptoUsb(webPort, urlConverter.ConnectionPasswordMd5Code)));
-						Log.DebugFormat("Ethernet/USB адаптер добавлен: {0}", port);
+						Log.DebugFormat("Ethernet/USB адаптер добавлен: {0}", uri);
 					}
 					else
 					{
 						transportCollaborator.AddTransport(new CryptoWebPort(
 							webPort, urlConverter.ConnectionPasswordMd5Code, true));
 						Log.DebugFormat("{0} адаптер добавлен: {1}",
-							nameof(CryptoWebPort), port);
+							nameof(CryptoWebPort), uri);
 					}
 				}
 			}
