@@ -46,9 +46,9 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 		private volatile bool disposed;
 
-		private readonly Stopwatch writeReadDelta0 = new Stopwatch();
-		private readonly Stopwatch writeReadDelta1 = new Stopwatch();
-		private readonly Stopwatch writeReadDelta2 = new Stopwatch();
+		private readonly Stopwatch proxyLifetime = new Stopwatch();
+		private readonly Stopwatch writeReadDelta = new Stopwatch();
+		private readonly Stopwatch sentReadDelta = new Stopwatch();
 
 		/// <param name="idSn">
 		/// Идентификатор устройства в облаке. Например: "0123-4567 8900 abcd".
@@ -255,8 +255,8 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 				TryDequeue(out data, timeout);
 			if (debugEnabled)
 			{
-				writeReadDelta1.Stop();
-				writeReadDelta2.Stop();
+				writeReadDelta.Stop();
+				sentReadDelta.Stop();
 			}
 
 			if (dequeued)
@@ -268,7 +268,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			if (debugEnabled)
 			{
-				log.Debug($"{ChannelIdent}: Не получен ответ от устройства за {writeReadDelta1.ElapsedMilliseconds}/{writeReadDelta2.ElapsedMilliseconds}мс.");
+				log.Debug($"{ChannelIdent}: Не получен ответ от устройства за {writeReadDelta.ElapsedMilliseconds}/{sentReadDelta.ElapsedMilliseconds}мс.");
 			}
 
 			return null;
@@ -289,20 +289,20 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 
 			if (debugEnabled)
 			{
-				writeReadDelta1.Restart();
+				writeReadDelta.Restart();
 			}
 
 			var error = SendData(buffer);
 			if (debugEnabled)
 			{
-				writeReadDelta2.Restart();
+				sentReadDelta.Restart();
 			}
 
 			if (error != DevCloudClientErrors.Ok)
 			{
 				if (debugEnabled)
 				{
-					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {writeReadDelta0.Elapsed:hh\\:mm\\:ss}, {error}");
+					log.Debug($"{ChannelIdent}: Не удалось отправить данные tm: {proxyLifetime.Elapsed:hh\\:mm\\:ss}, {error}");
 				}
 				OpenCaused = false;
 			}
@@ -350,10 +350,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 					$"TelvanorDevCloud: {e.IdSn}: {e.ClientError}.");
 			}
 
-			var clientError = e.ClientError.ToCloudClientError();
-			var eIdSn = e.IdSn;
-
-			DoError(eIdSn, clientError);
+			DoError(e.IdSn, e.ClientError.ToCloudClientError());
 		}
 
 		private void DoError(string eIdSn, CloudClientErrors clientError)
@@ -442,7 +439,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			}
 			else if (debugEnabled)
 			{
-				writeReadDelta0.Restart();
+				proxyLifetime.Restart();
 			}
 			return true;
 		}
@@ -458,7 +455,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			var debugEnabled = log.IsDebugEnabled;
 			if (debugEnabled)
 			{
-				writeReadDelta0.Stop();
+				proxyLifetime.Stop();
 			}
 
 			var openCaused = OpenCaused;
@@ -466,7 +463,7 @@ namespace BaseAdapterTransport.Core.Transport.Impl
 			{
 				log.Debug($"{ChannelIdent}: Закрытие proxy-соединение. " +
 					$"Время жизни соединения: " +
-					$"{writeReadDelta0.Elapsed:hh\\:mm\\:ss}");
+					$"{proxyLifetime.Elapsed:hh\\:mm\\:ss}");
 			}
 
 			OpenCaused = false;
