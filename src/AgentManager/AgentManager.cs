@@ -90,12 +90,12 @@ namespace AgentManager
             }
         }
 
-        public void InitializeAgentsByInfo(IEnumerable<Core.BaseExternalAgentInfo> select)
+        public void InitializeAgentsByInfo(IEnumerable<Core.BaseExternalAgentInfo> agentInfos)
         {
             LoadedAgents = new Dictionary<Guid, IAgent>();
             
             // Infos whose plugin guid matches no exported factory are skipped without notice.
-            foreach (var group in select.GroupBy(info => info.PluginGuid))
+            foreach (var group in agentInfos.GroupBy(info => info.PluginGuid))
             {
                 if (!factories.TryGet(group.Key, out var factory)) continue;
 

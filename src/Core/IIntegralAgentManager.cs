@@ -12,7 +12,7 @@ namespace Core
         /// <summary>
         /// Creates and initializes one agent for each loaded plug-in that an info names, from its first info.
         /// </summary>
-        void InitializeAgentsByInfo(IEnumerable<BaseExternalAgentInfo> select);
+        void InitializeAgentsByInfo(IEnumerable<BaseExternalAgentInfo> agentInfos);
 
         /// <summary>
         /// Passes new settings to the agent of an info's plug-in.
