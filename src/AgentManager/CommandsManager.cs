@@ -285,7 +285,7 @@ namespace AgentManager
         /// Replies synchronously with 253, 252 or 251 when the command cannot start. Otherwise the
         /// reply comes later from the macro step callback.
         /// </summary>
-        public void ExecuteCommand(CommandRequest commandRequest, IAgentManager agent)
+        public void ExecuteCommand(CommandRequest commandRequest, IAgentManager agentManager)
         {
             var reply = new CommandReply
             {
@@ -299,7 +299,7 @@ namespace AgentManager
             {
                 Console.WriteLine("MacroRunner не стартован");
                 reply.ErrorCode = 253;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             var commandContainer = GetExCommandContainerByCommandRequest(commandRequest);
@@ -312,19 +312,19 @@ namespace AgentManager
             {
                 Console.WriteLine("Не удалось определить команду");
                 reply.ErrorCode = 252;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             if (!commandContainer.ObjectsFor.Any())
             {
                 Console.WriteLine("Не удалось определить элементы конфигурации по номерам");
                 reply.ErrorCode = 251;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             var commandRecord = new CommandRecord
                                 {
-                                    AgentManager = agent,
+                                    AgentManager = agentManager,
                                     CommandContainer = commandContainer,
                                     CommandDateTime = DateTime.Now,
                                     Request = commandRequest,
