@@ -117,7 +117,7 @@ namespace AgentManager
             // discarded.
             commandRecord.Reply.ErrorCode = stepResults == MacroExecutor.StepResults.Success ? commandResult.Result : 255;
             commandRecord.Replied = true;
-            // Sent outside the lock, to the agent that issued the request only.
+            // Sent outside the lock, to the agent manager that issued the request only.
             commandRecord.AgentManager.SendCommandReply(new List<CommandReply>() {commandRecord.Reply});
         }
 
