@@ -304,8 +304,6 @@ namespace AgentManager
             }
             var commandContainer = GetExCommandContainerByCommandRequest(commandRequest);
 
-            CommandRecord record;
-
             // The command guid is checked before the objects, so a request failing both checks
             // reports 252.
             if (Guid.Empty.Equals(commandContainer.CommandGuid))
@@ -330,18 +328,17 @@ namespace AgentManager
                                     Request = commandRequest,
                                     Reply = reply
                                 };
-            record = commandRecord;
 
             lock (commandsList)
             {
                 // The record is queued before the step starts so that an immediate completion
                 // callback can find it.
-                commandsList.Add(record);
+                commandsList.Add(commandRecord);
             }
             // Passes one step per request, carrying the container whose token identifies the
             // record.
-            m.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(record.CommandContainer) }, 150u);
-            Console.WriteLine("Команда " + record.CommandContainer.CommandToken + " принята на исполнение");
+            m.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(commandRecord.CommandContainer) }, 150u);
+            Console.WriteLine("Команда " + commandRecord.CommandContainer.CommandToken + " принята на исполнение");
         }
     }
 }
