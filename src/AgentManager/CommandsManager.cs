@@ -294,8 +294,8 @@ namespace AgentManager
                 ErrorCode = -1
             };
 
-            var m = MacrosRunner.Instance;
-            if (!m.Running)
+            var macrosRunner = MacrosRunner.Instance;
+            if (!macrosRunner.Running)
             {
                 Console.WriteLine("MacroRunner не стартован");
                 reply.ErrorCode = 253;
@@ -337,7 +337,7 @@ namespace AgentManager
             }
             // Passes one step per request, carrying the container whose token identifies the
             // record.
-            m.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(commandRecord.CommandContainer) }, 150u);
+            macrosRunner.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(commandRecord.CommandContainer) }, 150u);
             Console.WriteLine("Команда " + commandRecord.CommandContainer.CommandToken + " принята на исполнение");
         }
     }
