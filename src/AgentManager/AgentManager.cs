@@ -84,9 +84,7 @@ namespace AgentManager
             var commandRepliesArray = commandReplies.ToArray();
             foreach (var agent in agents)
             {
-                // Every loaded agent must implement IOutputAgent. Otherwise the cast throws, and
-                // the agents after it get no replies.
-                if (agent != null) ((IOutputAgent)agent).SendCommandReplies(commandRepliesArray);
+                if (agent != null) agent.SendCommandReplies(commandRepliesArray);
             }
         }
 
@@ -106,7 +104,7 @@ namespace AgentManager
                     if (LoadedAgents.ContainsKey(info.PluginGuid)) continue;
                     var agent = factory.CreateAgent(this);
 
-                    ((IOutputAgent)agent).Initialize(info.GetProperties());
+                    agent.Initialize(info.GetProperties());
                     LoadedAgents.Add(info.PluginGuid, agent);
                 }
             }
@@ -116,7 +114,7 @@ namespace AgentManager
         {
             // Infos for plugins that were never loaded are ignored.
             if (!LoadedAgents.ContainsKey(agentInfo.PluginGuid)) return;
-            ((IOutputAgent)LoadedAgents[agentInfo.PluginGuid]).Reinitialize(agentInfo.GetProperties());
+            LoadedAgents[agentInfo.PluginGuid].Reinitialize(agentInfo.GetProperties());
         }
 
         public void Dispose()
