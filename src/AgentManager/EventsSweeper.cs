@@ -181,8 +181,7 @@ namespace AgentManager
                     {
                         // An event that fails to convert is logged and skipped, while the rest of
                         // the batch is still sent.
-                        var entityEvent = Agent.Bridge.Convert.ToEntityEvent(eventPair);
-                        entityEvents.Add(entityEvent);
+                        entityEvents.Add(Agent.Bridge.Convert.ToEntityEvent(eventPair));
                     }
                     catch (Exception ex)
                     {
