@@ -276,13 +276,12 @@ namespace AgentManager
                     // silently.
                     if (eventPair is SegmentEvent)
                     {
-                        var str =
+                        log.Debug(
                             string.Format(
                                 "To eventsQueue: EventTime = {2}, Number = {4}, Segment = {0}, Code = {1}, hex = {3}",
                                 eventPair.GetSegment(), eventPair.GetEventType(),
                                 eventPair.GetEventDateTime().ToString(CultureInfo.CurrentCulture), eventPair.GetHex(),
-                                eventPair.GetID());
-                        log.Debug(str);
+                                eventPair.GetID()));
                         eventsQueue.Add(eventPair);
                     }
                 }
