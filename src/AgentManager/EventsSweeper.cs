@@ -175,13 +175,13 @@ namespace AgentManager
                     eventsQueue.Clear();
                 }
                 var entityEvents = new List<EntityEvent>();
-                foreach (var eventPair in eventsToSend)
+                foreach (var hwEvent in eventsToSend)
                 {
                     try
                     {
                         // An event that fails to convert is logged and skipped, while the rest of
                         // the batch is still sent.
-                        entityEvents.Add(Agent.Bridge.Convert.ToEntityEvent(eventPair));
+                        entityEvents.Add(Agent.Bridge.Convert.ToEntityEvent(hwEvent));
                     }
                     catch (Exception ex)
                     {
@@ -270,19 +270,19 @@ namespace AgentManager
         {
             lock (eventsQueue)
             {
-                foreach (var eventPair in events)
+                foreach (var hwEvent in events)
                 {
                     // Only SegmentEvent instances are queued. Every other event type is dropped
                     // silently.
-                    if (eventPair is SegmentEvent)
+                    if (hwEvent is SegmentEvent)
                     {
                         log.Debug(
                             string.Format(
                                 "To eventsQueue: EventTime = {2}, Number = {4}, Segment = {0}, Code = {1}, hex = {3}",
-                                eventPair.GetSegment(), eventPair.GetEventType(),
-                                eventPair.GetEventDateTime().ToString(CultureInfo.CurrentCulture), eventPair.GetHex(),
-                                eventPair.GetID()));
-                        eventsQueue.Add(eventPair);
+                                hwEvent.GetSegment(), hwEvent.GetEventType(),
+                                hwEvent.GetEventDateTime().ToString(CultureInfo.CurrentCulture), hwEvent.GetHex(),
+                                hwEvent.GetID()));
+                        eventsQueue.Add(hwEvent);
                     }
                 }
             }
