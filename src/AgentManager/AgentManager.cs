@@ -84,18 +84,16 @@ namespace AgentManager
             var commandRepliesArray = commandReplies.ToArray();
             foreach (var agent in agents)
             {
-                // Every loaded agent must implement IOutputAgent. Otherwise the cast throws, and
-                // the agents after it get no replies.
-                if (agent != null) ((IOutputAgent)agent).SendCommandReplies(commandRepliesArray);
+                if (agent != null) agent.SendCommandReplies(commandRepliesArray);
             }
         }
 
-        public void InitializeAgentsByInfo(IEnumerable<Core.BaseExternalAgentInfo> select)
+        public void InitializeAgentsByInfo(IEnumerable<Core.BaseExternalAgentInfo> agentInfos)
         {
             LoadedAgents = new Dictionary<Guid, IAgent>();
             
             // Infos whose plugin guid matches no exported factory are skipped without notice.
-            foreach (var group in select.GroupBy(info => info.PluginGuid))
+            foreach (var group in agentInfos.GroupBy(info => info.PluginGuid))
             {
                 if (!factories.TryGet(group.Key, out var factory)) continue;
 
@@ -106,7 +104,7 @@ namespace AgentManager
                     if (LoadedAgents.ContainsKey(info.PluginGuid)) continue;
                     var agent = factory.CreateAgent(this);
 
-                    ((IOutputAgent)agent).Initialize(info.GetProperties());
+                    agent.Initialize(info.GetProperties());
                     LoadedAgents.Add(info.PluginGuid, agent);
                 }
             }
@@ -116,7 +114,7 @@ namespace AgentManager
         {
             // Infos for plugins that were never loaded are ignored.
             if (!LoadedAgents.ContainsKey(agentInfo.PluginGuid)) return;
-            ((IOutputAgent)LoadedAgents[agentInfo.PluginGuid]).Reinitialize(agentInfo.GetProperties());
+            LoadedAgents[agentInfo.PluginGuid].Reinitialize(agentInfo.GetProperties());
         }
 
         public void Dispose()

@@ -117,7 +117,7 @@ namespace AgentManager
             // discarded.
             commandRecord.Reply.ErrorCode = stepResults == MacroExecutor.StepResults.Success ? commandResult.Result : 255;
             commandRecord.Replied = true;
-            // Sent outside the lock, to the agent that issued the request only.
+            // Sent outside the lock, to the agent manager that issued the request only.
             commandRecord.AgentManager.SendCommandReply(new List<CommandReply>() {commandRecord.Reply});
         }
 
@@ -285,7 +285,7 @@ namespace AgentManager
         /// Replies synchronously with 253, 252 or 251 when the command cannot start. Otherwise the
         /// reply comes later from the macro step callback.
         /// </summary>
-        public void ExecuteCommand(CommandRequest commandRequest, IAgentManager agent)
+        public void ExecuteCommand(CommandRequest commandRequest, IAgentManager agentManager)
         {
             var reply = new CommandReply
             {
@@ -294,17 +294,15 @@ namespace AgentManager
                 ErrorCode = -1
             };
 
-            var m = MacrosRunner.Instance;
-            if (!m.Running)
+            var macrosRunner = MacrosRunner.Instance;
+            if (!macrosRunner.Running)
             {
                 Console.WriteLine("MacroRunner не стартован");
                 reply.ErrorCode = 253;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             var commandContainer = GetExCommandContainerByCommandRequest(commandRequest);
-
-            CommandRecord record;
 
             // The command guid is checked before the objects, so a request failing both checks
             // reports 252.
@@ -312,36 +310,35 @@ namespace AgentManager
             {
                 Console.WriteLine("Не удалось определить команду");
                 reply.ErrorCode = 252;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             if (!commandContainer.ObjectsFor.Any())
             {
                 Console.WriteLine("Не удалось определить элементы конфигурации по номерам");
                 reply.ErrorCode = 251;
-                agent.SendCommandReply(new[] { reply });
+                agentManager.SendCommandReply(new[] { reply });
                 return;
             }
             var commandRecord = new CommandRecord
                                 {
-                                    AgentManager = agent,
+                                    AgentManager = agentManager,
                                     CommandContainer = commandContainer,
                                     CommandDateTime = DateTime.Now,
                                     Request = commandRequest,
                                     Reply = reply
                                 };
-            record = commandRecord;
 
             lock (commandsList)
             {
                 // The record is queued before the step starts so that an immediate completion
                 // callback can find it.
-                commandsList.Add(record);
+                commandsList.Add(commandRecord);
             }
             // Passes one step per request, carrying the container whose token identifies the
             // record.
-            m.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(record.CommandContainer) }, 150u);
-            Console.WriteLine("Команда " + record.CommandContainer.CommandToken + " принята на исполнение");
+            macrosRunner.StartStepsSetImmediately(new List<MacroExecutionIntegralCommandStep> { new MacroExecutionIntegralCommandStep(commandRecord.CommandContainer) }, 150u);
+            Console.WriteLine("Команда " + commandRecord.CommandContainer.CommandToken + " принята на исполнение");
         }
     }
 }
