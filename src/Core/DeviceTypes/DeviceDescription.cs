@@ -21,10 +21,10 @@ namespace Core.DeviceTypes
         /// controller's RAM is read: bits 0-4 (named subType there) are the device type and bits 5-7
         /// (named baseType there) the subtype within it, the layout the HEX identity records use.
         /// </summary>
-        public DeviceDescription(int subType, int baseType)
+        public DeviceDescription(int type, int subType)
         {
-            Type = subType;
-            SubType = baseType;
+            Type = type;
+            SubType = subType;
         }
 
         public string Name { get; }
