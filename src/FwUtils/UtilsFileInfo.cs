@@ -16,12 +16,12 @@ namespace FwUtils {
   /// Copy constructor; both fields are strings, so the copy shares no mutable state with the
   /// source.
   /// </summary>
-  public CustomFreqFragmentFileInfo(CustomFreqFragmentFileInfo clown) {
-   if(clown == null) {
-    throw new System.ArgumentNullException(nameof(clown));
+  public CustomFreqFragmentFileInfo(CustomFreqFragmentFileInfo source) {
+   if(source == null) {
+    throw new System.ArgumentNullException(nameof(source));
    }
-   path = clown.path;
-   customcode = clown.customcode;
+   path = source.path;
+   customcode = source.customcode;
   }
  }
 }
