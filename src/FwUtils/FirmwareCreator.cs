@@ -559,24 +559,24 @@ namespace FwUtils
                             var xmlDocument = new XmlDocument();
                             xmlDocument.Load(fwInfoData);
 
-                            XmlNodeList hexInfo;
+                            XmlNodeList productNodes;
                             if (type == 255 || subtype == 255)
                             {
-                                hexInfo = xmlDocument.SelectNodes("//Product");
+                                productNodes = xmlDocument.SelectNodes("//Product");
                             }
                             else
                             {
-                                hexInfo = xmlDocument.SelectNodes($"//Product[@Type='{type}'][@Subtype='{subtype}']");
+                                productNodes = xmlDocument.SelectNodes($"//Product[@Type='{type}'][@Subtype='{subtype}']");
                             }
 
-                            if (hexInfo == null || hexInfo.Count < 1)
+                            if (productNodes == null || productNodes.Count < 1)
                             {
                                 return result;
                             }
 
                             try
                             {
-                                result.AddRange(GetFwDeviceInfosByProduct(hexInfo));
+                                result.AddRange(GetFwDeviceInfosByProduct(productNodes));
                             }
                             catch (FormatException ex)
                             {
