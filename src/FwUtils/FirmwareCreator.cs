@@ -318,12 +318,12 @@ namespace FwUtils
 
                     foreach (KeyValuePair<int, HexFileInfo> fi in file.HexFiles)
                     {
-                        (var order, var fileNo) = fi;
-                        var fileInfo = new FileInfo(fileNo.path);
-                        if (GetTypeAndRevision(fileNo.path, out _, out _, out var revision))
+                        (var order, var hexFile) = fi;
+                        var fileInfo = new FileInfo(hexFile.path);
+                        if (GetTypeAndRevision(hexFile.path, out _, out _, out var revision))
                         {
-                            var dt = LoadDateSvn(fileNo.path);
-                            var strDate = dt.HasValue ? dt.Value.ToShortDateString() : string.IsNullOrEmpty(fileNo.date) ? fileInfo.LastWriteTime.ToShortDateString() : fileNo.date;
+                            var dt = LoadDateSvn(hexFile.path);
+                            var strDate = dt.HasValue ? dt.Value.ToShortDateString() : string.IsNullOrEmpty(hexFile.date) ? fileInfo.LastWriteTime.ToShortDateString() : hexFile.date;
                             // The short date string is parsed back with the current culture to
                             // pick the newest HEX date. A caller-supplied date in another format
                             // throws, and that aborts the whole build.
@@ -333,11 +333,11 @@ namespace FwUtils
                             infoString.AppendLine(string.Format("      <Product Name=\"{0}\" Revision=\"{1}\" Date=\"{2}\" />", descr.Name.Replace("\"", "'"), revision, strDate));
                             // The attribute is written only when the length is non-zero. The
                             // reader parses it as hex.
-                            var customCodeLen = fileNo.customCodeFreqFragmentLen > 0 ? $@" CustomCodeFreqFragmentLen=""{fileNo.CustomCodeFreqFragmentLenStr}""" : string.Empty;
-                            hexFragments.Add(string.Format("        <Hex Path=\"{0}\" Revision=\"{1}\" Date=\"{2}\" Order=\"{3}\" Chip=\"{4}\"{5} />", fileInfo.Name.Replace("\"", "'"), revision, strDate, order, fileNo.chip, customCodeLen));
+                            var customCodeLen = hexFile.customCodeFreqFragmentLen > 0 ? $@" CustomCodeFreqFragmentLen=""{hexFile.CustomCodeFreqFragmentLenStr}""" : string.Empty;
+                            hexFragments.Add(string.Format("        <Hex Path=\"{0}\" Revision=\"{1}\" Date=\"{2}\" Order=\"{3}\" Chip=\"{4}\"{5} />", fileInfo.Name.Replace("\"", "'"), revision, strDate, order, hexFile.chip, customCodeLen));
                             hexFragmentsV3.Add(string.Format("      <Hex Revision=\"{0}\" Date=\"{1}\" Order=\"{2}\" />", revision, strDate, order));
                         }
-                        fileNames.Add(fileNo.path);
+                        fileNames.Add(hexFile.path);
                     }
 
                     string customDesc = string.Empty;
@@ -619,9 +619,9 @@ namespace FwUtils
                                 // Получение прошивок ripe для каждого файла
                                 var ripeFiles = new List<RipeFileInfo>();
                                 var chipList = new HashSet<string>();
-                                foreach (var fileNo in fwInfo.HexFiles.Values)
+                                foreach (var hexFile in fwInfo.HexFiles.Values)
                                 {
-                                    chipList.Add(fileNo.chip);
+                                    chipList.Add(hexFile.chip);
                                 }
 
                                 // Each distinct chip across a product's HEX files gets the first
