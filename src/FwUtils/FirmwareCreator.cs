@@ -485,16 +485,16 @@ namespace FwUtils
 
             // Trailing zero bytes, presumably cipher padding, are stripped before the zip is
             // opened. Byte 0 is never counted, so a buffer of all zeros keeps one byte.
-            int index = 0;
+            int trailingZeros = 0;
             for (int i = zipData.Length - 1; i > 0; i--)
             {
                 if (0 != zipData[i])
                     break;
 
-                index++;
+                trailingZeros++;
             }
 
-            var length = zipData.Length - index;
+            var length = zipData.Length - trailingZeros;
             var tmpBuff = new byte[length];
             for (var i = 0; i < tmpBuff.Length; i++)
                 tmpBuff[i] = zipData[i];
