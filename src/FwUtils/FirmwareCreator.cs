@@ -38,8 +38,7 @@ namespace FwUtils
         /// </summary>
         public static bool Create(IEnumerable<string> inputs, string outputFileName, string url, string name, string outputXmlName, string xslUrl)
         {
-            var fileList = inputs.Select(input => new HexFileInfo { path = input }).ToList();
-            return Create(fileList, outputFileName, url, name, outputXmlName, xslUrl);
+            return Create(inputs.Select(input => new HexFileInfo { path = input }).ToList(), outputFileName, url, name, outputXmlName, xslUrl);
         }
 
         /// <summary>
@@ -88,10 +87,9 @@ namespace FwUtils
             string stringMd5;
             using (var md5 = new MD5CryptoServiceProvider())
             {
-                var hashBytes = md5.ComputeHash(result);
                 // The MD5 is formatted as dash-separated uppercase hex pairs, for example
                 // "0A-1B-...", and is stored that way in the site XML.
-                stringMd5 = BitConverter.ToString(hashBytes);
+                stringMd5 = BitConverter.ToString(md5.ComputeHash(result));
             }
 
             // create mlp file
@@ -247,8 +245,7 @@ namespace FwUtils
 
                 using (var md5 = new MD5CryptoServiceProvider())
                 {
-                    var hashBytes = md5.ComputeHash(result);
-                    stringMd5 = BitConverter.ToString(hashBytes);
+                    stringMd5 = BitConverter.ToString(md5.ComputeHash(result));
                 }
 
                 // create mlp file
@@ -494,8 +491,7 @@ namespace FwUtils
                 trailingZeros++;
             }
 
-            var length = zipData.Length - trailingZeros;
-            var tmpBuff = new byte[length];
+            var tmpBuff = new byte[zipData.Length - trailingZeros];
             for (var i = 0; i < tmpBuff.Length; i++)
                 tmpBuff[i] = zipData[i];
 
@@ -516,8 +512,7 @@ namespace FwUtils
         {
             var result = false;
             fwInfoEntry = new ZipStorer.ZipFileEntry();
-            var entries = zip.ReadCentralDir();
-            foreach (var entry in entries)
+            foreach (var entry in zip.ReadCentralDir())
             {
                 if (entry.FilenameInZip.ToLower().Contains("_info_" + formatVersion + ".xml"))
                 {
@@ -859,8 +854,7 @@ namespace FwUtils
                                     string chip = hexNode.Attributes?["Chip"]?.InnerText;
                                     return new HexDescription(revision, hexDate, order, path, chip);
                                 }).OrderBy(hex => hex.Order).ToArray();
-                                var key = GetKeyFor(name, customDesc);
-                                subProducts.Add(key, new SubProductsDescription(name, hexPackDate, type, subType, localizationKey, hexDescriptions));
+                                subProducts.Add(GetKeyFor(name, customDesc), new SubProductsDescription(name, hexPackDate, type, subType, localizationKey, hexDescriptions));
                             }
                         }
                     }
