@@ -27,8 +27,8 @@ namespace FwUtils {
    hexFiles = new Dictionary<int, HexFileInfo>();
    // Entries are copied, so changing the caller's dictionary later has no effect; a null files
    // argument throws.
-   foreach(KeyValuePair<int, HexFileInfo> fileKey in files) {
-    hexFiles.Add(fileKey.Key, fileKey.Value);
+   foreach(KeyValuePair<int, HexFileInfo> file in files) {
+    hexFiles.Add(file.Key, file.Value);
    }
   }
  }
