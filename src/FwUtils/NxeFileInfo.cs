@@ -2,7 +2,8 @@ namespace FwUtils {
  public class NxeFileInfo {
   public string path;
   /// <summary>
-  /// Version number that goes with the file at path.
+  /// The transmitter type the file is for (see FirmwareCreator.GetNxePath), written as the Type of
+  /// its Nxe entry.
   /// </summary>
   public int ver;
  }
