@@ -38,8 +38,7 @@ namespace FwUtils
         /// </summary>
         public static bool Create(IEnumerable<string> inputs, string outputFileName, string url, string name, string outputXmlName, string xslUrl)
         {
-            var fileList = inputs.Select(input => new HexFileInfo { path = input }).ToList();
-            return Create(fileList, outputFileName, url, name, outputXmlName, xslUrl);
+            return Create(inputs.Select(input => new HexFileInfo { path = input }).ToList(), outputFileName, url, name, outputXmlName, xslUrl);
         }
 
         /// <summary>
@@ -88,10 +87,9 @@ namespace FwUtils
             string stringMd5;
             using (var md5 = new MD5CryptoServiceProvider())
             {
-                var hashBytes = md5.ComputeHash(result);
                 // The MD5 is formatted as dash-separated uppercase hex pairs, for example
                 // "0A-1B-...", and is stored that way in the site XML.
-                stringMd5 = BitConverter.ToString(hashBytes);
+                stringMd5 = BitConverter.ToString(md5.ComputeHash(result));
             }
 
             // create mlp file
@@ -247,8 +245,7 @@ namespace FwUtils
 
                 using (var md5 = new MD5CryptoServiceProvider())
                 {
-                    var hashBytes = md5.ComputeHash(result);
-                    stringMd5 = BitConverter.ToString(hashBytes);
+                    stringMd5 = BitConverter.ToString(md5.ComputeHash(result));
                 }
 
                 // create mlp file
@@ -318,12 +315,12 @@ namespace FwUtils
 
                     foreach (KeyValuePair<int, HexFileInfo> fi in file.HexFiles)
                     {
-                        (var order, var fileNo) = fi;
-                        var fileInfo = new FileInfo(fileNo.path);
-                        if (GetTypeAndRevision(fileNo.path, out _, out _, out var revision))
+                        (var order, var hexFile) = fi;
+                        var fileInfo = new FileInfo(hexFile.path);
+                        if (GetTypeAndRevision(hexFile.path, out _, out _, out var revision))
                         {
-                            var dt = LoadDateSvn(fileNo.path);
-                            var strDate = dt.HasValue ? dt.Value.ToShortDateString() : string.IsNullOrEmpty(fileNo.date) ? fileInfo.LastWriteTime.ToShortDateString() : fileNo.date;
+                            var dt = LoadDateSvn(hexFile.path);
+                            var strDate = dt.HasValue ? dt.Value.ToShortDateString() : string.IsNullOrEmpty(hexFile.date) ? fileInfo.LastWriteTime.ToShortDateString() : hexFile.date;
                             // The short date string is parsed back with the current culture to
                             // pick the newest HEX date. A caller-supplied date in another format
                             // throws, and that aborts the whole build.
@@ -333,11 +330,11 @@ namespace FwUtils
                             infoString.AppendLine(string.Format("      <Product Name=\"{0}\" Revision=\"{1}\" Date=\"{2}\" />", descr.Name.Replace("\"", "'"), revision, strDate));
                             // The attribute is written only when the length is non-zero. The
                             // reader parses it as hex.
-                            var customCodeLen = fileNo.customCodeFreqFragmentLen > 0 ? $@" CustomCodeFreqFragmentLen=""{fileNo.CustomCodeFreqFragmentLenStr}""" : string.Empty;
-                            hexFragments.Add(string.Format("        <Hex Path=\"{0}\" Revision=\"{1}\" Date=\"{2}\" Order=\"{3}\" Chip=\"{4}\"{5} />", fileInfo.Name.Replace("\"", "'"), revision, strDate, order, fileNo.chip, customCodeLen));
+                            var customCodeLen = hexFile.customCodeFreqFragmentLen > 0 ? $@" CustomCodeFreqFragmentLen=""{hexFile.CustomCodeFreqFragmentLenStr}""" : string.Empty;
+                            hexFragments.Add(string.Format("        <Hex Path=\"{0}\" Revision=\"{1}\" Date=\"{2}\" Order=\"{3}\" Chip=\"{4}\"{5} />", fileInfo.Name.Replace("\"", "'"), revision, strDate, order, hexFile.chip, customCodeLen));
                             hexFragmentsV3.Add(string.Format("      <Hex Revision=\"{0}\" Date=\"{1}\" Order=\"{2}\" />", revision, strDate, order));
                         }
-                        fileNames.Add(fileNo.path);
+                        fileNames.Add(hexFile.path);
                     }
 
                     string customDesc = string.Empty;
@@ -485,17 +482,16 @@ namespace FwUtils
 
             // Trailing zero bytes, presumably cipher padding, are stripped before the zip is
             // opened. Byte 0 is never counted, so a buffer of all zeros keeps one byte.
-            int index = 0;
+            int trailingZeros = 0;
             for (int i = zipData.Length - 1; i > 0; i--)
             {
                 if (0 != zipData[i])
                     break;
 
-                index++;
+                trailingZeros++;
             }
 
-            var length = zipData.Length - index;
-            var tmpBuff = new byte[length];
+            var tmpBuff = new byte[zipData.Length - trailingZeros];
             for (var i = 0; i < tmpBuff.Length; i++)
                 tmpBuff[i] = zipData[i];
 
@@ -516,8 +512,7 @@ namespace FwUtils
         {
             var result = false;
             fwInfoEntry = new ZipStorer.ZipFileEntry();
-            var entries = zip.ReadCentralDir();
-            foreach (var entry in entries)
+            foreach (var entry in zip.ReadCentralDir())
             {
                 if (entry.FilenameInZip.ToLower().Contains("_info_" + formatVersion + ".xml"))
                 {
@@ -559,24 +554,24 @@ namespace FwUtils
                             var xmlDocument = new XmlDocument();
                             xmlDocument.Load(fwInfoData);
 
-                            XmlNodeList hexInfo;
+                            XmlNodeList productNodes;
                             if (type == 255 || subtype == 255)
                             {
-                                hexInfo = xmlDocument.SelectNodes("//Product");
+                                productNodes = xmlDocument.SelectNodes("//Product");
                             }
                             else
                             {
-                                hexInfo = xmlDocument.SelectNodes($"//Product[@Type='{type}'][@Subtype='{subtype}']");
+                                productNodes = xmlDocument.SelectNodes($"//Product[@Type='{type}'][@Subtype='{subtype}']");
                             }
 
-                            if (hexInfo == null || hexInfo.Count < 1)
+                            if (productNodes == null || productNodes.Count < 1)
                             {
                                 return result;
                             }
 
                             try
                             {
-                                result.AddRange(GetFwDeviceInfosByProduct(hexInfo));
+                                result.AddRange(GetFwDeviceInfosByProduct(productNodes));
                             }
                             catch (FormatException ex)
                             {
@@ -619,9 +614,9 @@ namespace FwUtils
                                 // Получение прошивок ripe для каждого файла
                                 var ripeFiles = new List<RipeFileInfo>();
                                 var chipList = new HashSet<string>();
-                                foreach (var fileNo in fwInfo.HexFiles.Values)
+                                foreach (var hexFile in fwInfo.HexFiles.Values)
                                 {
-                                    chipList.Add(fileNo.chip);
+                                    chipList.Add(hexFile.chip);
                                 }
 
                                 // Each distinct chip across a product's HEX files gets the first
@@ -859,8 +854,7 @@ namespace FwUtils
                                     string chip = hexNode.Attributes?["Chip"]?.InnerText;
                                     return new HexDescription(revision, hexDate, order, path, chip);
                                 }).OrderBy(hex => hex.Order).ToArray();
-                                var key = GetKeyFor(name, customDesc);
-                                subProducts.Add(key, new SubProductsDescription(name, hexPackDate, type, subType, localizationKey, hexDescriptions));
+                                subProducts.Add(GetKeyFor(name, customDesc), new SubProductsDescription(name, hexPackDate, type, subType, localizationKey, hexDescriptions));
                             }
                         }
                     }
