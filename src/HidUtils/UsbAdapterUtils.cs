@@ -210,7 +210,7 @@ namespace HidUtils
         {
             type = 0;
             subType = 0;
-            var idNotFound = false;
+            var idFound = false;
 
             switch (vid)
             {
@@ -224,11 +224,11 @@ namespace HidUtils
                             // поэтому для старых продуктов имя если equals 'RR-PRO'
                             // !!!artifact!!!
                             subType = string.Equals(productString, "RR-PRO") ? 0 : -1;
-                            idNotFound = true;
+                            idFound = true;
                             break;
 
                         default:
-                            idNotFound = false;
+                            idFound = false;
                             break;
                     }
 
@@ -244,21 +244,21 @@ namespace HidUtils
                             // productString that is not an exact match throws at Contains.
                             subType = string.Equals(productString, "RR-PROisp.UMT") ? 1 :
                                 productString.Contains("Tablo-RR-PRO") ? 3 : 0;
-                            idNotFound = true;
+                            idFound = true;
                             break;
 
                         default:
-                            idNotFound = false;
+                            idFound = false;
                             break;
                     }
 
                     break;
             }
 
-            // Despite its name, true here means the VID/PID was resolved by the special cases
+            // True here means the VID/PID was resolved by the special cases
             // above. The table entries for those PIDs hold placeholder subtypes that must not be
             // used.
-            if (idNotFound)
+            if (idFound)
             {
                 return true;
             }
