@@ -306,12 +306,12 @@ namespace HidUtils
             // that were already read are kept between passes.
             for (var rep = 0; rep < Repeat; rep++)
             {
-                var repeat = true;
+                var allRead = true;
                 if (string.IsNullOrWhiteSpace(manufacturer))
                 {
                     if (!GetManufacturer(dev, out manufacturer))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
@@ -319,7 +319,7 @@ namespace HidUtils
                 {
                     if (!GetProductName(dev, out productName))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
@@ -327,11 +327,11 @@ namespace HidUtils
                 {
                     if (!GetSerialNumber(dev, out serialNumber))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
-                if (repeat)
+                if (allRead)
                 {
                     return true;
                 }
