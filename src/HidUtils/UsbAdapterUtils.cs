@@ -92,8 +92,7 @@ namespace HidUtils
                 // Names are compared ordinally. When several devices share a name, which is
                 // possible if manufacturer, product and serial coincide, whichever the map yields
                 // first is returned.
-                var pair = hidDevices.Values.FirstOrDefault(tuple => string.Equals(tuple.Item2, name, StringComparison.Ordinal));
-                return pair?.Item1;
+                return hidDevices.Values.FirstOrDefault(tuple => string.Equals(tuple.Item2, name, StringComparison.Ordinal))?.Item1;
             }
         }
 
@@ -181,8 +180,7 @@ namespace HidUtils
                     InitHidDevicesList();
                 }
 
-                var devList =  hidDevices.Values.Select(tuple => tuple.Item1).ToArray();
-                return devList;
+                return hidDevices.Values.Select(tuple => tuple.Item1).ToArray();
             }
         }
 
@@ -198,8 +196,7 @@ namespace HidUtils
                     InitHidDevicesList();
                 }
 
-                var devices = hidDevices.Values.Select(tuple => tuple.Item2).ToArray();
-                return new List<string>(devices);
+                return new List<string>(hidDevices.Values.Select(tuple => tuple.Item2).ToArray());
             }
         }
 
