@@ -262,14 +262,14 @@ namespace HidUtils
 
             // This covers PIDs not handled above, and VIDs other than the two adapters, which
             // match no entry and return false with type and subtype left at 0.
-            var pair = productVidPids.FirstOrDefault(tuple => tuple.VID == vid && tuple.PIDs.Contains(pid));
-            if (pair == null)
+            var descriptor = productVidPids.FirstOrDefault(entry => entry.VID == vid && entry.PIDs.Contains(pid));
+            if (descriptor == null)
             {
                 return false;
             }
 
-            type = pair.Type;
-            subType = pair.SubType;
+            type = descriptor.Type;
+            subType = descriptor.SubType;
             return true;
         }
 
