@@ -11,8 +11,7 @@ namespace Telvanor.Utils.ReportViewer
             string formCaption)
         {
             // Each call builds a new form and returns only after the preview window closes.
-            var previewReportForm = new ReportViewerForm();
-            previewReportForm.PreviewReport(reportPath, reportDataSources, formCaption);
+            new ReportViewerForm().PreviewReport(reportPath, reportDataSources, formCaption);
         }
     }
 }
