@@ -115,7 +115,7 @@ namespace UdpUtils
                         if (udpPacketTemp.PartNumber == 0)
                         {
                             // Если пришел первый пакет, то надо уведомить пользователя
-                            RaiseOnSend(
+                            RaiseOnReceive(
                                 DateTime.Now.ToLongTimeString(),
                                 $"НАЧАЛО: получен первый кусок из {udpPacketTemp.Count}",
                                 mainEventCounter,
@@ -126,7 +126,7 @@ namespace UdpUtils
                     // Если это был последний пакет
                     if (lastPartNumber == udpPacketTemp.Count - 1)
                     {
-                        RaiseOnSend(
+                        RaiseOnReceive(
                             DateTime.Now.ToLongTimeString(),
                             "ПАКЕТ ПОЛУЕН ЦЕЛИКОМ",
                             mainEventCounter,
@@ -135,7 +135,7 @@ namespace UdpUtils
                 }
                 catch (Exception e)
                 {
-                    RaiseOnSend(DateTime.Now.ToShortTimeString(), e.ToString(), mainEventCounter, 0);
+                    RaiseOnReceive(DateTime.Now.ToShortTimeString(), e.ToString(), mainEventCounter, 0);
                 }
             }
         }
@@ -147,7 +147,7 @@ namespace UdpUtils
         /// <param name="text2"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnSend(string text1, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnReceive(string text1, string text2, int mainIdx, int sendIdx)
         {
             var onReceiveEvent = OnReceiveEvent;
             if (onReceiveEvent != null)
