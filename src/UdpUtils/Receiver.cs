@@ -51,11 +51,11 @@ namespace UdpUtils
         /// <summary>
         ///     Метод обратного вызова для вывода в форме
         /// </summary>
-        /// <param name="text1"></param>
+        /// <param name="time"></param>
         /// <param name="text2"></param>
         /// <param name="mainIndex"></param>
         /// <param name="sendIndex"></param>
-        public delegate void OnReceive(string text1, string text2, int mainIndex, int sendIndex);
+        public delegate void OnReceive(string time, string text2, int mainIndex, int sendIndex);
         
         /// <summary>
         ///     Конструктор - создает слушателя на определенном порту
@@ -143,17 +143,17 @@ namespace UdpUtils
         /// <summary>
         ///     Метод запуска форматированного события
         /// </summary>
-        /// <param name="text1"></param>
+        /// <param name="time"></param>
         /// <param name="text2"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnReceive(string text1, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnReceive(string time, string text2, int mainIdx, int sendIdx)
         {
             var onReceiveEvent = OnReceiveEvent;
             if (onReceiveEvent != null)
             {
                 onReceiveEvent(
-                    text1: text1,
+                    time: time,
                     text2: text2,
                     mainIndex: mainIdx,
                     sendIndex: sendIdx);

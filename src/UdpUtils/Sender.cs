@@ -51,11 +51,11 @@ namespace UdpUtils
         /// <summary>
         ///     Метод обратного вызова для вывода в форме
         /// </summary>
-        /// <param name="text1"></param>
+        /// <param name="time"></param>
         /// <param name="text2"></param>
         /// <param name="mainIndex"></param>
         /// <param name="sendIndex"></param>
-        public delegate void OnSend(string text1, string text2, int mainIndex, int sendIndex);
+        public delegate void OnSend(string time, string text2, int mainIndex, int sendIndex);
 
         /// <summary>
         ///     Конструктор - создает приемник с определенными параметрами
@@ -139,17 +139,17 @@ namespace UdpUtils
         /// <summary>
         ///     Метод запуска форматированного события
         /// </summary>
-        /// <param name="text1"></param>
+        /// <param name="time"></param>
         /// <param name="text2"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnSend(string text1, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnSend(string time, string text2, int mainIdx, int sendIdx)
         {
             var sendEvent = SendEvent;
             if (sendEvent != null)
             {
                 sendEvent(
-                    text1: text1,
+                    time: time,
                     text2: text2,
                     mainIndex: mainIdx,
                     sendIndex: sendIdx);
