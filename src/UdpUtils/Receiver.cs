@@ -52,10 +52,10 @@ namespace UdpUtils
         ///     Метод обратного вызова для вывода в форме
         /// </summary>
         /// <param name="time"></param>
-        /// <param name="text2"></param>
+        /// <param name="text"></param>
         /// <param name="mainIndex"></param>
         /// <param name="sendIndex"></param>
-        public delegate void OnReceive(string time, string text2, int mainIndex, int sendIndex);
+        public delegate void OnReceive(string time, string text, int mainIndex, int sendIndex);
         
         /// <summary>
         ///     Конструктор - создает слушателя на определенном порту
@@ -144,17 +144,17 @@ namespace UdpUtils
         ///     Метод запуска форматированного события
         /// </summary>
         /// <param name="time"></param>
-        /// <param name="text2"></param>
+        /// <param name="text"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnReceive(string time, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnReceive(string time, string text, int mainIdx, int sendIdx)
         {
             var onReceiveEvent = OnReceiveEvent;
             if (onReceiveEvent != null)
             {
                 onReceiveEvent(
                     time: time,
-                    text2: text2,
+                    text: text,
                     mainIndex: mainIdx,
                     sendIndex: sendIdx);
             }

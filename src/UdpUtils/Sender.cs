@@ -52,10 +52,10 @@ namespace UdpUtils
         ///     Метод обратного вызова для вывода в форме
         /// </summary>
         /// <param name="time"></param>
-        /// <param name="text2"></param>
+        /// <param name="text"></param>
         /// <param name="mainIndex"></param>
         /// <param name="sendIndex"></param>
-        public delegate void OnSend(string time, string text2, int mainIndex, int sendIndex);
+        public delegate void OnSend(string time, string text, int mainIndex, int sendIndex);
 
         /// <summary>
         ///     Конструктор - создает приемник с определенными параметрами
@@ -140,17 +140,17 @@ namespace UdpUtils
         ///     Метод запуска форматированного события
         /// </summary>
         /// <param name="time"></param>
-        /// <param name="text2"></param>
+        /// <param name="text"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnSend(string time, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnSend(string time, string text, int mainIdx, int sendIdx)
         {
             var sendEvent = SendEvent;
             if (sendEvent != null)
             {
                 sendEvent(
                     time: time,
-                    text2: text2,
+                    text: text,
                     mainIndex: mainIdx,
                     sendIndex: sendIdx);
             }
