@@ -98,7 +98,7 @@ namespace UdpUtils
             var result = new Dictionary<int, byte[]>();
 
             // Вычисляем необходимое количество пакетов Udp
-            var count = (int)(bytes.Length / udpPacketLength);
+            var count = bytes.Length / udpPacketLength;
             if (bytes.Length % udpPacketLength > 0)
             {
                 count++;
@@ -107,8 +107,8 @@ namespace UdpUtils
             // Наполняем коллекцию пакетов
             for (short index = 0; index < count; index++)
             {
-                var start = (int)(index * udpPacketLength);
-                var length = (int)Math.Min((int)udpPacketLength, (int)(bytes.Length - start));
+                var start = index * udpPacketLength;
+                var length = Math.Min(udpPacketLength, bytes.Length - start);
 
                 // Создаем Udp-пакет
                 var packet = new byte[prefixSize + length];
