@@ -76,9 +76,9 @@ namespace UdpUtils
 
             DataType = udpBytes[0];
 
-            PacketNumber = BitConverter.ToInt64(udpBytes, 1);
-            PartNumber = BitConverter.ToInt16(udpBytes, 9);
-            Count = BitConverter.ToInt16(udpBytes, 11);
+            PacketNumber = BitConverter.ToInt64(udpBytes, dataTypeSize);
+            PartNumber = BitConverter.ToInt16(udpBytes, dataTypeSize + packetNumberSize);
+            Count = BitConverter.ToInt16(udpBytes, dataTypeSize + packetNumberSize + partNumberSize);
         }
 
         /// <summary>
