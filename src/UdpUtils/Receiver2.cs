@@ -59,7 +59,7 @@ namespace UdpUtils
         /// <summary>
         ///     Обработанные пакеты
         /// </summary>
-        private readonly Dictionary<IPEndPoint, Dictionary<long, List<UdpPacket>>> dictionary =
+        private readonly Dictionary<IPEndPoint, Dictionary<long, List<UdpPacket>>> packetParts =
             new Dictionary<IPEndPoint, Dictionary<long, List<UdpPacket>>>();
 
         /// <summary>
@@ -133,9 +133,9 @@ namespace UdpUtils
                 lastPacket = udpPacketTemp.PacketNumber;
                 lastPartNumber = -1;
 
-                lock (dictionary)
+                lock (packetParts)
                 {
-                    dictionary[endPoint] = new Dictionary<long, List<UdpPacket>>();
+                    packetParts[endPoint] = new Dictionary<long, List<UdpPacket>>();
                 }
             }
 
@@ -146,19 +146,19 @@ namespace UdpUtils
                 lastPartNumber = udpPacketTemp.PartNumber;
 
                 // Добавляем пакет в главный список
-                lock (dictionary)
+                lock (packetParts)
                 {
                     // Проверяем существование записи
                     if (udpPacketTemp.PartNumber == 0)
                     {
                         // Первая порция - создаем коллекцию                        
-                        dictionary[e][udpPacketTemp.PacketNumber] =
+                        packetParts[e][udpPacketTemp.PacketNumber] =
                             new List<UdpPacket> { udpPacketTemp };
                     }
                     else if (udpPacketTemp.PartNumber > 0)
                     {
                         // Остальные порции - добавляем их в коллекцию
-                        dictionary[e][udpPacketTemp.PacketNumber].Add(udpPacketTemp);
+                        packetParts[e][udpPacketTemp.PacketNumber].Add(udpPacketTemp);
                     }
                 }
 
@@ -208,9 +208,9 @@ namespace UdpUtils
         private void ProcessPacket(long packetNumber)
         {
             var bytes = new List<byte>();
-            lock (dictionary)
+            lock (packetParts)
             {
-                if (!dictionary.TryGetValue(endPoint, out Dictionary<long, List<UdpPacket>> endPointDictionary))
+                if (!packetParts.TryGetValue(endPoint, out Dictionary<long, List<UdpPacket>> endPointDictionary))
                 {
                     // Если контекста нет - вообще выходим
                     DropPacket(packetNumber);
@@ -222,7 +222,7 @@ namespace UdpUtils
                     DropPacket(packetNumber);
                     return;
                 }
-                foreach (var part in from part in dictionary[endPoint][packetNumber]
+                foreach (var part in from part in packetParts[endPoint][packetNumber]
                                      orderby part.PartNumber
                                      select part)
                 {
@@ -259,14 +259,14 @@ namespace UdpUtils
         /// <param name="packetNumber"></param>
         private void DropPacket(long packetNumber)
         {
-            lock (dictionary)
+            lock (packetParts)
             {
-                if (!dictionary.TryGetValue(endPoint, out Dictionary<long, List<UdpPacket>> endPointDictionary))
+                if (!packetParts.TryGetValue(endPoint, out Dictionary<long, List<UdpPacket>> endPointDictionary))
                 {
                     // Если контекста нет - вообще выходим
                     return;
                 }
-                dictionary[endPoint].Remove(packetNumber);
+                packetParts[endPoint].Remove(packetNumber);
             }
         }
 
