@@ -91,13 +91,13 @@ namespace UdpUtils
         private void ReceiveCallback(IAsyncResult result)
         {
             UdpClient receiver = ((UdpState)(result.AsyncState)).UdpClient;
-            IPEndPoint e = ((UdpState)(result.AsyncState)).EndPoint;
+            IPEndPoint remoteEndPoint = ((UdpState)(result.AsyncState)).EndPoint;
 
             UdpPacket udpPacketTemp;
             try
             {
-                udpPacketTemp = new UdpPacket(receiver.EndReceive(result, ref e));
-                endPoint = e;
+                udpPacketTemp = new UdpPacket(receiver.EndReceive(result, ref remoteEndPoint));
+                endPoint = remoteEndPoint;
             }
             catch (ArgumentException ex)
             {
@@ -152,13 +152,13 @@ namespace UdpUtils
                     if (udpPacketTemp.PartNumber == 0)
                     {
                         // Первая порция - создаем коллекцию                        
-                        packetParts[e][udpPacketTemp.PacketNumber] =
+                        packetParts[remoteEndPoint][udpPacketTemp.PacketNumber] =
                             new List<UdpPacket> { udpPacketTemp };
                     }
                     else if (udpPacketTemp.PartNumber > 0)
                     {
                         // Остальные порции - добавляем их в коллекцию
-                        packetParts[e][udpPacketTemp.PacketNumber].Add(udpPacketTemp);
+                        packetParts[remoteEndPoint][udpPacketTemp.PacketNumber].Add(udpPacketTemp);
                     }
                 }
 
