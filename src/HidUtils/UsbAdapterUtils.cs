@@ -92,8 +92,7 @@ namespace HidUtils
                 // Names are compared ordinally. When several devices share a name, which is
                 // possible if manufacturer, product and serial coincide, whichever the map yields
                 // first is returned.
-                var pair = hidDevices.Values.FirstOrDefault(tuple => string.Equals(tuple.Item2, name, StringComparison.Ordinal));
-                return pair?.Item1;
+                return hidDevices.Values.FirstOrDefault(tuple => string.Equals(tuple.Item2, name, StringComparison.Ordinal))?.Item1;
             }
         }
 
@@ -181,8 +180,7 @@ namespace HidUtils
                     InitHidDevicesList();
                 }
 
-                var devList =  hidDevices.Values.Select(tuple => tuple.Item1).ToArray();
-                return devList;
+                return hidDevices.Values.Select(tuple => tuple.Item1).ToArray();
             }
         }
 
@@ -198,8 +196,7 @@ namespace HidUtils
                     InitHidDevicesList();
                 }
 
-                var devices = hidDevices.Values.Select(tuple => tuple.Item2).ToArray();
-                return new List<string>(devices);
+                return new List<string>(hidDevices.Values.Select(tuple => tuple.Item2).ToArray());
             }
         }
 
@@ -210,7 +207,7 @@ namespace HidUtils
         {
             type = 0;
             subType = 0;
-            var idNotFound = false;
+            var idFound = false;
 
             switch (vid)
             {
@@ -224,11 +221,11 @@ namespace HidUtils
                             // поэтому для старых продуктов имя если equals 'RR-PRO'
                             // !!!artifact!!!
                             subType = string.Equals(productString, "RR-PRO") ? 0 : -1;
-                            idNotFound = true;
+                            idFound = true;
                             break;
 
                         default:
-                            idNotFound = false;
+                            idFound = false;
                             break;
                     }
 
@@ -244,35 +241,35 @@ namespace HidUtils
                             // productString that is not an exact match throws at Contains.
                             subType = string.Equals(productString, "RR-PROisp.UMT") ? 1 :
                                 productString.Contains("Tablo-RR-PRO") ? 3 : 0;
-                            idNotFound = true;
+                            idFound = true;
                             break;
 
                         default:
-                            idNotFound = false;
+                            idFound = false;
                             break;
                     }
 
                     break;
             }
 
-            // Despite its name, true here means the VID/PID was resolved by the special cases
+            // True here means the VID/PID was resolved by the special cases
             // above. The table entries for those PIDs hold placeholder subtypes that must not be
             // used.
-            if (idNotFound)
+            if (idFound)
             {
                 return true;
             }
 
             // This covers PIDs not handled above, and VIDs other than the two adapters, which
             // match no entry and return false with type and subtype left at 0.
-            var pair = productVidPids.FirstOrDefault(tuple => tuple.VID == vid && tuple.PIDs.Contains(pid));
-            if (pair == null)
+            var descriptor = productVidPids.FirstOrDefault(entry => entry.VID == vid && entry.PIDs.Contains(pid));
+            if (descriptor == null)
             {
                 return false;
             }
 
-            type = pair.Type;
-            subType = pair.SubType;
+            type = descriptor.Type;
+            subType = descriptor.SubType;
             return true;
         }
 
@@ -306,12 +303,12 @@ namespace HidUtils
             // that were already read are kept between passes.
             for (var rep = 0; rep < Repeat; rep++)
             {
-                var repeat = true;
+                var allRead = true;
                 if (string.IsNullOrWhiteSpace(manufacturer))
                 {
                     if (!GetManufacturer(dev, out manufacturer))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
@@ -319,7 +316,7 @@ namespace HidUtils
                 {
                     if (!GetProductName(dev, out productName))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
@@ -327,11 +324,11 @@ namespace HidUtils
                 {
                     if (!GetSerialNumber(dev, out serialNumber))
                     {
-                        repeat = false;
+                        allRead = false;
                     }
                 }
 
-                if (repeat)
+                if (allRead)
                 {
                     return true;
                 }

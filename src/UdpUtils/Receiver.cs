@@ -51,11 +51,11 @@ namespace UdpUtils
         /// <summary>
         ///     Метод обратного вызова для вывода в форме
         /// </summary>
-        /// <param name="text1"></param>
-        /// <param name="text2"></param>
+        /// <param name="time"></param>
+        /// <param name="text"></param>
         /// <param name="mainIndex"></param>
         /// <param name="sendIndex"></param>
-        public delegate void OnReceive(string text1, string text2, int mainIndex, int sendIndex);
+        public delegate void OnReceive(string time, string text, int mainIndex, int sendIndex);
         
         /// <summary>
         ///     Конструктор - создает слушателя на определенном порту
@@ -115,7 +115,7 @@ namespace UdpUtils
                         if (udpPacketTemp.PartNumber == 0)
                         {
                             // Если пришел первый пакет, то надо уведомить пользователя
-                            RaiseOnSend(
+                            RaiseOnReceive(
                                 DateTime.Now.ToLongTimeString(),
                                 $"НАЧАЛО: получен первый кусок из {udpPacketTemp.Count}",
                                 mainEventCounter,
@@ -126,7 +126,7 @@ namespace UdpUtils
                     // Если это был последний пакет
                     if (lastPartNumber == udpPacketTemp.Count - 1)
                     {
-                        RaiseOnSend(
+                        RaiseOnReceive(
                             DateTime.Now.ToLongTimeString(),
                             "ПАКЕТ ПОЛУЕН ЦЕЛИКОМ",
                             mainEventCounter,
@@ -135,7 +135,7 @@ namespace UdpUtils
                 }
                 catch (Exception e)
                 {
-                    RaiseOnSend(DateTime.Now.ToShortTimeString(), e.ToString(), mainEventCounter, 0);
+                    RaiseOnReceive(DateTime.Now.ToShortTimeString(), e.ToString(), mainEventCounter, 0);
                 }
             }
         }
@@ -143,18 +143,18 @@ namespace UdpUtils
         /// <summary>
         ///     Метод запуска форматированного события
         /// </summary>
-        /// <param name="text1"></param>
-        /// <param name="text2"></param>
+        /// <param name="time"></param>
+        /// <param name="text"></param>
         /// <param name="mainIdx"></param>
         /// <param name="sendIdx"></param>
-        private void RaiseOnSend(string text1, string text2, int mainIdx, int sendIdx)
+        private void RaiseOnReceive(string time, string text, int mainIdx, int sendIdx)
         {
             var onReceiveEvent = OnReceiveEvent;
             if (onReceiveEvent != null)
             {
                 onReceiveEvent(
-                    text1: text1,
-                    text2: text2,
+                    time: time,
+                    text: text,
                     mainIndex: mainIdx,
                     sendIndex: sendIdx);
             }
