@@ -412,7 +412,7 @@ namespace EmbeddedHardwareRobotics.Tests
             using (var rig = new PanelRig())
             {
                 var found = new BlockingCollection<string>();
-                FindDeviceDelegate handler = (nid, domainId, subnetNode) => found.Add(nid);
+                FindDeviceDelegate handler = (nid, neuronId, programId) => found.Add(nid);
 
                 // A message from before SetDelegate is stale.
                 rig.Lon.PressServicePin(rig.Lon.Node(5));

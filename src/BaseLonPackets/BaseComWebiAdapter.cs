@@ -611,30 +611,30 @@ namespace BaseLonPackets
                     try
                     {
                         byte[] nid = port.ReadNID();
-                        // Only 19-byte frames are parsed: bytes 5 to 10 are the domain ID and
-                        // bytes 11 to 18 are the subnet and node.
+                        // Only 19-byte frames are parsed: bytes 5 to 10 are the Neuron ID and
+                        // bytes 11 to 18 are the program ID.
                         if (nid != null && nid.Length == 19)
                         {
-                            byte[] domainId = new byte[6];
+                            byte[] neuronId = new byte[6];
                             for (int i = 0; i < 6; i++)
                             {
-                                domainId[i] = nid[i + 5];
+                                neuronId[i] = nid[i + 5];
                             }
 
-                            byte[] subnetNode = new byte[8];
+                            byte[] programId = new byte[8];
                             for (int i = 0; i < 8; i++)
                             {
-                                subnetNode[i] = nid[i + 11];
+                                programId[i] = nid[i + 11];
                             }
 
-                            // For example, domain bytes 01 02 0A FF 00 10 give
+                            // For example, Neuron ID bytes 01 02 0A FF 00 10 give
                             // "01:02:0A:FF:00:10".
                             var deviceNid = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}",
-                                domainId[0], domainId[1], domainId[2], domainId[3], domainId[4], domainId[5]);
+                                neuronId[0], neuronId[1], neuronId[2], neuronId[3], neuronId[4], neuronId[5]);
 
                             // Any exception, including one thrown by a handler, is swallowed so
                             // that polling goes on.
-                            OnFindDevice(deviceNid, domainId, subnetNode);
+                            OnFindDevice(deviceNid, neuronId, programId);
                         }
                     }
                     catch (Exception)

@@ -1,8 +1,8 @@
 namespace Core
 {
     /// <summary>
-    /// A device announced itself: its ID as "XX:XX:XX:XX:XX:XX", the six ID bytes and the
-    /// announcement's further bytes.
+    /// A device announced itself: its Neuron ID as "XX:XX:XX:XX:XX:XX", the six Neuron ID bytes and
+    /// the eight program ID bytes.
     /// </summary>
-    public delegate void FindDeviceDelegate(string nid, byte[] domainId, byte[] subnetNode);
+    public delegate void FindDeviceDelegate(string nid, byte[] neuronId, byte[] programId);
 }
