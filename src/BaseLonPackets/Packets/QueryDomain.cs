@@ -95,17 +95,17 @@ namespace BaseLonPackets.Packets
             Array.Copy(reply, offset, did, 0, 6);
 
             
-            int clone = (int)reply[6 + offset];
+            int subnet = (int)reply[6 + offset];
             // The top bit of the node byte is masked off, leaving node numbers 0 to 127.
-            int NodeAddress = (int)(reply[7 + offset] & 0x7f);
+            int node = (int)(reply[7 + offset] & 0x7f);
 
-            int Subnet = (int)reply[8 + offset];
+            int length = (int)reply[8 + offset];
 
             byte[] key = new byte[6];
             Array.Copy(reply, 9 + offset, key, 0, 6);
 
             
-            return new Core.LonAddress(did, Subnet, clone, NodeAddress, key);
+            return new Core.LonAddress(did, length, subnet, node, key);
         }
     }
 }
