@@ -58,29 +58,29 @@ namespace BaseLonPackets.Packets
         {
             if (Addres == null)
                 return false;
-            byte size;
+            byte addressBits;
             switch (type)
             {
                 case AddresType.SubnetNode:
-                    size =(byte)0x00;
+                    addressBits =(byte)0x00;
                     command[2] = Addres.SegmentAddres;                                        
                     command[3] = Addres.NodeAddres;
                     dataOffset = 4;
                     break;
                 case AddresType.Tag:
-                    size = (byte)0x08;
+                    addressBits = (byte)0x08;
                     command[2] = Addres.SegmentAddres;
                     command[3] = 0;                 
                     dataOffset = 4;
                     break;
                 case AddresType.BroadcastGroup:
-                    size = (byte)0x10;
+                    addressBits = (byte)0x10;
                     command[2] = Addres.SegmentAddres;                
                     command[3] = 0x80; 
                     dataOffset = 4;
                     break;
                 case AddresType.NeuronID:
-                    size = (byte)0x18;
+                    addressBits = (byte)0x18;
                     // Only mode 2 keeps the real segment in an ID-addressed header; other modes
                     // send 0.
                     command[2] = (mode == 2) ? Addres.SegmentAddres : (byte)0;
@@ -93,8 +93,8 @@ namespace BaseLonPackets.Packets
                     return false;
             }
            
-            // The size bits are ORed in, so bits already in command[1] stay.
-            command[1] |= size;
+            // The address bits are ORed in, so bits already in command[1] stay.
+            command[1] |= addressBits;
             return true;
         }
 
