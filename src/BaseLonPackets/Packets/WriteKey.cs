@@ -29,12 +29,12 @@ namespace BaseLonPackets.Packets
             data[3] = (byte)key.Length;            
             data[4] = 0x00;
 
-            byte[] did = addres.GetPID();
+            byte[] pid = addres.GetPID();
             // Если устройство "учебное"
-            if (did[0] == 0x91 && did[5] == 0xDA)
+            if (pid[0] == 0x91 && pid[5] == 0xDA)
             {
-                data[1] = did[3];
-                data[2] = did[4];
+                data[1] = pid[3];
+                data[2] = pid[4];
             }
 
             Array.Copy(key, 0, data, 5, key.Length);
