@@ -99,10 +99,10 @@ namespace BaseLonPackets
                 // everything from byte 5 on.
                 if (array[1] == 9)
                 {
-                    var code = array[startValue++] + 1;
+                    var payloadLength = array[startValue++] + 1;
 
-                    data = new byte[code];
-                    Array.Copy(array, startValue, data, 0, code);
+                    data = new byte[payloadLength];
+                    Array.Copy(array, startValue, data, 0, payloadLength);
                 }
                 else
                 {
