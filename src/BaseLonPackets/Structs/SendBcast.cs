@@ -112,7 +112,7 @@ namespace BaseLonPackets.Structs
       }
     }
 
-    public SendBcast() : base(DataMapType._12, rowSize, tableOffset, rows)
+    public SendBcast() : base(DataMapType.AddressTableEntry, rowSize, tableOffset, rows)
     {
       SetColumn(0, 1, 0, 0, 0);
       // Backlog uses the low 6 bits of byte 1, and Rsvd0 and Domain take bits 6 and 7 of the same

@@ -111,7 +111,7 @@ namespace BaseLonPackets.Structs
       }
     }
 
-    public SendGroup() : base(DataMapType._12, rowSize, tableOffset, rows)
+    public SendGroup() : base(DataMapType.AddressTableEntry, rowSize, tableOffset, rows)
     {
       // Byte 0 holds the group size in its low 7 bits and the type in bit 7.
       SetColumn(0, 0, 7, 0, 0);

@@ -100,7 +100,7 @@ namespace BaseLonPackets.Structs
       }
     }
 
-    public SendSnode() : base(DataMapType._12, rowSize, tableOffset, rows)
+    public SendSnode() : base(DataMapType.AddressTableEntry, rowSize, tableOffset, rows)
     {
       SetColumn(0, 1, 0, 0, 0);
       // Byte 1 holds the node in its low 7 bits and the domain in bit 7, so node values go up to

@@ -5,6 +5,6 @@ namespace Core.Programmers
     /// </summary>
     public enum DataMapType
     {
-        _12 = 12
+        AddressTableEntry = 12
     }
 }
