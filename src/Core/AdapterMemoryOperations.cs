@@ -31,11 +31,11 @@ namespace Core
         /// <summary>
         /// A record of the segment controller's node table, read from its RAM.
         /// </summary>
-        Query = MainIntRAM,
+        NodeTableRecord = MainIntRAM,
 
         /// <summary>
         /// The first byte of that table: the controller's identity byte.
         /// </summary>
-        Align4 = MainIntRAM
+        ControllerIdentity = MainIntRAM
     }
 }
