@@ -347,14 +347,14 @@ namespace BaseLonPackets
 
                     setCommand = new SetCommand(addres, (byte)command, data, IsCryptoEnable);
 
-                    var inStream = setCommand.GetData();
+                    var packetData = setCommand.GetData();
                     switch (setCommand.TypeService)
                     {
                         // Acknowledged and unacknowledged services only need the frame written,
                         // with no reply to wait for; any other service type returns null.
                         case ServiceType.ACKN:
                         case ServiceType.UNACKD:
-                            if (port.Write(inStream))
+                            if (port.Write(packetData))
                             {
                                 return new Message(new byte[0]);
                             }
