@@ -131,8 +131,8 @@ namespace BaseLonPackets
             }
 
             // Gets the connected adapter's NID, or null when it cannot be read.
-            byte[] an = GetAdapterNid().Return(n => n.GetNID(), null);
-            if (an == null)
+            byte[] adapterNid = GetAdapterNid().Return(n => n.GetNID(), null);
+            if (adapterNid == null)
             {
                 port.Close();
                 throw new OpenAdapterException(PortName);
@@ -140,7 +140,7 @@ namespace BaseLonPackets
 
             // A stored NID that differs from the live adapter means a different adapter is now on
             // this port.
-            if (address.GetNID() != null && !ArraysEqual(an, address.GetNID()))
+            if (address.GetNID() != null && !ArraysEqual(adapterNid, address.GetNID()))
             {
                 throw new ReplaceAdapterException(PortName);
             }
