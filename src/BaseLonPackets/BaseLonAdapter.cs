@@ -842,10 +842,10 @@ namespace BaseLonPackets
             private bool UpdateDomain(IAddres destinationAddress, int index, IAddres newAddress)
             {
                 // The current LON key goes with the update only while encryption is on.
-                var data = new UpdateDomain(destinationAddress, (byte)index, newAddress, IsCryptoEnable ? KeyLon : null);
+                var packet = new UpdateDomain(destinationAddress, (byte)index, newAddress, IsCryptoEnable ? KeyLon : null);
                 log.Debug($"The {destinationAddress} address of the {index} domain table has been changed to {newAddress}");
                 byte[] reply;
-                return SendQueryAndGetReply(data, out reply);
+                return SendQueryAndGetReply(packet, out reply);
             }
 
             public bool UpdateDomain(int index, IAddres newAddress)
