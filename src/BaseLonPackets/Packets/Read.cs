@@ -98,7 +98,7 @@ namespace BaseLonPackets.Packets
             if ((reply[0] & 0x80) == 0 || reply.Length < 9 || reply[1] != 0x09)
                 return false;
             // Проверить адрес (контрольная информация)
-            int j;
+            int echoedSize;
             // The reply must echo the three address bytes at offsets 5 to 7.
             for (int i = 0; i < 3; i++)
             {
@@ -106,8 +106,8 @@ namespace BaseLonPackets.Packets
                     return false;
             }
             // Byte 8 holds the echoed length minus one, matching how it was sent.
-            j = (int)reply[8] + 1;
-            if (size != j)
+            echoedSize = (int)reply[8] + 1;
+            if (size != echoedSize)
                 return false;
 
             return true;
