@@ -261,7 +261,7 @@ namespace BaseLonPackets
             for (int j = 0; j < 4; j++)
             {
                 byte[] inStream = port.SendQueryAndGetReply(read.GetData(), 0);
-                if (((IRequest)read).IsReply(inStream))
+                if (read.IsReply(inStream))
                 {
                     inStream = port.SendQueryAndGetReply(cmd.GetData(), 0);
                     if (((IRequest)cmd).IsReply(inStream))
@@ -328,7 +328,7 @@ namespace BaseLonPackets
             {
                 case 256:
                     // data[0] is used as the read offset.
-                    var readWB = new Read((int)data[0], size, MemType.AdapterRAM);
+                    var readWB = new Read(data[0], size, MemType.AdapterRAM);
                     return new Message(port.ReadFromRS(readWB.GetData()), true);
                 case 512:
                     var writeWB = new Write(data, data.Length, size, MemType.AdapterRAM);

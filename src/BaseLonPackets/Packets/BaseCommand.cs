@@ -72,7 +72,7 @@ namespace BaseLonPackets.Packets
 			switch (type)
 			{
 			case AddresType.SubnetNode:
-					addressBits = (byte)0;
+					addressBits = 0;
 					command[2] = this.Addres.SegmentAddres;
 					command[3] = this.Addres.NodeAddres;
 					dataOffset = 4;

@@ -95,11 +95,11 @@ namespace BaseLonPackets.Packets
             Array.Copy(reply, offset, did, 0, 6);
 
             
-            int subnet = (int)reply[6 + offset];
+            int subnet = reply[6 + offset];
             // The top bit of the node byte is masked off, leaving node numbers 0 to 127.
-            int node = (int)(reply[7 + offset] & 0x7f);
+            int node = reply[7 + offset] & 0x7f;
 
-            int length = (int)reply[8 + offset];
+            int length = reply[8 + offset];
 
             byte[] key = new byte[6];
             Array.Copy(reply, 9 + offset, key, 0, 6);

@@ -106,7 +106,7 @@ namespace BaseLonPackets.Packets
                     return false;
             }
             // Byte 8 holds the echoed length minus one, matching how it was sent.
-            echoedSize = (int)reply[8] + 1;
+            echoedSize = reply[8] + 1;
             if (size != echoedSize)
                 return false;
 

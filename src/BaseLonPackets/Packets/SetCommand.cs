@@ -60,7 +60,7 @@ namespace BaseLonPackets.Packets
             // member throws.
             messageCode = (MessageCode)Enum.Parse(typeof(MessageCode), cmd.ToString());
             // Codes in this list wait for a reply; all others are sent acknowledged only.
-            if ((cmd & (byte)0xF0) == 0x60 || (cmd & (byte)0xF0) == 0x70 ||   //==================
+            if ((cmd & 0xF0) == 0x60 || (cmd & 0xF0) == 0x70 ||               //==================
                 cmd == 0x15 || cmd == 0x11 ||                                //ListenOnOff Update_Group
                 cmd == 0x20 || cmd == 0x21 || cmd == 0x22 || cmd == 0x23||   //==================
                 cmd == 0x02 || cmd == 0x03 || cmd == 0x0c || cmd == 0x1f ||     //Echo Request Wink Unbind QueryStatus

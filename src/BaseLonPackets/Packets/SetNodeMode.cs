@@ -62,25 +62,25 @@ namespace BaseLonPackets.Packets
             switch (type)
             {
                 case AddresType.SubnetNode:
-                    addressBits =(byte)0x00;
+                    addressBits = 0x00;
                     command[2] = Addres.SegmentAddres;                                        
                     command[3] = Addres.NodeAddres;
                     dataOffset = 4;
                     break;
                 case AddresType.Tag:
-                    addressBits = (byte)0x08;
+                    addressBits = 0x08;
                     command[2] = Addres.SegmentAddres;
                     command[3] = 0;                 
                     dataOffset = 4;
                     break;
                 case AddresType.BroadcastGroup:
-                    addressBits = (byte)0x10;
+                    addressBits = 0x10;
                     command[2] = Addres.SegmentAddres;                
                     command[3] = 0x80; 
                     dataOffset = 4;
                     break;
                 case AddresType.NeuronID:
-                    addressBits = (byte)0x18;
+                    addressBits = 0x18;
                     // Only mode 2 keeps the real segment in an ID-addressed header; other modes
                     // send 0.
                     command[2] = (mode == 2) ? Addres.SegmentAddres : (byte)0;
