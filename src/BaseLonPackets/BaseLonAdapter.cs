@@ -264,8 +264,7 @@ namespace BaseLonPackets
             byte[] reply;
             if (SendQueryAndGetReply(packet, out reply))
             {
-                var array = reply;
-                return new Message(array);
+                return new Message(reply);
             }
             else return default(BaseMessage);
         }
@@ -764,9 +763,7 @@ namespace BaseLonPackets
             BaseCommand packet = new UpdateAddress(destinationAddress, (byte)index, (byte)address, IsCryptoEnable);
 
             byte[] reply;
-            var res = SendQueryAndGetReply(packet, out reply);
-
-            return res;
+            return SendQueryAndGetReply(packet, out reply);
         }
 
         /// <summary>
