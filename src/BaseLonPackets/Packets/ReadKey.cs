@@ -13,7 +13,7 @@ namespace BaseLonPackets.Packets
             command = new byte[3];
             command[0] = 0x4F;
             command[1] = 0xE0;
-            command[2] = 32;
+            command[2] = size;
 
         }
 
@@ -22,7 +22,7 @@ namespace BaseLonPackets.Packets
             if (Addres == null)
             {
                 // A local key read must return exactly 32 bytes.
-                if (reply == null || reply.Length != 32)
+                if (reply == null || reply.Length != size)
                     return false;
             }
             else
