@@ -327,7 +327,7 @@ namespace BaseLonPackets
             switch (command)
             {
                 case 256:
-                    // data[0] is used as the read offset.
+                    // data[0] is the number of bytes to read, and size is used as the read offset.
                     var readWB = new Read(data[0], size, MemType.AdapterRAM);
                     return new Message(port.ReadFromRS(readWB.GetData()), true);
                 case 512:
