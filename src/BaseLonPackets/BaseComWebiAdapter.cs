@@ -610,21 +610,21 @@ namespace BaseLonPackets
                     timer.Stop();
                     try
                     {
-                        byte[] nid = port.ReadNID();
+                        byte[] announcement = port.ReadNID();
                         // Only 19-byte frames are parsed: bytes 5 to 10 are the Neuron ID and
                         // bytes 11 to 18 are the program ID.
-                        if (nid != null && nid.Length == 19)
+                        if (announcement != null && announcement.Length == 19)
                         {
                             byte[] neuronId = new byte[6];
                             for (int i = 0; i < 6; i++)
                             {
-                                neuronId[i] = nid[i + 5];
+                                neuronId[i] = announcement[i + 5];
                             }
 
                             byte[] programId = new byte[8];
                             for (int i = 0; i < 8; i++)
                             {
-                                programId[i] = nid[i + 11];
+                                programId[i] = announcement[i + 11];
                             }
 
                             // For example, Neuron ID bytes 01 02 0A FF 00 10 give
