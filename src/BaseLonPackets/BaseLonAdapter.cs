@@ -848,9 +848,9 @@ namespace BaseLonPackets
             public bool UpdateDomain(int index, IAddres newAddress)
             {
                 log.Debug($"new UpdateDomain index {index} address {newAddress}");
-                var array = new UpdateDomain((byte)index, newAddress, newAddress.GetCryptoKey()).GetData();
-                log.Debug($"WriteToPort {array}");
-                if (!WriteToPort(array, defaultInterval)) return false;
+                var packetData = new UpdateDomain((byte)index, newAddress, newAddress.GetCryptoKey()).GetData();
+                log.Debug($"WriteToPort {packetData}");
+                if (!WriteToPort(packetData, defaultInterval)) return false;
 
                 Thread.Sleep(defaultInterval);
 
