@@ -35,7 +35,7 @@ namespace BaseLonPackets
         protected volatile bool stop;
 
         /// <summary>
-        /// timer for reset
+        /// timer that polls for service-pin announcements
         /// </summary>
         protected System.Timers.Timer timer;
 
