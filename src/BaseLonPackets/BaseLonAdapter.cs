@@ -217,7 +217,7 @@ namespace BaseLonPackets
             {
                 return new Message(reply);
             }
-            else return null;;
+            else return null;
         }
 
         /// <summary>
