@@ -131,8 +131,8 @@ namespace BaseLonPackets
             }
 
             // Gets the connected adapter's NID, or null when it cannot be read.
-            byte[] an = GetAdapterNid().Return(n => n.GetNID(), null);
-            if (an == null)
+            byte[] adapterNid = GetAdapterNid().Return(n => n.GetNID(), null);
+            if (adapterNid == null)
             {
                 port.Close();
                 throw new OpenAdapterException(PortName);
@@ -140,7 +140,7 @@ namespace BaseLonPackets
 
             // A stored NID that differs from the live adapter means a different adapter is now on
             // this port.
-            if (address.GetNID() != null && !ArraysEqual(an, address.GetNID()))
+            if (address.GetNID() != null && !ArraysEqual(adapterNid, address.GetNID()))
             {
                 throw new ReplaceAdapterException(PortName);
             }
@@ -261,7 +261,7 @@ namespace BaseLonPackets
             for (int j = 0; j < 4; j++)
             {
                 byte[] inStream = port.SendQueryAndGetReply(read.GetData(), 0);
-                if (((IRequest)read).IsReply(inStream))
+                if (read.IsReply(inStream))
                 {
                     inStream = port.SendQueryAndGetReply(cmd.GetData(), 0);
                     if (((IRequest)cmd).IsReply(inStream))
@@ -327,8 +327,8 @@ namespace BaseLonPackets
             switch (command)
             {
                 case 256:
-                    // data[0] is used as the read offset.
-                    var readWB = new Read((int)data[0], size, MemType.AdapterRAM);
+                    // data[0] is the number of bytes to read, and size is used as the read offset.
+                    var readWB = new Read(data[0], size, MemType.AdapterRAM);
                     return new Message(port.ReadFromRS(readWB.GetData()), true);
                 case 512:
                     var writeWB = new Write(data, data.Length, size, MemType.AdapterRAM);
@@ -347,14 +347,14 @@ namespace BaseLonPackets
 
                     setCommand = new SetCommand(addres, (byte)command, data, IsCryptoEnable);
 
-                    var inStream = setCommand.GetData();
+                    var packetData = setCommand.GetData();
                     switch (setCommand.TypeService)
                     {
                         // Acknowledged and unacknowledged services only need the frame written,
                         // with no reply to wait for; any other service type returns null.
                         case ServiceType.ACKN:
                         case ServiceType.UNACKD:
-                            if (port.Write(inStream))
+                            if (port.Write(packetData))
                             {
                                 return new Message(new byte[0]);
                             }
@@ -610,31 +610,31 @@ namespace BaseLonPackets
                     timer.Stop();
                     try
                     {
-                        byte[] nid = port.ReadNID();
-                        // Only 19-byte frames are parsed: bytes 5 to 10 are the domain ID and
-                        // bytes 11 to 18 are the subnet and node.
-                        if (nid != null && nid.Length == 19)
+                        byte[] announcement = port.ReadNID();
+                        // Only 19-byte frames are parsed: bytes 5 to 10 are the Neuron ID and
+                        // bytes 11 to 18 are the program ID.
+                        if (announcement != null && announcement.Length == 19)
                         {
-                            byte[] domainId = new byte[6];
+                            byte[] neuronId = new byte[6];
                             for (int i = 0; i < 6; i++)
                             {
-                                domainId[i] = nid[i + 5];
+                                neuronId[i] = announcement[i + 5];
                             }
 
-                            byte[] subnetNode = new byte[8];
+                            byte[] programId = new byte[8];
                             for (int i = 0; i < 8; i++)
                             {
-                                subnetNode[i] = nid[i + 11];
+                                programId[i] = announcement[i + 11];
                             }
 
-                            // For example, domain bytes 01 02 0A FF 00 10 give
+                            // For example, Neuron ID bytes 01 02 0A FF 00 10 give
                             // "01:02:0A:FF:00:10".
                             var deviceNid = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}",
-                                domainId[0], domainId[1], domainId[2], domainId[3], domainId[4], domainId[5]);
+                                neuronId[0], neuronId[1], neuronId[2], neuronId[3], neuronId[4], neuronId[5]);
 
                             // Any exception, including one thrown by a handler, is swallowed so
                             // that polling goes on.
-                            OnFindDevice(deviceNid, domainId, subnetNode);
+                            OnFindDevice(deviceNid, neuronId, programId);
                         }
                     }
                     catch (Exception)

@@ -35,7 +35,7 @@ namespace BaseLonPackets
         protected volatile bool stop;
 
         /// <summary>
-        /// timer for reset
+        /// timer that polls for service-pin announcements
         /// </summary>
         protected System.Timers.Timer timer;
 
@@ -217,7 +217,7 @@ namespace BaseLonPackets
             {
                 return new Message(reply);
             }
-            else return null;;
+            else return null;
         }
 
         /// <summary>
@@ -264,8 +264,7 @@ namespace BaseLonPackets
             byte[] reply;
             if (SendQueryAndGetReply(packet, out reply))
             {
-                var array = reply;
-                return new Message(array);
+                return new Message(reply);
             }
             else return default(BaseMessage);
         }
@@ -764,9 +763,7 @@ namespace BaseLonPackets
             BaseCommand packet = new UpdateAddress(destinationAddress, (byte)index, (byte)address, IsCryptoEnable);
 
             byte[] reply;
-            var res = SendQueryAndGetReply(packet, out reply);
-
-            return res;
+            return SendQueryAndGetReply(packet, out reply);
         }
 
         /// <summary>
@@ -842,18 +839,18 @@ namespace BaseLonPackets
             private bool UpdateDomain(IAddres destinationAddress, int index, IAddres newAddress)
             {
                 // The current LON key goes with the update only while encryption is on.
-                var data = new UpdateDomain(destinationAddress, (byte)index, newAddress, IsCryptoEnable ? KeyLon : null);
+                var packet = new UpdateDomain(destinationAddress, (byte)index, newAddress, IsCryptoEnable ? KeyLon : null);
                 log.Debug($"The {destinationAddress} address of the {index} domain table has been changed to {newAddress}");
                 byte[] reply;
-                return SendQueryAndGetReply(data, out reply);
+                return SendQueryAndGetReply(packet, out reply);
             }
 
             public bool UpdateDomain(int index, IAddres newAddress)
             {
                 log.Debug($"new UpdateDomain index {index} address {newAddress}");
-                var array = new UpdateDomain((byte)index, newAddress, newAddress.GetCryptoKey()).GetData();
-                log.Debug($"WriteToPort {array}");
-                if (!WriteToPort(array, defaultInterval)) return false;
+                var packetData = new UpdateDomain((byte)index, newAddress, newAddress.GetCryptoKey()).GetData();
+                log.Debug($"WriteToPort {packetData}");
+                if (!WriteToPort(packetData, defaultInterval)) return false;
 
                 Thread.Sleep(defaultInterval);
 
