@@ -116,7 +116,7 @@ namespace BaseLonPackets
 			var readOffset = address.NodeAddres * recordSize;
 			var ksgAddress = GetKsgAddress(address);
 			var useSize = recordSize;
-			var message = adapter.Read(ksgAddress, useSize, readOffset, AdapterMemoryOperations.NodeTableRecord);
+			var message = adapter.Read(ksgAddress, useSize, readOffset, AdapterMemoryOperations.MainIntRAM);
 			if (message?.Data == null || message.Data.Length != useSize)
 			{
 				// A short or missing reply throws instead of reporting offline, so read failures
@@ -149,7 +149,7 @@ namespace BaseLonPackets
 
 		private DeviceDescription GetSegmentControllerDescription(IAddres ksgAddress)
         {
-            var reply = adapter.Read(ksgAddress, 1, 0, AdapterMemoryOperations.ControllerIdentity);
+            var reply = adapter.Read(ksgAddress, 1, 0, AdapterMemoryOperations.MainIntRAM);
 			var data = reply?.Data;
 			if (data == null || data.Length != 1)
 			{
