@@ -155,11 +155,11 @@ namespace BaseLonPackets
 			{
 				return null;
 			}
-			// The first byte packs the base type in its top 3 bits and the subtype in its low 5
+			// The first byte packs the subtype in its top 3 bits and the device type in its low 5
 			// bits.
-			var subType = data[0] & 0x1F;
-	        var baseType = (data[0] >> 5) & 0x07;
-	        return new DeviceDescription(subType, baseType);
+			var type = data[0] & 0x1F;
+	        var subType = (data[0] >> 5) & 0x07;
+	        return new DeviceDescription(type, subType);
         }
 
         /// <summary>

@@ -18,8 +18,8 @@ namespace Core.DeviceTypes
 
         /// <summary>
         /// The description of a controller from its identity byte, split the way the segment
-        /// controller's RAM is read: bits 0-4 (named subType there) are the device type and bits 5-7
-        /// (named baseType there) the subtype within it, the layout the HEX identity records use.
+        /// controller's RAM is read: bits 0-4 are the device type and bits 5-7 the subtype within
+        /// it, the layout the HEX identity records use.
         /// </summary>
         public DeviceDescription(int type, int subType)
         {
