@@ -123,7 +123,7 @@ namespace Telvanor.WraperOpenLDV
 
                 var item = new TQueueData();
                 item.m_uLength = (ushort)(buffer[1] + 2);
-                item.m_pData = Module1.lp(item.m_uLength);
+                item.m_pData = UnmanagedMemory.lp(item.m_uLength);
                 Buffer.MemoryCopy(buffer, item.m_pData, item.m_uLength, item.m_uLength);
                 lock (m_qUplink)
                 {
@@ -138,7 +138,7 @@ namespace Telvanor.WraperOpenLDV
 
         private static unsafe void FreeQueueData(TQueueData item)
         {
-            Module1.free(item.m_pData);
+            UnmanagedMemory.free(item.m_pData);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Telvanor.WraperOpenLDV
         {
             unsafe
             {
-                return (IntPtr)Module1.ep;
+                return (IntPtr)UnmanagedMemory.ep;
             }
         }
 

@@ -2,7 +2,7 @@ namespace Telvanor.WraperOpenLDV
 {
     /// <summary>
     /// A node of the lists of messages kept for waiting callers (responses and completion
-    /// events). Allocated with <see cref="Module1.lp"/> and released with <see cref="Module1.free"/>.
+    /// events). Allocated with <see cref="UnmanagedMemory.lp"/> and released with <see cref="UnmanagedMemory.free"/>.
     /// </summary>
     public unsafe struct msgListStruct
     {

@@ -6,7 +6,7 @@ namespace Telvanor.WraperOpenLDV
     /// <summary>
     /// Unmanaged memory for the message buffers and lists.
     /// </summary>
-    public static unsafe class Module1
+    public static unsafe class UnmanagedMemory
     {
         /// <summary>
         /// Entry of the local node; the wrapper holds none, so it stays null.
