@@ -37,7 +37,7 @@ namespace Telvanor.WraperOpenLDV
             
             // The buffer is zeroed by hand below, because the allocation is not assumed to be
             // cleared.
-            this.data = (byte*)UnmanagedMemory.lp((uint)size);
+            this.data = (byte*)UnmanagedMemory.Alloc((uint)size);
 
             for (int i = 0; i < size; ++i)
             {

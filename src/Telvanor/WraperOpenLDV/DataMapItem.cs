@@ -19,7 +19,7 @@ namespace Telvanor.WraperOpenLDV
             int len = size;
             // Exactly size bytes are allocated and copied, so value must hold at least size
             // elements or the copy throws.
-            data = (byte*)UnmanagedMemory.lp((uint)len);
+            data = (byte*)UnmanagedMemory.Alloc((uint)len);
 
             for (int i = 0; i < len; ++i)
             {
@@ -41,7 +41,7 @@ namespace Telvanor.WraperOpenLDV
             
             // Four bytes are always allocated whatever size is passed; a size above 4 describes
             // more bytes than data holds.
-            data = (byte*)UnmanagedMemory.lp(4u);
+            data = (byte*)UnmanagedMemory.Alloc(4u);
             // Little-endian order: 0x01020304 is stored as 04 03 02 01.
             data[0] = (byte)((value));
             data[1] = (byte)((value) >> 8);
@@ -61,7 +61,7 @@ namespace Telvanor.WraperOpenLDV
             // One byte is fixed at 8 bits.
             this.size = 8;
             // только 1 это на всякий случай больше байт не ставим
-            data = (byte*)UnmanagedMemory.lp(1u);
+            data = (byte*)UnmanagedMemory.Alloc(1u);
             data[0] = value;
         }
 
@@ -79,7 +79,7 @@ namespace Telvanor.WraperOpenLDV
             this.size = size;  //  это размер данных в битах - ,
                                // поэтому данные <= 8 бит
 
-            data = (byte*)UnmanagedMemory.lp(1u);
+            data = (byte*)UnmanagedMemory.Alloc(1u);
             data[0] = value;
         }
 
@@ -91,7 +91,7 @@ namespace Telvanor.WraperOpenLDV
             this.offset = offset;
             //  размер звполняем только битами для однго бита булево
             size = 1;
-            data = (byte*)UnmanagedMemory.lp(1u);
+            data = (byte*)UnmanagedMemory.Alloc(1u);
             // Only the lowest bit carries the value, so true is stored as 1.
             data[0] = (byte)(value ? 1 : 0);
         }
@@ -128,7 +128,7 @@ namespace Telvanor.WraperOpenLDV
         int size;
 
         /// <summary>
-        /// Unmanaged memory from UnmanagedMemory.lp; nothing in this class frees it.
+        /// Unmanaged memory from UnmanagedMemory.Alloc; nothing in this class frees it.
         /// </summary>
         unsafe byte* data;
 

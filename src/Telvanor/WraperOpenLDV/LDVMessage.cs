@@ -13,7 +13,7 @@ namespace Telvanor.WraperOpenLDV
 			this.data = data;
 			this.length = size;
 			this.offset = offset;
-			this.buff = (sbyte*)UnmanagedMemory.lp((uint)Math.Max(size, 1));
+			this.buff = (sbyte*)UnmanagedMemory.Alloc((uint)Math.Max(size, 1));
 			for (int i = 0; i < size; i++)
 			{
 				this.buff[i] = (sbyte)data[i];

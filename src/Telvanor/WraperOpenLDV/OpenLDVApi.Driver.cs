@@ -123,7 +123,7 @@ namespace Telvanor.WraperOpenLDV
 
                 var item = new TQueueData();
                 item.m_uLength = (ushort)(buffer[1] + 2);
-                item.m_pData = UnmanagedMemory.lp(item.m_uLength);
+                item.m_pData = UnmanagedMemory.Alloc(item.m_uLength);
                 Buffer.MemoryCopy(buffer, item.m_pData, item.m_uLength, item.m_uLength);
                 lock (m_qUplink)
                 {

@@ -33,9 +33,9 @@ namespace Telvanor.WraperOpenLDV
         protected unsafe OpenLDVni(OpenLDVapi oLdv)
         {
             m_oLdv = oLdv;
-            m_msgIn = (ExpAppBuffer*)UnmanagedMemory.lp(257u);
-            m_msgOut = (ExpAppBuffer*)UnmanagedMemory.lp(257u);
-            m_bRequestPriority = (bool*)UnmanagedMemory.lp(1u);
+            m_msgIn = (ExpAppBuffer*)UnmanagedMemory.Alloc(257u);
+            m_msgOut = (ExpAppBuffer*)UnmanagedMemory.Alloc(257u);
+            m_bRequestPriority = (bool*)UnmanagedMemory.Alloc(1u);
             *m_bRequestPriority = false;
             // The driver's uplink reader, when it runs, wakes the pump.
             m_oLdv.RegisterEvent(m_hEvent);
@@ -250,7 +250,7 @@ namespace Telvanor.WraperOpenLDV
 
         private unsafe void AddResponse(ExpAppBuffer* msg)
         {
-            var item = (msgListStruct*)UnmanagedMemory.lp((uint)sizeof(msgListStruct));
+            var item = (msgListStruct*)UnmanagedMemory.Alloc((uint)sizeof(msgListStruct));
             item->next = null;
             item->msg = *msg;
             lock (m_listLock)

@@ -16,7 +16,7 @@ namespace Telvanor.WraperOpenLDV
         /// <summary>
         /// Allocates size bytes; the memory is not cleared.
         /// </summary>
-        public static void* lp(uint size)
+        public static void* Alloc(uint size)
         {
             return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
         }

@@ -2,7 +2,7 @@ namespace Telvanor.WraperOpenLDV
 {
     /// <summary>
     /// A node of the lists of messages kept for waiting callers (responses and completion
-    /// events). Allocated with <see cref="UnmanagedMemory.lp"/> and released with <see cref="UnmanagedMemory.free"/>.
+    /// events). Allocated with <see cref="UnmanagedMemory.Alloc"/> and released with <see cref="UnmanagedMemory.free"/>.
     /// </summary>
     public unsafe struct msgListStruct
     {
