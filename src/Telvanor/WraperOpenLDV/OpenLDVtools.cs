@@ -43,7 +43,7 @@ namespace Telvanor.WraperOpenLDV
         {
             unsafe
             {
-                return (IntPtr)UnmanagedMemory.ep;
+                return (IntPtr)UnmanagedMemory.LocalNode;
             }
         }
 

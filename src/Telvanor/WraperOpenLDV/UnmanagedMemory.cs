@@ -11,7 +11,7 @@ namespace Telvanor.WraperOpenLDV
         /// <summary>
         /// Entry of the local node; the wrapper holds none, so it stays null.
         /// </summary>
-        public static void* ep;
+        public static void* LocalNode;
 
         /// <summary>
         /// Allocates size bytes; the memory is not cleared.
