@@ -31,7 +31,7 @@ namespace Telvanor.Libs
         /// <summary>
         /// Остановка потока, освобождение памяти
         /// </summary>
-        private void ls()
+        private void ReleaseThread()
         {
             //При обработке сообщение check
             if (State == 4)
@@ -218,7 +218,7 @@ namespace Telvanor.Libs
         {
             if (A_0)
             {
-                ls();
+                ReleaseThread();
             }
         }
 
