@@ -87,7 +87,7 @@ namespace Telvanor.WraperOpenLDV
         public unsafe OpenLDVapi()
         {
             bool flag;
-            // -1 marks no open session; IsOpen and lt test for a value of zero or more.
+            // -1 marks no open session; IsOpen and ReleaseSession test for a value of zero or more.
             this.OpenLdvHandle = -1;
             this.m_bEncryptionOk = false;
             this.m_hWnd = null;
@@ -110,7 +110,7 @@ namespace Telvanor.WraperOpenLDV
             }
         }
 
-        private void lt()
+        private void ReleaseSession()
         {
             if (this.OpenLdvHandle >= 0)
             {
@@ -222,7 +222,7 @@ namespace Telvanor.WraperOpenLDV
             {
                 try
                 {
-                    this.lt();
+                    this.ReleaseSession();
                 }
                 finally
                 {
