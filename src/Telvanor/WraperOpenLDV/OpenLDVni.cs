@@ -149,7 +149,7 @@ namespace Telvanor.WraperOpenLDV
         /// <summary>
         /// Освобождение ресурсов используемых объектом
         /// </summary>
-        private unsafe void lu()
+        private unsafe void ReleaseBuffers()
         {
             // Lists are freed and the thread stopped before the buffers are deleted, so the worker
             // cannot touch freed memory.
@@ -413,7 +413,7 @@ namespace Telvanor.WraperOpenLDV
             {
                 try
                 {
-                    this.lu();
+                    this.ReleaseBuffers();
                 }
                 finally
                 {
