@@ -214,9 +214,9 @@ namespace Telvanor.Libs
             ((IRunnable)data).Run();
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 ReleaseThread();
             }

@@ -1497,11 +1497,11 @@ namespace Telvanor.WraperOpenLDV
         #region IDisposable Members
 
         [HandleProcessCorruptedStateExceptions()]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // ReleaseAdapter runs only on explicit disposal, and the base class is disposed even
             // if the release throws.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
