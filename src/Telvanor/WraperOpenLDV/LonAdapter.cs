@@ -213,8 +213,8 @@ namespace Telvanor.WraperOpenLDV
             // tag - первые 4 бита
             sbyte tag;
 
-            // Ack
-            bool bIsAck;
+            // Request
+            bool isRequest;
 
             // Тогр пакета
             byte iPackType;
@@ -224,9 +224,9 @@ namespace Telvanor.WraperOpenLDV
             // Выделим заголовок пакета от корела
             byte bNIDMsgHdr = *(((byte*)pMsgIn) + 2);
 
-            // Bits 5 and 6 of the header byte must both be set to count as an acknowledgement; a
-            // value with only one of them set is not treated as an ack.
-            bIsAck = ((bNIDMsgHdr & 0x60) == 0x60);
+            // Bits 5 and 6 of the header byte must both be set to count as a request; a
+            // value with only one of them set is not treated as one.
+            isRequest = ((bNIDMsgHdr & 0x60) == 0x60);
             // The tag is the low nibble of the header byte, so it is always in the range 0..15.
             tag = (sbyte)(bNIDMsgHdr & 0x0F);
 
@@ -258,7 +258,7 @@ namespace Telvanor.WraperOpenLDV
                     switch (ActionCode & 0xFF)
                     {
                         case LonFunctionCode.QUERY_NV_CONFIG:
-                            bResult = HandleQueryNvConfig(bIsAck, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleQueryNvConfig(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         // These codes, and the other empty cases below, fall through with bResult
@@ -269,11 +269,11 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.UPDATE_NV_CONFIG:
-                            bResult = HandleUpdateNvConfig(bIsAck, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleUpdateNvConfig(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.SET_NODE_MODE:
-                            bResult = HandleSetNodeMode(bIsAck, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleSetNodeMode(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.READ_MEMORY:
@@ -282,7 +282,7 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.WINK:
-                            bResult = HandleWink(bIsAck, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleWink(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.READ_SI:
@@ -290,7 +290,7 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.QUERY_SI:
-                            bResult = HandleQuerySI(bIsAck, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleQuerySI(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         // Если пришел пакет на Service-Pin.
