@@ -893,8 +893,7 @@ namespace Telvanor.WraperOpenLDV
             {
                 CheckDomain(addres);
 
-                LDVMessage response = new LDVMessage(data, size, 0);
-                return oTool.WriteNode(addres, command, response, isCryptoEnable);
+                return oTool.WriteNode(addres, command, new LDVMessage(data, size, 0), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1159,8 +1158,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                    LDVMessage response = new LDVMessage(data, size, offset);
-                    return oTool.WriteROM(addres, response, isCryptoEnable);
+                    return oTool.WriteROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             } 
             catch (UpdateDomainException)
             {
@@ -1174,8 +1172,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteExtROM(addres, response, isCryptoEnable);
+                return oTool.WriteExtROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1189,8 +1186,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfIntROM(addres, response, isCryptoEnable);
+                return oTool.WriteRfIntROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1204,8 +1200,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1219,8 +1214,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteExtRAM(addres, response, isCryptoEnable);
+                return oTool.WriteExtRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1234,8 +1228,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfIntRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRfIntRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1249,8 +1242,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfExtROM(addres, response, isCryptoEnable);
+                return oTool.WriteRfExtROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1264,8 +1256,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfExtRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRfExtRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
