@@ -162,15 +162,15 @@ namespace Telvanor.WraperOpenLDV
             {
                 // Freed with size 257, so m_msgIn and m_msgOut must have been allocated with that
                 // size.
-                UnmanagedMemory.delete((void*)m_msgIn, 257u);
+                UnmanagedMemory.delete(m_msgIn, 257u);
             }
             if (this.m_msgOut != null)
             {
-                UnmanagedMemory.delete((void*)m_msgOut, 257u);
+                UnmanagedMemory.delete(m_msgOut, 257u);
             }
             if (this.m_bRequestPriority != null)
             {
-                UnmanagedMemory.delete((void*)m_bRequestPriority, 1u);
+                UnmanagedMemory.delete(m_bRequestPriority, 1u);
             }
         }
 
@@ -327,7 +327,7 @@ namespace Telvanor.WraperOpenLDV
                     // The first field of each node is the next pointer; a null head leaves the
                     // list untouched.
                     ptr = *(msgListStruct**)this.m_pResponseList;
-                    UnmanagedMemory.free((void*)this.m_pResponseList);
+                    UnmanagedMemory.free(this.m_pResponseList);
                     this.m_pResponseList = ptr;
                 }
                 while (ptr != null);
@@ -346,7 +346,7 @@ namespace Telvanor.WraperOpenLDV
                 {
                     // Walks the pending list the same way as initResponseList, freeing each node.
                     m_pResponseList = *(msgListStruct**)this.m_pPendingList;
-                    UnmanagedMemory.free((void*)this.m_pPendingList);
+                    UnmanagedMemory.free(this.m_pPendingList);
                     this.m_pPendingList = m_pResponseList;
                 }
                 while (m_pResponseList != null);
