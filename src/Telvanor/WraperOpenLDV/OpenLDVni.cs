@@ -341,15 +341,15 @@ namespace Telvanor.WraperOpenLDV
         {
             if (this.m_pPendingList != null)
             {
-                msgListStruct* m_pResponseList;
+                msgListStruct* next;
                 do
                 {
                     // Walks the pending list the same way as initResponseList, freeing each node.
-                    m_pResponseList = *(msgListStruct**)this.m_pPendingList;
+                    next = *(msgListStruct**)this.m_pPendingList;
                     UnmanagedMemory.free(this.m_pPendingList);
-                    this.m_pPendingList = m_pResponseList;
+                    this.m_pPendingList = next;
                 }
-                while (m_pResponseList != null);
+                while (next != null);
             }
         }
 
