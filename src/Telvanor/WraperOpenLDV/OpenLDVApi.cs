@@ -209,7 +209,7 @@ namespace Telvanor.WraperOpenLDV
 
             if (openLdvHandle >= 0)
             {
-                flag = 0 == ldvx_register_window(openLdvHandle, hWnd, lTag);
+                flag = ldv.LdvRetVal.LDV_OK == ldvx_register_window(openLdvHandle, hWnd, lTag);
             }
 
             return flag;

@@ -252,7 +252,7 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Не смог успешно открыть порт !!
-            if (this.m_oLdv.Open(pDeviceName) != 0)
+            if (this.m_oLdv.Open(pDeviceName) != ldv.LdvRetVal.LDV_OK)
             {
                 nICode = NICode.NiFAILED_OPEN;
             }
@@ -367,7 +367,7 @@ namespace Telvanor.WraperOpenLDV
             DateTime timeOut = startTime.AddSeconds(5);
 
             short opCode = this.m_oLdv.Write(pMsg, Len);
-            if (opCode != 0)
+            if (opCode != ldv.LdvRetVal.LDV_OK)
             {
                 do
                 {
@@ -393,7 +393,7 @@ namespace Telvanor.WraperOpenLDV
                     // попробуем снова
                     opCode = this.m_oLdv.Write(pMsg, Len);
                 }
-                while (opCode != 0);
+                while (opCode != ldv.LdvRetVal.LDV_OK);
             }
             return methodResult;
         }
