@@ -140,10 +140,10 @@ namespace Telvanor.WraperOpenLDV
             // Monitor is taken on this, serialising ldv_write calls across threads; an exception
             // in ldv_write would leave the lock held.
             Monitor.Enter(this);
-            short flag = ldv_write(this.OpenLdvHandle, pMsg, uLen);
+            short result = ldv_write(this.OpenLdvHandle, pMsg, uLen);
             Monitor.Exit(this);
 
-            return flag;
+            return result;
         }
 
         /// <summary>
