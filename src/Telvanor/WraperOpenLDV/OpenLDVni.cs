@@ -239,8 +239,8 @@ namespace Telvanor.WraperOpenLDV
 
         public virtual int NiInit(string pDeviceName)
         {
-            NICode nICode2;
-            NICode nICode = NICode.NiOK;
+            NICode readResult;
+            NICode result = NICode.NiOK;
 
             // Последовательный порт уже открыт.
             if (this.m_oLdv.IsOpen() == true)
@@ -254,7 +254,7 @@ namespace Telvanor.WraperOpenLDV
             // Не смог успешно открыть порт !!
             if (this.m_oLdv.Open(pDeviceName) != ldv.LdvRetVal.LDV_OK)
             {
-                nICode = NICode.NiFAILED_OPEN;
+                result = NICode.NiFAILED_OPEN;
             }
             else
             {
@@ -276,15 +276,15 @@ namespace Telvanor.WraperOpenLDV
                 {
                     // All queued input is drained until getMsg reports something other than OK or
                     // NI_800.
-                    nICode2 = this.getMsg(false, false);
+                    readResult = this.getMsg(false, false);
                 }
-                while (nICode2 == NICode.NiOK || nICode2 == NICode.NI_800);
+                while (readResult == NICode.NiOK || readResult == NICode.NI_800);
 
                 // The worker thread starts only after the session is open and drained.
                 base.Start();
             }
 
-            return (int)nICode;
+            return (int)result;
         }
 
         /// <summary>
