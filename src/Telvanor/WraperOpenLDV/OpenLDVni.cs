@@ -400,10 +400,10 @@ namespace Telvanor.WraperOpenLDV
 
         protected unsafe NICode putMsg()
         {
-            var mngObj = m_msgOut;
+            var msg = m_msgOut;
 
             // The 2 added to length covers the header in front of the payload.
-            return this.putMsg(mngObj, (short)(mngObj->length + 2));
+            return this.putMsg(msg, (short)(msg->length + 2));
         }
 
         [HandleProcessCorruptedStateExceptions]
