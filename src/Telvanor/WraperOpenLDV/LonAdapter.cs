@@ -596,9 +596,9 @@ namespace Telvanor.WraperOpenLDV
                 byte[] domain = WIA_resp.GetDomainId();
                 domain[0] = 0x1;
 
-                bool getAutoResult = UpdateDomain(0, new LonAddress(domain, 1, (int)WIA_resp.GetSubnetId(), (int)WIA_resp.GetNodeId()));
+                bool updated = UpdateDomain(0, new LonAddress(domain, 1, (int)WIA_resp.GetSubnetId(), (int)WIA_resp.GetNodeId()));
 
-                if (!getAutoResult)
+                if (!updated)
                 {
                     Close();
                     throw new UpdateDomainException();
@@ -667,9 +667,9 @@ namespace Telvanor.WraperOpenLDV
             // 500 ms wait.
             if (!IsEqualAddres(WIA_resp, addres))
             {
-                bool getAutoResult = UpdateDomain(0, addres);
+                bool updated = UpdateDomain(0, addres);
 
-                if (!getAutoResult)
+                if (!updated)
                 {
                     Close();
                     throw new UpdateDomainException();
