@@ -596,7 +596,7 @@ namespace Telvanor.WraperOpenLDV
                 byte[] domain = WIA_resp.GetDomainId();
                 domain[0] = 0x1;
 
-                bool updated = UpdateDomain(0, new LonAddress(domain, 1, (int)WIA_resp.GetSubnetId(), (int)WIA_resp.GetNodeId()));
+                bool updated = UpdateDomain(0, new LonAddress(domain, 1, WIA_resp.GetSubnetId(), WIA_resp.GetNodeId()));
 
                 if (!updated)
                 {
