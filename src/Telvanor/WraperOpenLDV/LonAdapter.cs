@@ -159,8 +159,7 @@ namespace Telvanor.WraperOpenLDV
         [return: MarshalAs(UnmanagedType.U1)]
         private bool UpdateDomain(IAddres destinationAddres, int index, IAddres newAddres)
         {
-            bool result = oTool.UpdateDomain(destinationAddres, (uint)index, newAddres, keyLON);
-            return result;
+            return oTool.UpdateDomain(destinationAddres, (uint)index, newAddres, keyLON);
         }
 
         public LonAdapter(OpenLDVapi oLdv)
