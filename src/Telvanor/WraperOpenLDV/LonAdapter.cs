@@ -337,18 +337,18 @@ namespace Telvanor.WraperOpenLDV
         {
             // The adapter's own domain at the given index is queried, and the call returns null
             // when no response comes back.
-            OutParam WIA_resp = oTool.QueryDomain(index, false);
+            OutParam domainEntry = oTool.QueryDomain(index, false);
 
-            if (WIA_resp != null)
+            if (domainEntry != null)
             {
                 // Если ключ есть, то домен не короткий, полюбому
-                if (WIA_resp.GetKey() != null)
+                if (domainEntry.GetKey() != null)
                 {
                     // keyLON is replaced by a fresh 6-byte copy of the key taken from the adapter.
                     keyLON = new byte[6];
-                    Array.Copy(WIA_resp.GetKey(), keyLON, 6);
+                    Array.Copy(domainEntry.GetKey(), keyLON, 6);
 
-                    return WIA_resp;
+                    return domainEntry;
                 }
             }
 
@@ -579,10 +579,10 @@ namespace Telvanor.WraperOpenLDV
             oTool = new OpenLDVtools(this);
 
             // Узнаем адрес для корела
-            OutParam WIA_resp = QueryDomain(0);
+            OutParam domainEntry = QueryDomain(0);
 
             // Ругаемся
-            if (WIA_resp == null)
+            if (domainEntry == null)
             {
                 // The port is closed before throwing, so a failed open leaves nothing held.
                 Close();
@@ -590,12 +590,12 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Обновляем адрес
-            if (WIA_resp.GetDomainIdLength() == 0)
+            if (domainEntry.GetDomainIdLength() == 0)
             {
-                byte[] domain = WIA_resp.GetDomainId();
+                byte[] domain = domainEntry.GetDomainId();
                 domain[0] = 0x1;
 
-                bool updated = UpdateDomain(0, new LonAddress(domain, 1, WIA_resp.GetSubnetId(), WIA_resp.GetNodeId()));
+                bool updated = UpdateDomain(0, new LonAddress(domain, 1, domainEntry.GetSubnetId(), domainEntry.GetNodeId()));
 
                 if (!updated)
                 {
@@ -603,22 +603,22 @@ namespace Telvanor.WraperOpenLDV
                     throw new UpdateDomainException();
                 }
 
-                byte node = (byte)WIA_resp.GetNodeId();
-                byte subnet = (byte)WIA_resp.GetSubnetId();
+                byte node = (byte)domainEntry.GetNodeId();
+                byte subnet = (byte)domainEntry.GetSubnetId();
 
                 addres = new LonAddress(domain, 1, subnet, node);
                 addres.SetCryptoKey(null);
             }
             else
             {
-                byte node = (byte)WIA_resp.GetNodeId();
-                byte subnet = (byte)WIA_resp.GetSubnetId();
+                byte node = (byte)domainEntry.GetNodeId();
+                byte subnet = (byte)domainEntry.GetSubnetId();
 
-                // WIA_resp->DomainIDLength   - // Длина ID
-                byte lenDomain = (byte)WIA_resp.GetDomainIdLength();
+                // domainEntry->DomainIDLength   - // Длина ID
+                byte lenDomain = (byte)domainEntry.GetDomainIdLength();
 
-                // WIA_resp->DomainId         - // Идентификатор домена
-                byte[] idDomain = WIA_resp.GetDomainId();
+                // domainEntry->DomainId         - // Идентификатор домена
+                byte[] idDomain = domainEntry.GetDomainId();
 
                 // A zero length cannot occur in this branch, since the case above already handles
                 // it; this check only guards that.
@@ -649,10 +649,10 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Узнаем адрес для корела
-            OutParam WIA_resp = QueryDomain(0);
+            OutParam domainEntry = QueryDomain(0);
 
             // Ругаемся
-            if (WIA_resp == null)
+            if (domainEntry == null)
             {
                 Close();
                 throw new QueryDomainException(name);
@@ -664,7 +664,7 @@ namespace Telvanor.WraperOpenLDV
 
             // The domain is rewritten only when it differs, which avoids an extra write and the
             // 500 ms wait.
-            if (!IsEqualAddres(WIA_resp, addres))
+            if (!IsEqualAddres(domainEntry, addres))
             {
                 bool updated = UpdateDomain(0, addres);
 
