@@ -86,22 +86,22 @@ namespace Telvanor.WraperOpenLDV
 
         public unsafe OpenLDVapi()
         {
-            bool flag;
+            bool created;
             // -1 marks no open session; IsOpen and ReleaseSession test for a value of zero or more.
             this.OpenLdvHandle = -1;
             this.m_bEncryptionOk = false;
             this.m_hWnd = null;
 
-            flag = false;
+            created = false;
             try
             {
                 this.m_qUplink = new Queue();
                 this.m_oEvents = new ArrayList();
-                flag = true;
+                created = true;
             }
             finally
             {
-                if (!flag)
+                if (!created)
                 {
                     // If creating the collections throws, the base is disposed so its event handle
                     // is not left open.
@@ -153,16 +153,16 @@ namespace Telvanor.WraperOpenLDV
         [return: MarshalAs(UnmanagedType.U1)]
         public bool RegisterEvent(AutoResetEvent Event)
         {
-            bool flag = false;
+            bool result = false;
 
             if (Event != null)
             {
                 this.m_oEvents.Add(Event);
-                flag = true;
+                result = true;
             }
 
 
-            return flag;
+            return result;
         }
 
         /// <summary>
@@ -172,15 +172,15 @@ namespace Telvanor.WraperOpenLDV
         [return: MarshalAs(UnmanagedType.U1)]
         public bool UnregisterEvent(AutoResetEvent Event)
         {
-            var flag = false;
+            var result = false;
 
             if (Event != null)
             {
-                flag = true;
+                result = true;
                 this.m_oEvents.Remove(Event);
             }
 
-            return flag;
+            return result;
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace Telvanor.WraperOpenLDV
         public unsafe bool RegisterWindow(void* hWnd, int lTag)
         {
             short openLdvHandle;
-            var flag = true;
+            var result = true;
 
             // The window and tag are stored even without an open session, and true is returned
             // then.
@@ -209,10 +209,10 @@ namespace Telvanor.WraperOpenLDV
 
             if (openLdvHandle >= 0)
             {
-                flag = ldv.LdvRetVal.LDV_OK == ldvx_register_window(openLdvHandle, hWnd, lTag);
+                result = ldv.LdvRetVal.LDV_OK == ldvx_register_window(openLdvHandle, hWnd, lTag);
             }
 
-            return flag;
+            return result;
         }
 
         [HandleProcessCorruptedStateExceptions]
