@@ -73,11 +73,11 @@ namespace Telvanor.Libs
         public bool Stop()
         {
             uint dwTimeOut = 100;
-            var flag = false;
+            var result = false;
 
             if (State == 0)
             {
-                flag = true;
+                result = true;
             }
 
             if (State == 4)
@@ -105,13 +105,13 @@ namespace Telvanor.Libs
 
                     Thread.Sleep(50);
                 }
-                flag = State == 0;
+                result = State == 0;
                 // State is forced to 0 even on timeout, and the return value reports whether Run
                 // stopped on its own.
                 State = 0;
             }
 
-            return flag;
+            return result;
         }
 
         /// <summary>
@@ -121,9 +121,9 @@ namespace Telvanor.Libs
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Pause([MarshalAs(UnmanagedType.U1)] bool bPause)
         {
-            var flag = State != 0;
+            var result = State != 0;
 
-            if (flag)
+            if (result)
             {
                 // Включение ожидания (true)
                 if (bPause)
@@ -144,7 +144,7 @@ namespace Telvanor.Libs
                             m_hEvent.Set();
                             Thread.Sleep(75);
                         }
-                        flag = State == 4;
+                        result = State == 4;
                     }
                 }
                 else
@@ -157,11 +157,11 @@ namespace Telvanor.Libs
                         // Run must suspend itself when it enters state 4.
                         this.myThread.Resume();
                     }
-                    flag = true;
+                    result = true;
                 }
             }
 
-            return flag;
+            return result;
         }
 
         /// <summary>
