@@ -320,17 +320,17 @@ namespace Telvanor.WraperOpenLDV
         {
             if (this.m_pResponseList != null)
             {
-                msgListStruct* ptr;
+                msgListStruct* next;
 
                 do
                 {
                     // The first field of each node is the next pointer; a null head leaves the
                     // list untouched.
-                    ptr = *(msgListStruct**)this.m_pResponseList;
+                    next = *(msgListStruct**)this.m_pResponseList;
                     UnmanagedMemory.free(this.m_pResponseList);
-                    this.m_pResponseList = ptr;
+                    this.m_pResponseList = next;
                 }
-                while (ptr != null);
+                while (next != null);
             }
         }
 
