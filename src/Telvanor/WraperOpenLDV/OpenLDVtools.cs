@@ -51,11 +51,11 @@ namespace Telvanor.WraperOpenLDV
         {
             unsafe
             {
-                var ld = new OutParam();
+                var domainEntry = new OutParam();
                 // Returns null when the query fails, so callers must check before use.
-                if (QueryDomain(addres, (uint)index, ld, authMode))
+                if (QueryDomain(addres, (uint)index, domainEntry, authMode))
                 {
-                    return new LonAddress(ld.GetDomainId(), ld.GetDomainIdLength(), ld.GetSubnetId(), ld.GetNodeId());
+                    return new LonAddress(domainEntry.GetDomainId(), domainEntry.GetDomainIdLength(), domainEntry.GetSubnetId(), domainEntry.GetNodeId());
                 }
             }
             return null;
