@@ -116,12 +116,12 @@ namespace Telvanor.WraperOpenLDV
 
             // Index 1 gets a 6-byte domain of all 0xFF, with subnet 0xFF and node 126, and shares
             // the same keyLON.
-            byte[] arrayBytes = new byte[6];
+            byte[] domainId = new byte[6];
 
             for (int i = 0; i < 6; ++i)
-                arrayBytes[i] = 0xFF;
+                domainId[i] = 0xFF;
 
-            IAddres ksgnetvork = new LonAddress(arrayBytes, 6, 0xFF, 126);
+            IAddres ksgnetvork = new LonAddress(domainId, 6, 0xFF, 126);
 
             resultBool = oTool.UpdateDomain(destinationAddres, 1, ksgnetvork, keyLON);
 
