@@ -116,12 +116,12 @@ namespace Telvanor.WraperOpenLDV
 
             // Index 1 gets a 6-byte domain of all 0xFF, with subnet 0xFF and node 126, and shares
             // the same keyLON.
-            byte[] arrayBytes = new byte[6];
+            byte[] domainId = new byte[6];
 
             for (int i = 0; i < 6; ++i)
-                arrayBytes[i] = 0xFF;
+                domainId[i] = 0xFF;
 
-            IAddres ksgnetvork = new LonAddress(arrayBytes, 6, 0xFF, 126);
+            IAddres ksgnetvork = new LonAddress(domainId, 6, 0xFF, 126);
 
             resultBool = oTool.UpdateDomain(destinationAddres, 1, ksgnetvork, keyLON);
 
@@ -159,8 +159,7 @@ namespace Telvanor.WraperOpenLDV
         [return: MarshalAs(UnmanagedType.U1)]
         private bool UpdateDomain(IAddres destinationAddres, int index, IAddres newAddres)
         {
-            bool result = oTool.UpdateDomain(destinationAddres, (uint)index, newAddres, keyLON);
-            return result;
+            return oTool.UpdateDomain(destinationAddres, (uint)index, newAddres, keyLON);
         }
 
         public LonAdapter(OpenLDVapi oLdv)
@@ -210,11 +209,11 @@ namespace Telvanor.WraperOpenLDV
         {
             bool bResult = false;
 
-            // TTL - первые 4 бита
-            sbyte TTL;
+            // tag - первые 4 бита
+            sbyte tag;
 
-            // Ack
-            bool bIsAck;
+            // Request
+            bool isRequest;
 
             // Тогр пакета
             byte iPackType;
@@ -224,11 +223,11 @@ namespace Telvanor.WraperOpenLDV
             // Выделим заголовок пакета от корела
             byte bNIDMsgHdr = *(((byte*)pMsgIn) + 2);
 
-            // Bits 5 and 6 of the header byte must both be set to count as an acknowledgement; a
-            // value with only one of them set is not treated as an ack.
-            bIsAck = ((bNIDMsgHdr & 0x60) == 0x60);
-            // TTL is the low nibble of the header byte, so it is always in the range 0..15.
-            TTL = (sbyte)(bNIDMsgHdr & 0x0F);
+            // Bits 5 and 6 of the header byte must both be set to count as a request; a
+            // value with only one of them set is not treated as one.
+            isRequest = ((bNIDMsgHdr & 0x60) == 0x60);
+            // The tag is the low nibble of the header byte, so it is always in the range 0..15.
+            tag = (sbyte)(bNIDMsgHdr & 0x0F);
 
             // Тип пакета
             iPackType = (byte)(((byte*)pMsgIn)[0] & 0x0F);
@@ -258,7 +257,7 @@ namespace Telvanor.WraperOpenLDV
                     switch (ActionCode & 0xFF)
                     {
                         case LonFunctionCode.QUERY_NV_CONFIG:
-                            bResult = HandleQueryNvConfig(bIsAck, TTL, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleQueryNvConfig(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         // These codes, and the other empty cases below, fall through with bResult
@@ -269,11 +268,11 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.UPDATE_NV_CONFIG:
-                            bResult = HandleUpdateNvConfig(bIsAck, TTL, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleUpdateNvConfig(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.SET_NODE_MODE:
-                            bResult = HandleSetNodeMode(bIsAck, TTL, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleSetNodeMode(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.READ_MEMORY:
@@ -282,7 +281,7 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.WINK:
-                            bResult = HandleWink(bIsAck, TTL, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleWink(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         case LonFunctionCode.READ_SI:
@@ -290,7 +289,7 @@ namespace Telvanor.WraperOpenLDV
                             break;
 
                         case LonFunctionCode.QUERY_SI:
-                            bResult = HandleQuerySI(bIsAck, TTL, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
+                            bResult = HandleQuerySI(isRequest, tag, ((ExplicitMsg*)(((byte*)pMsgIn) + 16)));
                             break;
 
                         // Если пришел пакет на Service-Pin.
@@ -338,18 +337,18 @@ namespace Telvanor.WraperOpenLDV
         {
             // The adapter's own domain at the given index is queried, and the call returns null
             // when no response comes back.
-            OutParam WIA_resp = oTool.QueryDomain(index, false);
+            OutParam domainEntry = oTool.QueryDomain(index, false);
 
-            if (WIA_resp != null)
+            if (domainEntry != null)
             {
                 // Если ключ есть, то домен не короткий, полюбому
-                if (WIA_resp.GetKey() != null)
+                if (domainEntry.GetKey() != null)
                 {
                     // keyLON is replaced by a fresh 6-byte copy of the key taken from the adapter.
                     keyLON = new byte[6];
-                    Array.Copy(WIA_resp.GetKey(), keyLON, 6);
+                    Array.Copy(domainEntry.GetKey(), keyLON, 6);
 
-                    return WIA_resp;
+                    return domainEntry;
                 }
             }
 
@@ -580,10 +579,10 @@ namespace Telvanor.WraperOpenLDV
             oTool = new OpenLDVtools(this);
 
             // Узнаем адрес для корела
-            OutParam WIA_resp = QueryDomain(0);
+            OutParam domainEntry = QueryDomain(0);
 
             // Ругаемся
-            if (WIA_resp == null)
+            if (domainEntry == null)
             {
                 // The port is closed before throwing, so a failed open leaves nothing held.
                 Close();
@@ -591,35 +590,35 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Обновляем адрес
-            if (WIA_resp.GetDomainIdLength() == 0)
+            if (domainEntry.GetDomainIdLength() == 0)
             {
-                byte[] domain = WIA_resp.GetDomainId();
+                byte[] domain = domainEntry.GetDomainId();
                 domain[0] = 0x1;
 
-                bool getAutoResult = UpdateDomain(0, new LonAddress(domain, 1, (int)WIA_resp.GetSubnetId(), (int)WIA_resp.GetNodeId()));
+                bool updated = UpdateDomain(0, new LonAddress(domain, 1, domainEntry.GetSubnetId(), domainEntry.GetNodeId()));
 
-                if (!getAutoResult)
+                if (!updated)
                 {
                     Close();
                     throw new UpdateDomainException();
                 }
 
-                byte node = (byte)WIA_resp.GetNodeId();
-                byte subnet = (byte)WIA_resp.GetSubnetId();
+                byte node = (byte)domainEntry.GetNodeId();
+                byte subnet = (byte)domainEntry.GetSubnetId();
 
                 addres = new LonAddress(domain, 1, subnet, node);
                 addres.SetCryptoKey(null);
             }
             else
             {
-                byte node = (byte)WIA_resp.GetNodeId();
-                byte subnet = (byte)WIA_resp.GetSubnetId();
+                byte node = (byte)domainEntry.GetNodeId();
+                byte subnet = (byte)domainEntry.GetSubnetId();
 
-                // WIA_resp->DomainIDLength   - // Длина ID
-                byte lenDomain = (byte)WIA_resp.GetDomainIdLength();
+                // domainEntry->DomainIDLength   - // Длина ID
+                byte lenDomain = (byte)domainEntry.GetDomainIdLength();
 
-                // WIA_resp->DomainId         - // Идентификатор домена
-                byte[] idDomain = WIA_resp.GetDomainId();
+                // domainEntry->DomainId         - // Идентификатор домена
+                byte[] idDomain = domainEntry.GetDomainId();
 
                 // A zero length cannot occur in this branch, since the case above already handles
                 // it; this check only guards that.
@@ -650,10 +649,10 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Узнаем адрес для корела
-            OutParam WIA_resp = QueryDomain(0);
+            OutParam domainEntry = QueryDomain(0);
 
             // Ругаемся
-            if (WIA_resp == null)
+            if (domainEntry == null)
             {
                 Close();
                 throw new QueryDomainException(name);
@@ -665,11 +664,11 @@ namespace Telvanor.WraperOpenLDV
 
             // The domain is rewritten only when it differs, which avoids an extra write and the
             // 500 ms wait.
-            if (!IsEqualAddres(WIA_resp, addres))
+            if (!IsEqualAddres(domainEntry, addres))
             {
-                bool getAutoResult = UpdateDomain(0, addres);
+                bool updated = UpdateDomain(0, addres);
 
-                if (!getAutoResult)
+                if (!updated)
                 {
                     Close();
                     throw new UpdateDomainException();
@@ -893,8 +892,7 @@ namespace Telvanor.WraperOpenLDV
             {
                 CheckDomain(addres);
 
-                LDVMessage response = new LDVMessage(data, size, 0);
-                return oTool.WriteNode(addres, command, response, isCryptoEnable);
+                return oTool.WriteNode(addres, command, new LDVMessage(data, size, 0), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1159,8 +1157,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                    LDVMessage response = new LDVMessage(data, size, offset);
-                    return oTool.WriteROM(addres, response, isCryptoEnable);
+                    return oTool.WriteROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             } 
             catch (UpdateDomainException)
             {
@@ -1174,8 +1171,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteExtROM(addres, response, isCryptoEnable);
+                return oTool.WriteExtROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1189,8 +1185,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfIntROM(addres, response, isCryptoEnable);
+                return oTool.WriteRfIntROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1204,8 +1199,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1219,8 +1213,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteExtRAM(addres, response, isCryptoEnable);
+                return oTool.WriteExtRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1234,8 +1227,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfIntRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRfIntRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1249,8 +1241,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfExtROM(addres, response, isCryptoEnable);
+                return oTool.WriteRfExtROM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1264,8 +1255,7 @@ namespace Telvanor.WraperOpenLDV
             try
             {
                 CheckDomain(addres);
-                LDVMessage response = new LDVMessage(data, size, offset);
-                return oTool.WriteRfExtRAM(addres, response, isCryptoEnable);
+                return oTool.WriteRfExtRAM(addres, new LDVMessage(data, size, offset), isCryptoEnable);
             }
             catch (UpdateDomainException)
             {
@@ -1497,11 +1487,11 @@ namespace Telvanor.WraperOpenLDV
         #region IDisposable Members
 
         [HandleProcessCorruptedStateExceptions()]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // ReleaseAdapter runs only on explicit disposal, and the base class is disposed even
             // if the release throws.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -149,7 +149,7 @@ namespace Telvanor.WraperOpenLDV
         /// <summary>
         /// Освобождение ресурсов используемых объектом
         /// </summary>
-        private unsafe void lu()
+        private unsafe void ReleaseBuffers()
         {
             // Lists are freed and the thread stopped before the buffers are deleted, so the worker
             // cannot touch freed memory.
@@ -162,15 +162,15 @@ namespace Telvanor.WraperOpenLDV
             {
                 // Freed with size 257, so m_msgIn and m_msgOut must have been allocated with that
                 // size.
-                Module1.delete((void*)m_msgIn, 257u);
+                UnmanagedMemory.delete(m_msgIn, 257u);
             }
             if (this.m_msgOut != null)
             {
-                Module1.delete((void*)m_msgOut, 257u);
+                UnmanagedMemory.delete(m_msgOut, 257u);
             }
             if (this.m_bRequestPriority != null)
             {
-                Module1.delete((void*)m_bRequestPriority, 1u);
+                UnmanagedMemory.delete(m_bRequestPriority, 1u);
             }
         }
 
@@ -239,8 +239,8 @@ namespace Telvanor.WraperOpenLDV
 
         public virtual int NiInit(string pDeviceName)
         {
-            NICode nICode2;
-            NICode nICode = NICode.NiOK;
+            NICode readResult;
+            NICode result = NICode.NiOK;
 
             // Последовательный порт уже открыт.
             if (this.m_oLdv.IsOpen() == true)
@@ -252,9 +252,9 @@ namespace Telvanor.WraperOpenLDV
             }
 
             // Не смог успешно открыть порт !!
-            if (this.m_oLdv.Open(pDeviceName) != 0)
+            if (this.m_oLdv.Open(pDeviceName) != ldv.LdvRetVal.LDV_OK)
             {
-                nICode = NICode.NiFAILED_OPEN;
+                result = NICode.NiFAILED_OPEN;
             }
             else
             {
@@ -276,15 +276,15 @@ namespace Telvanor.WraperOpenLDV
                 {
                     // All queued input is drained until getMsg reports something other than OK or
                     // NI_800.
-                    nICode2 = this.getMsg(false, false);
+                    readResult = this.getMsg(false, false);
                 }
-                while (nICode2 == NICode.NiOK || nICode2 == NICode.NI_800);
+                while (readResult == NICode.NiOK || readResult == NICode.NI_800);
 
                 // The worker thread starts only after the session is open and drained.
                 base.Start();
             }
 
-            return (int)nICode;
+            return (int)result;
         }
 
         /// <summary>
@@ -320,17 +320,17 @@ namespace Telvanor.WraperOpenLDV
         {
             if (this.m_pResponseList != null)
             {
-                msgListStruct* ptr;
+                msgListStruct* next;
 
                 do
                 {
                     // The first field of each node is the next pointer; a null head leaves the
                     // list untouched.
-                    ptr = *(msgListStruct**)this.m_pResponseList;
-                    Module1.free((void*)this.m_pResponseList);
-                    this.m_pResponseList = ptr;
+                    next = *(msgListStruct**)this.m_pResponseList;
+                    UnmanagedMemory.free(this.m_pResponseList);
+                    this.m_pResponseList = next;
                 }
-                while (ptr != null);
+                while (next != null);
             }
         }
 
@@ -341,15 +341,15 @@ namespace Telvanor.WraperOpenLDV
         {
             if (this.m_pPendingList != null)
             {
-                msgListStruct* m_pResponseList;
+                msgListStruct* next;
                 do
                 {
                     // Walks the pending list the same way as initResponseList, freeing each node.
-                    m_pResponseList = *(msgListStruct**)this.m_pPendingList;
-                    Module1.free((void*)this.m_pPendingList);
-                    this.m_pPendingList = m_pResponseList;
+                    next = *(msgListStruct**)this.m_pPendingList;
+                    UnmanagedMemory.free(this.m_pPendingList);
+                    this.m_pPendingList = next;
                 }
-                while (m_pResponseList != null);
+                while (next != null);
             }
         }
 
@@ -367,7 +367,7 @@ namespace Telvanor.WraperOpenLDV
             DateTime timeOut = startTime.AddSeconds(5);
 
             short opCode = this.m_oLdv.Write(pMsg, Len);
-            if (opCode != 0)
+            if (opCode != ldv.LdvRetVal.LDV_OK)
             {
                 do
                 {
@@ -393,27 +393,27 @@ namespace Telvanor.WraperOpenLDV
                     // попробуем снова
                     opCode = this.m_oLdv.Write(pMsg, Len);
                 }
-                while (opCode != 0);
+                while (opCode != ldv.LdvRetVal.LDV_OK);
             }
             return methodResult;
         }
 
         protected unsafe NICode putMsg()
         {
-            var mngObj = m_msgOut;
+            var msg = m_msgOut;
 
             // The 2 added to length covers the header in front of the payload.
-            return this.putMsg(mngObj, (short)(mngObj->length + 2));
+            return this.putMsg(msg, (short)(msg->length + 2));
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
-                    this.lu();
+                    this.ReleaseBuffers();
                 }
                 finally
                 {

@@ -6,17 +6,17 @@ namespace Telvanor.WraperOpenLDV
     /// <summary>
     /// Unmanaged memory for the message buffers and lists.
     /// </summary>
-    public static unsafe class Module1
+    public static unsafe class UnmanagedMemory
     {
         /// <summary>
         /// Entry of the local node; the wrapper holds none, so it stays null.
         /// </summary>
-        public static void* ep;
+        public static void* LocalNode;
 
         /// <summary>
         /// Allocates size bytes; the memory is not cleared.
         /// </summary>
-        public static void* lp(uint size)
+        public static void* Alloc(uint size)
         {
             return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
         }
